@@ -1,0 +1,8 @@
+namespace TalriRia.Services;
+
+public enum AppTheme
+{
+    Auto  = 0,
+    Light = 1,
+    Dark  = 2
+}

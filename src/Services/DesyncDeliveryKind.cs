@@ -1,0 +1,11 @@
+namespace TalriRia.Services;
+
+public enum DesyncDeliveryKind
+{
+    NoProfile,
+    InvalidInput,
+    Accepted,
+    Rejected,
+    Unavailable,
+    Stopped
+}

@@ -1,0 +1,9 @@
+namespace TalriRia.Services;
+
+public enum PaymentResultOutcome
+{
+    None,
+    Success,
+    Cancelled,
+    Pending
+}

@@ -1,0 +1,13 @@
+/*
+ * Four stages for loading main data, from before loading to success or error.
+ */
+namespace TalriRia.ViewModels
+{
+    public enum MainDataLoadingState
+    {
+        Initial,
+        Loading,
+        Success,
+        Error
+    }
+}

@@ -1,0 +1,7 @@
+namespace TalriRia.Views;
+
+public enum CloseDialogResult
+{
+    Minimize,
+    Close
+}

@@ -1,0 +1,4 @@
+namespace TalriRia.Views.DesignLab;
+public partial class SupportArrangeLab : Avalonia.Controls.UserControl
+{
+}

@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace TalriRia.Views;
+
+public partial class EmailSheetView : UserControl
+{
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace TalriRia.Views;
+
+public partial class MainWindow : Window
+{
+}
