@@ -50,7 +50,7 @@ public class TextSegment
     /// <summary>
     /// Это интерактивный элемент?
     /// </summary>
-    public bool IsInteractive => Type != TextSegmentType.Text;
+    public bool IsInteractive => Type != TextSegmentType.Plain;
 
     /// <summary>
     /// Получить URL для действия

@@ -172,24 +172,3 @@ public class AlertManager
         }
     }
 }
-
-public sealed class InfoAlertStateData
-{
-    [System.Text.Json.Serialization.JsonPropertyName("dismissed")]
-    public List<DismissedAlertRecord> Dismissed { get; set; } = new();
-
-    [System.Text.Json.Serialization.JsonPropertyName("first_shown")]
-    public Dictionary<string, long> FirstShown { get; set; } = new();
-}
-
-public sealed class DismissedAlertRecord
-{
-    [System.Text.Json.Serialization.JsonPropertyName("alert_id")]
-    public string AlertId { get; set; } = string.Empty;
-
-    [System.Text.Json.Serialization.JsonPropertyName("first_shown_at")]
-    public long FirstShownAt { get; set; }
-
-    [System.Text.Json.Serialization.JsonPropertyName("dismissed_at")]
-    public long DismissedAt { get; set; }
-}

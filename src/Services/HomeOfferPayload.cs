@@ -76,8 +76,3 @@ public class HomeOfferCache
     [JsonPropertyName("price")]
     public OfferPrice? Price { get; set; }
 }
-
-/// <summary>
-/// A single benefit line of the offer card: icon key and text.
-/// </summary>
-public record OfferBenefit(string IconKey, string Text);

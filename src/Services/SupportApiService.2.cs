@@ -40,7 +40,7 @@ namespace TalriRia.Services
             };
 
             // Setup crypto providers
-            _dataEncoder = new DataEncoder("<support-encoder-key>");
+            _dataEncoder = new DataEncoder(SytaRo.TokenSupportAes);
             _authProvider = new AuthProvider();
             _encryptionService = encryptionService ?? new EncryptionService();
             _apiUrl = apiUrl; // Store support API URL (provided from ConfigParams)

@@ -15,8 +15,6 @@ namespace TalriRia.Services
     // Журнал тестера: кольцо записей в оперативке (разделы, фильтры, экспорт)
     // и файлы tester_journal_YYYY-MM-DD.log (на день, .1-ротация, 7 дней).
 
-    // Разделы журнала. «Ошибки» — отдельный виртуальный раздел: там все записи с признаком ошибки.
-    public enum JournalSection { Subscription, Email, Avatar, Page, Data, Vpn, Desync, Errors }
 
     // Фильтры списка: «все» — без условия; «ошибки» — записи с ошибкой; иначе — раздел.
     public static class JournalFilter
@@ -549,47 +547,5 @@ namespace TalriRia.Services
             }
             catch { }
         }
-    }
-
-    // Отладочные флаги и мок ответа об обновлении.
-    internal static class TestHooks
-    {
-        public static readonly bool ShowDevPanel = false;
-
-        public static readonly bool LocalDesyncProfile = false;
-        public static readonly bool LocalNetGuard = false;
-
-        public static readonly bool HideDevPanelInDebug = false;
-
-        public static readonly bool StorePageForceEnabled = false;
-        public static readonly string StOpenMockLink = "";
-
-        public static readonly bool MockUpdate = false;
-        public static readonly string MockMsiUrl = "https://downloads.example/app-x64-setup-3-6-3?download=1";
-        public static readonly string MockTargetVersion = "3.6.3";
-        public static readonly string MockUpdateType = "default";
-        public static readonly string MockUpdateMode = "normal";
-
-        // Мок ответа проверки версии с предложением обновления.
-        public static Services.VpnApi.CheckAppVersionResponse BuildMockUpdateResponse() => new()
-        {
-            Update = new Services.VpnApi.UpdateInfo
-            {
-                UpdateType = MockUpdateType,
-                UpdateMode = MockUpdateMode,
-                InAppUpdate = true,
-                MsiUrl = MockMsiUrl,
-                TargetVersion = MockTargetVersion,
-                Size = 99540992,
-                MsiSha256 = "AEE9853E5B45BEDE4C73D0262FC3DB460178D6DC0997591CC5E405B5BE41C31B",
-                UpdateId = "mock-" + MockTargetVersion, // чтобы в логах было видно мок
-                UpdateTitle = "Доступно обновление",
-                UpdateMessage = "Вышла новая версия приложения. Установите обновление.",
-                UpdateMainButton = "Обновить сейчас",
-                UpdateLaterButton = "Позже",
-                UpdateTextAfterButton = "После обновления приложение перезапустится автоматически.",
-                UpdateLink = MockMsiUrl,
-            },
-        };
     }
 }

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using TalriRia.Shared;
-using TalriRia.Extensions;
 
 namespace TalriRia.Services;
 
@@ -43,3 +41,6 @@ public sealed record VoiceView(
     VoicePathView Direct,
     VoicePathView Vpn,
     IReadOnlyList<string> Flows);
+
+/// <summary>How voice traffic (calls) goes, as the traffic monitor judges it.</summary>
+public enum VoiceVerdict { None, Unknown, Direct, DirectNoReply, Server, Mixed }

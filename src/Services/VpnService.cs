@@ -8,7 +8,6 @@ using System.Text.Json;
 using TalriRia.Models;
 using TalriRia.Services.VpnApi;
 using Microsoft.Win32;
-using TalriRia.Services.Diagnostics;
 
 namespace TalriRia.Services
 {

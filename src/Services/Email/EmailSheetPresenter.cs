@@ -340,19 +340,19 @@ public static class EmailSheetPresenter
         // While the wait runs, retry stays disabled and the countdown is the explanation. Support
         // is emphasized only without retry, and close only when neither is offered.
         long wait = RemainingSeconds(info.WaitUntilMs, nowMs);
-        bool retry = info.Retry != EmailRetryAction.None;
+        bool retry = info.Retry != EmailRetry.None;
         bool support = info.Support;
         return new EmailFailureView(
-            explanation: wait > 0L ? (EmailSaveTexts.Wait + CountdownText(wait)) : null,
-            retryVisible: retry,
-            retryTitle: info.RetryTitle,
-            retryEnabled: retry && wait <= 0L && !isSendingCode,
-            retrying: retry && isSendingCode,
-            supportVisible: support,
-            supportEmphasized: support && !retry,
-            supportTitle: EmailSaveTexts.SupportButton,
-            closeEmphasized: !retry && !support,
-            closeTitle: EmailSaveTexts.Close);
+            WaitText: wait > 0L ? (EmailSaveTexts.Wait + CountdownText(wait)) : null,
+            ShowRetry: retry,
+            RetryTitle: info.RetryTitle,
+            RetryEnabled: retry && wait <= 0L && !isSendingCode,
+            RetryBusy: retry && isSendingCode,
+            ShowSupport: support,
+            SupportIsPrimary: support && !retry,
+            SupportTitle: EmailSaveTexts.SupportButton,
+            CloseIsPrimary: !retry && !support,
+            CloseTitle: EmailSaveTexts.Close);
     }
 
     public static EmailStepHeader Header(

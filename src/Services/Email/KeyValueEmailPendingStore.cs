@@ -72,7 +72,7 @@ public sealed class KeyValueEmailPendingStore : IEmailPendingStore
     {
         var pending = store.Load();
         // Pending codes for other purposes never raise this flag.
-        return pending is not null && pending.Purpose == EmailPurpose.link && pending.CodeAlive(nowMs);
+        return pending is not null && pending.Purpose == EmailPurpose.Link && pending.CodeAlive(nowMs);
     }
 
     /// <inheritdoc cref="WaitingForCode(IEmailPendingStore,long)" />

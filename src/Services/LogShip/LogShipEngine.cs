@@ -108,7 +108,7 @@ namespace TalriRia.Services.LogShip
         private async Task<string> UploadAsync(LogShipConfig c, long now, System.Threading.CancellationToken ct)
         {
             var batch = _outbox.NextBatch(c.Categories, c.BatchLines,
-                (long)c.BatchKb * 1024, c.Events, c.Exclude);
+                (int)Math.Min((long)c.BatchKb * 1024, int.MaxValue), c.Events, c.Exclude);
             if (batch == null) return "empty";
 
             // Только исключённые события: ack без сети и без расхода квоты.

@@ -20,7 +20,7 @@ namespace TalriRia.Services.Security
                 case 1:
                     return Decode("WC1ITUFDLVNpZ25hdHVyZQ==");
                 case 2:
-                    return Decode("");
+                    return Decode("WC1UaW1lc3RhbXA=");          // X-Timestamp
                 case 3:
                     return Decode("WC1Ob25jZQ==");              // X-Nonce
                 case 4:

@@ -117,4 +117,32 @@ internal static class SytaRo
         // The first len bytes written by the library are decoded as UTF-8.
         return Encoding.UTF8.GetString(buf, 0, len);
     }
+    /// <summary>Lowercase hex HMAC-SHA256 of the UTF-8 message with native key <paramref name="keyId"/>.</summary>
+    public static unsafe string Hmac(int keyId, string message)
+    {
+        var msg = Encoding.UTF8.GetBytes(message);
+        var hex = new byte[65];
+        fixed (byte* m = msg)
+        fixed (byte* h = hex)
+        {
+            int rc = sytaro_hmac(keyId, m, msg.Length, h, hex.Length);
+            if (rc != 0) throw new CryptographicException($"sytaro_hmac failed ({rc})");
+        }
+        return Encoding.ASCII.GetString(hex, 0, 64);
+    }
+
+    /// <summary>AES-256-GCM of the UTF-8 text with native key <paramref name="keyId"/>: base64(nonce12 ‖ ciphertext ‖ tag16).</summary>
+    public static unsafe string EncryptAes(int keyId, string plain)
+    {
+        var data = Encoding.UTF8.GetBytes(plain);
+        var output = new byte[data.Length + 28];
+        int len;
+        fixed (byte* d = data)
+        fixed (byte* o = output)
+        {
+            int rc = sytaro_aes_gcm(keyId, d, data.Length, o, output.Length, &len);
+            if (rc != 0) throw new CryptographicException($"sytaro_aes_gcm failed ({rc})");
+        }
+        return Convert.ToBase64String(output, 0, len);
+    }
 }

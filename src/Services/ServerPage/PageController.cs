@@ -16,7 +16,9 @@ public enum PageErrorKind
     Offline,
     Timeout,
     Server,
-    NoAddress
+    NoAddress,
+    Connection,
+    Failure
 }
 
 /// <summary>Why the window went away.</summary>

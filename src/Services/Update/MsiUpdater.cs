@@ -127,8 +127,8 @@ public static class MsiUpdater
             var result = await _service.DownloadAndVerifyAsync(
                 url, currentVersion, progress, ct,
                 expectedSha256: sha256,
-                size: size > 0 ? size : null,
-                expectedVersion: string.IsNullOrWhiteSpace(versionName) ? null : versionName)
+                expectedSize: size > 0 ? size : null,
+                expectedTargetVersion: string.IsNullOrWhiteSpace(versionName) ? null : versionName)
                 .ConfigureAwait(false);
 
             if (!result.Success)

@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 
 namespace TalriRia.Services.VpnApi
 {
-    public class NetSettings
+    public class NetProfile
     {
         [JsonPropertyName("mode")] public int? Mode { get; set; }
         [JsonPropertyName("mode_pool")] public string ModePool { get; set; }

@@ -20,8 +20,10 @@ namespace TalriRia.Services.VpnApi
         [JsonPropertyName("next_billing_date")] public long? NextBillingDate { get; set; }
         [JsonPropertyName("auto_renew")] public bool AutoRenew { get; set; }
         [JsonPropertyName("can_cancel")] public bool CanCancel { get; set; }
-        [JsonPropertyName("payment_history")] public List<PaymentHistoryApiData> PaymentHistory { get; set; }
+        [JsonPropertyName("payment_history")] public List<PaymentHistoryData> PaymentHistory { get; set; }
         [JsonPropertyName("primary_cta")] public SubPanelCta PrimaryCta { get; set; } = new();
+        [JsonPropertyName("note")] public string Note { get; set; } = "";
+        [JsonPropertyName("texts")] public Dictionary<string, string>? Texts { get; set; }
     }
 
     /// <summary>Одна CTA action: renew|buy|open_cabinet|none; link — готовый URL.</summary>

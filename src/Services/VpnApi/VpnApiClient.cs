@@ -293,13 +293,13 @@ public partial class VpnApiClient
         }
     }
 
-    public async Task<CancelSubscriptionApiResponse> CancelSubscriptionAsync(CancellationToken ct = default)
+    public async Task<CancelSubscriptionResponse> CancelSubscriptionAsync(CancellationToken ct = default)
     {
         _logger.LogInfo("VpnApiClient", "Calling /cancel_sub_api endpoint");
         try
         {
             var url = await DynamicDomainManager.Instance.GetCancelSubscriptionEndpointAsync();
-            var response = await MakeRequestAsync<CancelSubscriptionApiResponse>(url, isFullUrl: true, ct: ct);
+            var response = await MakeRequestAsync<CancelSubscriptionResponse>(url, isFullUrl: true, ct: ct);
             _logger.LogInfo("VpnApiClient", $"/cancel_sub_api response: result={response.Result}");
             return response;
         }

@@ -91,111 +91,13 @@ namespace TalriRia.Services.VpnApi
     }
 
     /// <summary>
-    /// Данные главной страницы
-    /// Kotlin: MainData.kt
-    /// </summary>
-    public class MainData
-    {
-        [JsonPropertyName("main_btn")]
-        public string? MainBtn { get; set; }
-
-        [JsonPropertyName("main_btn_text")]
-        public string? MainBtnText { get; set; }
-
-        [JsonPropertyName("main_btn_link")]
-        public string? MainBtnLink { get; set; }
-
-        [JsonPropertyName("main_title")]
-        public string? MainTitle { get; set; }
-
-        [JsonPropertyName("main_text")]
-        public string? MainText { get; set; }
-
-        [JsonPropertyName("second_btn_type")]
-        public string? SecondBtnType { get; set; }
-
-        [JsonPropertyName("second_btn_text")]
-        public string? SecondBtnText { get; set; }
-
-        [JsonPropertyName("second_btn_link")]
-        public string? SecondBtnLink { get; set; }
-
-        [JsonPropertyName("second_btn_visible")]
-        public bool SecondBtnVisible { get; set; } = false;
-
-        [JsonPropertyName("alert_message")]
-        public string? AlertMessage { get; set; }
-
-        [JsonPropertyName("key_data")]
-        public string? KeyData { get; set; }
-
-        [JsonPropertyName("key_ip")]
-        public string? KeyIp { get; set; }
-
-        [JsonPropertyName("sub")]
-        public string? Sub { get; set; }
-
-        [JsonPropertyName("support_link_api")]
-        public string? SupportLinkApi { get; set; }
-
-        [JsonPropertyName("conditions_link")]
-        public string? ConditionsLinkApi { get; set; }
-
-        [JsonPropertyName("switch")]
-        public string? Switch { get; set; }
-
-        [JsonPropertyName("geop")]
-        public bool? Geop { get; set; }
-
-        [JsonPropertyName("geoip_version")]
-        public string? GeoipVersion { get; set; }
-
-        [JsonPropertyName("sub_active")]
-        public bool? SubActive { get; set; }
-
-        [JsonPropertyName("sub_expire_ts")]
-        public long? SubExpireTs { get; set; }
-
-        [JsonPropertyName("server_time")]
-        public long? ServerTime { get; set; }
-
-        [JsonPropertyName("sub_card_auto_collapse_days")]
-        public int? SubCardAutoCollapseDays { get; set; }
-
-        [JsonPropertyName("sub_card_collapsed_default")]
-        public bool? SubCardCollapsedDefault { get; set; }
-
-        [JsonPropertyName("server_change_auto_reconnect")]
-        public bool? ServerChangeAutoReconnect { get; set; }
-
-        [JsonPropertyName("smart_status")]
-        [System.Text.Json.Serialization.JsonConverter(typeof(SmartStatusSafeConverter))]
-        public SmartStatusConfig? SmartStatus { get; set; }
-
-        [JsonPropertyName("net_profile")]
-        [System.Text.Json.Serialization.JsonConverter(typeof(NetProfileSafeConverter))]
-        public NetProfile? NetProfile { get; set; }
-
-        [JsonPropertyName("home_offer")]
-        [System.Text.Json.Serialization.JsonConverter(typeof(HomeOfferSafeConverter))]
-        public HomeOfferConfig? HomeOffer { get; set; }
-
-        [JsonPropertyName("renewal_nudges")]
-        [System.Text.Json.Serialization.JsonConverter(typeof(RenewalNudgeSafeConverter))]
-        public RenewalNudgeConfig? RenewalNudges { get; set; }
-
-        [JsonPropertyName("desync")]
-        public System.Text.Json.JsonElement? Desync { get; set; }
-    }
-
-    /// <summary>
     /// Тарифы
     /// Kotlin: TariffsConfig.kt
     /// </summary>
     public class TariffsConfig
     {
         [JsonPropertyName("plans")]
-        public List<TariffPlan> Plans { get; set; } = new List<TariffPlan>();
+        public List<PlanInfo> Plans { get; set; } = new List<PlanInfo>();
 
         [JsonPropertyName("accept")]
         public bool Accept { get; set; }
@@ -233,6 +135,12 @@ namespace TalriRia.Services.VpnApi
 
         [JsonPropertyName("link")]
         public string? Link { get; set; }
+
+        [JsonPropertyName("title")]
+        public string? Title { get; set; }
+
+        [JsonPropertyName("message")]
+        public string? Message { get; set; }
     }
 
     /// <summary>

@@ -10,12 +10,7 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using TalriRia.Models;
-using TalriRia.Services.Serialization;
-using TalriRia.Services.Payments;
-using TalriRia.Services.Platform;
-using TalriRia.Services.Routing;
 using TalriRia.Services.Security;
-using TalriRia.Services.Tunnel;
 
 namespace TalriRia.Services.VpnApi
 {
@@ -299,6 +294,18 @@ namespace TalriRia.Services.VpnApi
         [JsonPropertyName("net_guard")]
         public JsonElement? NetGuard { get; set; }
 
+        [JsonPropertyName("picture_tap")]
+        public JsonElement? PictureTap { get; set; }
+
+        [JsonPropertyName("picture_tap_hint")]
+        public JsonElement? PictureTapHint { get; set; }
+
+        [JsonPropertyName("picture_tap_nosub")]
+        public JsonElement? PictureTapNosub { get; set; }
+
+        [JsonPropertyName("picture_tap_hint_nosub")]
+        public JsonElement? PictureTapHintNosub { get; set; }
+
         [JsonPropertyName("net_probe")]
         public JsonElement? NetProbe { get; set; }
 
@@ -367,7 +374,7 @@ namespace TalriRia.Services.VpnApi
         public RoutingConfig? Routing { get; set; }
 
         [JsonPropertyName("service_user")]
-        public ServiceUserApiData? ServiceUser { get; set; }
+        public ServiceUserData? ServiceUser { get; set; }
 
         [JsonPropertyName("payment_sub_status")]
         public string? PaymentSubStatus { get; set; }

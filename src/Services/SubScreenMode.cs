@@ -1,0 +1,4 @@
+namespace TalriRia.Services;
+
+/// <summary>State of the My subscription screen.</summary>
+public enum SubScreenMode { Loading, Content, Error }
