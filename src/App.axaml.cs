@@ -189,6 +189,8 @@ public partial class App : Application
             // The desktop lifetime shows its MainWindow after this method returns; the tray work
             // queued below is attached to this window.
             desktop.MainWindow = mainWindow;
+            // --minimized (autostart): the window starts hidden, the program runs in the tray.
+            if (Program.StartMinimized) mainWindow.Opened += (_, _) => mainWindow.Hide();
 
             // Перенести отложенные тяжёлые подписки — после показа окна,
             // чтобы в критический путь старта не входил 503-ретрай трея.

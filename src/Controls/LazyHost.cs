@@ -78,7 +78,7 @@ public class LazyHost : Decorator
         base.OnPropertyChanged(change);
         // Only a change to true starts a build, and setting it back to false never removes
         // realized content.
-        if (change.Property == LoadWhenProperty && change.GetNewValue<bool>()) Realize();
+        if (change.Property == LoadWhenProperty && change.NewValue is true) Realize();
     }
 
     protected override void OnAttachedToLogicalTree(LogicalTreeAttachmentEventArgs e)

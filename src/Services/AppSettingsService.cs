@@ -71,7 +71,7 @@ public class AppSettingsService
         _encryptionService = encryptionService ?? new EncryptionService();
         
         // Store in AppData for persistence across updates
-        var appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        var appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
         var settingsDir = Path.Combine(appDataPath, "TalriRia");
         
         // Ensure directory exists
@@ -524,7 +524,7 @@ public class AppSettingsService
     /// <summary>
     /// Get saved window size
     /// </summary>
-    public (double width, double height)? GetWindowSize()
+    public (double Width, double Height)? GetWindowSize()
     {
         lock (_lockObject)
         {
@@ -954,7 +954,7 @@ public class AppSettingsService
         if (_startupProbed) return;
         try
         {
-            var appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            var appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
             // Unlike the constructor probe, this also counts a file in the legacy folder, because
             // the migration copy has not run yet at this point.
             SettingsFileExistedAtStartup = File.Exists(Path.Combine(appDataPath, "TalriRia", "settings.json"))

@@ -74,7 +74,7 @@ namespace TalriRia.Services
                     _pipeName,
                     PipeDirection.InOut,
                     1,
-                    PipeTransmissionMode.Message,
+                    OperatingSystem.IsWindows() ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte,
                     PipeOptions.Asynchronous | PipeOptions.FirstPipeInstance);
 
                 _cts = new CancellationTokenSource();

@@ -1,7 +1,9 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using TalriRia.Models;
 using TalriRia.ViewModels;
 
 namespace TalriRia.Views;
@@ -11,6 +13,7 @@ public partial class HomePage : UserControl
     public HomePage()
     {
         InitializeComponent();
+        OfferRows.ItemTemplate = new FuncDataTemplate<HomeOfferBenefitRow>((_, _) => BuildInfoRow());
     }
 
     private void OnMainTextClick(object? sender, PointerPressedEventArgs e)

@@ -14,11 +14,15 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using TalriRia.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace TalriRia.Views;
 
 public partial class HomePage : UserControl
 {
+    /// <summary>Width of the gap column between an info row's icon tile and its text.</summary>
+    private const double PictureSlop = 10;
+
     /// <summary>
     /// Set and Curve have defaults, so they are never null on a new instance; Done has no default
     /// and stays null until assigned.

@@ -30,13 +30,6 @@ namespace TalriRia.Views
 {
     public partial class MainWindow : Window
     {
-        public MainWindow()
-        {
-            // Loads the window's markup, so that resources it declares can be found by the later
-            // lookups from this window.
-            AvaloniaXamlLoader.Load(this);
-        }
-
         private Control BuildToast()
         {
             var toast = new Border

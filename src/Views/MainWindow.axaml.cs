@@ -316,10 +316,6 @@ public partial class MainWindow : Avalonia.Controls.Window
     /// </summary>
     private double HeightForWidth(double w) => HeaderStrip + w * CanvasH / CanvasW;
 
-    /// <summary>Corner style: 0 = native caption; any other value uses the custom
-    /// corner visuals. Toggled live from the debug dialog.</summary>
-    private int _cornerStyle = 2;
-
     /// <summary>Corner-button scale from the window width, capped at 2x.
     /// Re-applied on resize.</summary>
     private void ScaleTrafficLights(double width)

@@ -241,10 +241,5 @@ namespace TalriRia.Views
             BindResource(rect, Shape.FillProperty, fillKey);
             return rect;
         }
-
-        private static void BindResource(AvaloniaObject target, AvaloniaProperty property, string key)
-        {
-            target.Bind(property, new DynamicResourceExtension(key));
-        }
     }
 }

@@ -33,7 +33,6 @@ public partial class MainWindow : Window
 {
     private readonly AppSettingsService _appSettings;
     private TimersDoubleLabel? _resizeSaveTimer;
-    private bool _lastReportedForeground;
     private bool _isFixingMaximize;
 
     // Enable landscape orientation on Windows tablets
@@ -102,7 +101,7 @@ public partial class MainWindow : Window
         // UpdateCornerClip all read _cornerStyle rather than taking the style as an argument.
         _cornerStyle = style;
         ApplyCornerVisuals();
-        ApplyWindowSizing(forceResize: true);
+        ApplyWindowSizing(authoritative: true);
 
         // Uses the width captured before the visual and sizing steps ran, so the user's width, not
         // one produced along the way, decides the final size.
@@ -316,20 +315,20 @@ public partial class MainWindow : Window
     private MainViewModel? _modalSubscribedVm;
     private bool _navDrag;
     private bool _navReselectOnRelease;
-    private readonly Stopwatch _navPressClock;
+    private readonly Stopwatch _navPressClock = new();
 
     private ScrollViewer? _scrollTopSv;
     private double _scrollTopFrom;
     private double _scrollTopLast;
     private double _scrollTopDurationMs;
-    private readonly Stopwatch _scrollTopClock;
+    private readonly Stopwatch _scrollTopClock = new();
 
     private const double NavTabMagnify = 0.12;
     private const double NavTabEaseMs = 60;
     private bool _navMagnify;
     private double _navMagnifyLevel;
     private bool _navScaleLoop;
-    private readonly Stopwatch _navScaleClock;
+    private readonly Stopwatch _navScaleClock = new();
     private double _navScaleLastMs;
 
     private MainViewModel? _pageWindowVm;

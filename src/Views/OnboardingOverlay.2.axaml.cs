@@ -9,8 +9,6 @@ namespace TalriRia.Views;
 
 public partial class OnboardingOverlay : UserControl
 {
-    private bool _ctaPressed;
-    private bool _skipPressed;
 
     private void OnCtaReleased(object? s, PointerReleasedEventArgs e)
     {

@@ -14,6 +14,14 @@ public partial class RenewalOverlayWindow : Window
     public string Result { get; private set; } = "later";
     public TimeSpan ShownFor => _shown.Elapsed;
 
+    public RenewalOverlayWindow()
+    {
+        InitializeComponent();
+        Opened += OnWindowOpened;
+        Closed += OnWindowClosed;
+        KeyDown += OnWindowKeyDown;
+    }
+
     public RenewalOverlayWindow(string title, string message) : this()
     {
         TitleText.Text = title;

@@ -22,7 +22,7 @@ public partial class SettingsPage : UserControl
     /// Returns the presenter itself as the template root, with its content and corner radius
     /// following the dressed control.
     /// </summary>
-    private static readonly FuncControlTemplate TapContentTemplate = new FuncControlTemplate((parent, scope) =>
+    public static readonly FuncControlTemplate TapContentTemplate = new FuncControlTemplate((parent, scope) =>
     {
         ContentPresenter presenter = new ContentPresenter { Name = "avTapContent" };
         scope.Register("avTapContent", presenter);
@@ -42,7 +42,7 @@ public partial class SettingsPage : UserControl
         return presenter;
     });
 
-    private static readonly FuncControlTemplate SettingsRowTemplate = new FuncControlTemplate((parent, scope) =>
+    public static readonly FuncControlTemplate SettingsRowTemplate = new FuncControlTemplate((parent, scope) =>
     {
         // A Panel draws later children on top, so the highlight added first always stays behind
         // the content.

@@ -8,6 +8,11 @@ namespace TalriRia.Views;
 
 public partial class SubscriptionManagementPage : UserControl
 {
+    public SubscriptionManagementPage()
+    {
+        InitializeComponent();
+    }
+
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
         if (DataContext is not MainViewModel viewModel)

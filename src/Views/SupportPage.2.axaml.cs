@@ -19,9 +19,7 @@ using Avalonia.Styling;
 using CommunityToolkit.Mvvm.Messaging;
 using TalriRia.Behaviors;
 using TalriRia.Controls;
-using TalriRia.Messages;
 using TalriRia.Services.VpnApi;
-using TalriRia.Views.SubscriptionDialog;
 using Path = Avalonia.Controls.Shapes.Path;
 
 namespace TalriRia.Views;

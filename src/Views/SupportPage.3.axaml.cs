@@ -17,6 +17,7 @@ using TalriRia.Converters;
 using TalriRia.Models;
 using TalriRia.ViewModels;
 using ShapePath = Avalonia.Controls.Shapes.Path;
+using SupportMessage = TalriRia.Models.ChatMessage;
 
 namespace TalriRia.Views;
 
@@ -90,7 +91,7 @@ public partial class SupportPage : UserControl
             FontSize = 13,
         };
         bubbleText.Bind(RichTextBlock.RichContentProperty,
-            MessageBinding(nameof(SupportMessage.RichContent), m => m.RichContent));
+            MessageBinding(nameof(SupportMessage.FormattedContent), m => m.FormattedContent));
         bubbleText.Bind(RichTextBlock.LinkClickedCommandProperty,
             PageCommandBinding(nameof(MainViewModel.OpenLinkingCommand), vm => vm.OpenLinkingCommand));
         bubbleText.Bind(RichTextBlock.EmailClickedCommandProperty,
@@ -115,7 +116,7 @@ public partial class SupportPage : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         timeText.Bind(TextBlock.TextProperty,
-            MessageBinding(nameof(SupportMessage.TimestampOfText), m => m.TimestampOfText));
+            MessageBinding(nameof(SupportMessage.TimeFormatted), m => m.TimeFormatted));
         timeText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("ChatTimeSupport"));
         line.Children.Add(timeText);
         side.Children.Add(line);
@@ -137,7 +138,7 @@ public partial class SupportPage : UserControl
     {
         var button = new Button();
         button.Bind(Visual.IsVisibleProperty,
-            MessageBinding(nameof(SupportMessage.ShowSubscriptionAction), m => m.ShowSubscriptionAction));
+            MessageBinding(nameof(SupportMessage.ShowManageButton), m => m.ShowManageButton));
         button.Classes.Add("chatAction");
         button.Bind(Button.BackgroundProperty, new DynamicResourceExtension("AccentBg"));
         button.Bind(Button.ForegroundProperty, new DynamicResourceExtension("AccentFg"));
@@ -176,7 +177,7 @@ public partial class SupportPage : UserControl
     {
         var button = new Button();
         button.Bind(Visual.IsVisibleProperty,
-            MessageBinding(nameof(SupportMessage.ShowOperatorAction), m => m.ShowOperatorAction));
+            MessageBinding(nameof(SupportMessage.ShowOperatorButton), m => m.ShowOperatorButton));
         button.Classes.Add("chatAction");
         button.Background = OperatorActionBrush;
         button.Foreground = Brushes.White;
@@ -216,7 +217,7 @@ public partial class SupportPage : UserControl
     {
         var button = new Button();
         button.Bind(Visual.IsVisibleProperty,
-            MessageBinding(nameof(SupportMessage.ShowTelegramAction), m => m.ShowTelegramAction));
+            MessageBinding(nameof(SupportMessage.ShowTelegramButton), m => m.ShowTelegramButton));
         button.Classes.Add("chatAction");
         button.Background = TelegramActionBrush;
         button.Foreground = Brushes.White;
@@ -363,7 +364,7 @@ public partial class SupportPage : UserControl
             FontSize = 13,
             TextWrapping = TextWrapping.Wrap,
         };
-        bubbleText.Bind(TextBlock.TextProperty, MessageBinding(nameof(SupportMessage.Content), m => m.Content));
+        bubbleText.Bind(TextBlock.TextProperty, MessageBinding(nameof(SupportMessage.Text), m => m.Text));
         bubbleText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("ChatTextUser"));
         bubble.Child = bubbleText;
         line.Children.Add(bubble);
@@ -391,7 +392,7 @@ public partial class SupportPage : UserControl
             Margin = new Thickness(0, 0, 20, 0),
         };
         timeText.Bind(TextBlock.TextProperty,
-            MessageBinding(nameof(SupportMessage.TimestampOfText), m => m.TimestampOfText));
+            MessageBinding(nameof(SupportMessage.TimeFormatted), m => m.TimeFormatted));
         timeText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("ChatTimeUser"));
         side.Children.Add(timeText);
 
@@ -400,7 +401,7 @@ public partial class SupportPage : UserControl
             Spacing = 6,
             HorizontalAlignment = HorizontalAlignment.Right,
         };
-        failure.Bind(Visual.IsVisibleProperty, MessageBinding(nameof(SupportMessage.IsFailed), m => m.IsFailed));
+        failure.Bind(Visual.IsVisibleProperty, MessageBinding(nameof(SupportMessage.IsError), m => m.IsError));
 
         var failureText = new TextBlock
         {

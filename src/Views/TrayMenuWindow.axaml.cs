@@ -26,6 +26,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Media.Transformation;
 using Avalonia.Styling;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace TalriRia.Views;
 
@@ -160,7 +161,7 @@ public partial class TrayMenuWindow : Window
                 }
             }
         };
-        statusBox.Bind(Border.BackgroundProperty, new Binding("CardBackground"));
+        statusBox.Bind(Border.BackgroundProperty, new Binding("BannerBrush"));
         cardContent.Children.Add(statusBox);
 
         // The star column gives the text all remaining width and the Auto column gives the switch
@@ -216,7 +217,7 @@ public partial class TrayMenuWindow : Window
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        title.Bind(TextBlock.TextProperty, new Binding("StatusTitle"));
+        title.Bind(TextBlock.TextProperty, new Binding("StatusLine"));
         BindResource(title, TextBlock.ForegroundProperty, "TextPrimary");
         labels.Children.Add(title);
 
@@ -226,10 +227,10 @@ public partial class TrayMenuWindow : Window
             FontSize = 12.5,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        subtitle.Bind(TextBlock.TextProperty, new Binding("StatusSubtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("HeroSub"));
         // When HasStatusSubtitle is false the subtitle collapses and the title re-centres
         // vertically, while the sizer keeps the status box from shrinking.
-        subtitle.Bind(Visual.IsVisibleProperty, new Binding("HasStatusSubtitle"));
+        subtitle.Bind(Visual.IsVisibleProperty, new Binding("HasHeroSub"));
         BindResource(subtitle, TextBlock.ForegroundProperty, "TextSecondary");
         labels.Children.Add(subtitle);
 
@@ -297,7 +298,7 @@ public partial class TrayMenuWindow : Window
         };
         // The compact header shows status through a coloured dot bound to StatusDotBrush, together
         // with the title only; there is no subtitle line.
-        statusDot.Bind(Shape.FillProperty, new Binding("StatusDotBrush"));
+        statusDot.Bind(Shape.FillProperty, new Binding("StateBrush"));
         strictHeader.Children.Add(statusDot);
 
         var strictTitle = new TextBlock
@@ -309,7 +310,7 @@ public partial class TrayMenuWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(strictTitle, 1);
-        strictTitle.Bind(TextBlock.TextProperty, new Binding("StatusTitle"));
+        strictTitle.Bind(TextBlock.TextProperty, new Binding("StatusLine"));
         BindResource(strictTitle, TextBlock.ForegroundProperty, "TextPrimary");
         strictHeader.Children.Add(strictTitle);
 

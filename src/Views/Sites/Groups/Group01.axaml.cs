@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Input;
 using TalriRia.Controls;
-using TalriRia.Locales;
 using TalriRia.Models;
 using TalriRia.ViewModels;
 

@@ -7,12 +7,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
-using TalriRia.Helpers;
 using TalriRia.Models;
-using TalriRia.Services.Proxy.Executables;
-using TalriRia.Services.Sites;
-using TalriRia.Services.Proxy;
-using TalriRia.ViewModels.Pages;
 
 namespace TalriRia.Views.Sites.Groups
 {

@@ -1,0 +1,125 @@
+using System.Net.NetworkInformation;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using TalriRia.Services;
+using TalriRia.Services.VpnApi;
+using MainResponse = TalriRia.Services.VpnApi.MainResponse;
+
+namespace TalriRia.ViewModels;
+
+/// <summary>The main data from the backend (/main) and the Home card built from it.</summary>
+public partial class MainViewModel
+{
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsMainLoading), nameof(IsMainError), nameof(HomeTitle), nameof(HomeText), nameof(IsHomeButtonVisible), nameof(SwitchStatus))]
+    private MainDataLoadingState _mainDataLoadingState = MainDataLoadingState.Initial;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HomeTitle), nameof(HomeText), nameof(IsHomeButtonVisible), nameof(HomeButtonText), nameof(IsSubscriptionActive), nameof(SwitchStatus))]
+    private MainResponse? _mainData;
+
+    private DateTime _mainLoadedAt;
+
+    public bool IsMainLoading => MainDataLoadingState is MainDataLoadingState.Initial or MainDataLoadingState.Loading;
+    public bool IsMainError => MainDataLoadingState == MainDataLoadingState.Error;
+    public bool IsSubscriptionActive => MainData?.Main?.SubActive == true || MainData?.SubActive == true;
+
+    private bool LoadingShown => HomeCardRules.LoadingShown(IsMainLoading, IsMainError);
+
+    public string HomeTitle => IsMainError
+        ? (MainErrorCopy.ClockWrongOnline(Online, DeviceClockCheck.DeviceClockWrong) ? MainErrorCopy.ClockTitle : MainErrorCopy.CardTitle)
+        : HomeCardRules.Title(LoadingShown, MainData?.Main?.MainTitle, IsSubscriptionActive);
+
+    public string HomeText => IsMainError
+        ? MainErrorCopy.CardMessage(Online, DeviceClockCheck.DeviceClockWrong)
+        : LoadingShown ? "" : HomeCardRules.Text(MainData?.Main?.MainText);
+
+    public bool IsHomeButtonVisible => HomeCardRules.ButtonVisible(MainData?.Main?.SecondBtnVisible == true && !string.IsNullOrEmpty(MainData?.Main?.SecondBtnText), LoadingShown);
+    public string HomeButtonText => MainData?.Main?.SecondBtnText ?? "";
+
+    /// <summary>Status line under the switch when it is blocked; empty when it is not.</summary>
+    public string SwitchStatus
+    {
+        get
+        {
+            var block = SwitchBlockRule.Compute(IsChangingServer, IsConnected, IsConnecting, false,
+                MainDataLoadingState == MainDataLoadingState.Success, MainDataLoadingState == MainDataLoadingState.Loading, IsMainError, Online);
+            return SwitchBlockRule.Status(block, DeviceClockCheck.DeviceClockWrong, MainErrorCopy.ClockTitle) ?? "";
+        }
+    }
+
+    private static bool Online
+    {
+        get { try { return NetworkInterface.GetIsNetworkAvailable(); } catch { return true; } }
+    }
+
+    /// <summary>Loads /main; on failure Home shows the program's own error copy.</summary>
+    [RelayCommand]
+    public async Task LoadMainData()
+    {
+        var api = _vpn.ApiClient;
+        MainDataLoadingState = MainDataLoadingState.Loading;
+        try
+        {
+            if (api == null) throw new InvalidOperationException("API client unavailable");
+            var main = await api.GetMainAsync();
+            MainData = main;
+            _mainLoadedAt = DateTime.UtcNow;
+            MainDataLoadingState = MainDataLoadingState.Success;
+            ApplyMainData(main);
+        }
+        catch (Exception ex)
+        {
+            FileLogger.Instance.LogError("MainViewModel", "/main failed", ex);
+            MainDataLoadingState = MainDataLoadingState.Error;
+        }
+    }
+
+    private Task RefreshMainDataIfStaleAsync() =>
+        MainDataLoadingState != MainDataLoadingState.Loading && DateTime.UtcNow - _mainLoadedAt > TimeSpan.FromMinutes(5)
+            ? LoadMainData() : Task.CompletedTask;
+
+    /// <summary>Hands each part of /main to the job that uses it.</summary>
+    private void ApplyMainData(MainResponse main)
+    {
+        IsModesTabVisible = main.Routing?.Enabled == true;
+        ApplyInfoAlert(main.Info);
+    }
+
+    // ---- Server info alert ----
+
+    private readonly AlertManager _alerts = new(new AppSettingsService());
+    private InfoAlert? _shownAlert;
+
+    [ObservableProperty] private bool _isInfoAlertDialogVisible;
+    [ObservableProperty] private string _infoAlertTitle = "";
+    [ObservableProperty] private string _infoAlertMessage = "";
+
+    private void ApplyInfoAlert(InfoAlert? alert)
+    {
+        if (alert == null || !_alerts.ShouldShowAlert(alert)) return;
+        _shownAlert = alert;
+        InfoAlertTitle = alert.Title ?? "";
+        InfoAlertMessage = alert.Message ?? alert.Url ?? "";
+        IsInfoAlertDialogVisible = true;
+    }
+
+    [RelayCommand]
+    private void CloseInfoAlertDialog()
+    {
+        IsInfoAlertDialogVisible = false;
+        if (_shownAlert != null) _alerts.DismissAlert(_shownAlert.Id);
+        _shownAlert = null;
+    }
+
+    // ---- "Configuration changed": reconnect to apply ----
+
+    [ObservableProperty] private bool _isConfigurationChangedDialogVisible;
+
+    [RelayCommand]
+    private void CloseConfigurationChangedDialog()
+    {
+        IsConfigurationChangedDialogVisible = false;
+        _settings.SetConfigurationChangedFlag(false);
+    }
+}

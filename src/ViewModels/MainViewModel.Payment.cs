@@ -1,0 +1,56 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using TalriRia.Services;
+
+namespace TalriRia.ViewModels;
+
+/// <summary>Subscription and payment: the payment page, its return, consent and unsubscribe dialogs.</summary>
+public partial class MainViewModel
+{
+    /// <summary>The payment page is shown while this is set.</summary>
+    [ObservableProperty] private string? _paymentUrl;
+
+    [RelayCommand]
+    private void ClosePaymentPage() => PaymentUrl = null;
+
+    /// <summary>The payment provider reported success: re-read /main to see the new subscription.</summary>
+    public async void HandlePaymentCompleted()
+    {
+        PaymentUrl = null;
+        await LoadMainData();
+    }
+
+    public void HandlePaymentContentReady() => SupportLogService.Instance.Log("payment_page_ready");
+
+    public void HandlePaymentLoadingFailed(string error)
+    {
+        SupportLogService.Instance.Log("payment_page_failed", error);
+        PaymentUrl = null;
+        ShowError("Не удалось открыть оплату", error);
+    }
+
+    /// <summary>Back from the browser: the payment may have finished there.</summary>
+    public async Task OnPaymentWindowActivated()
+    {
+        if (PaymentUrl != null) await LoadMainData();
+    }
+
+    /// <summary><c>dismiss://…</c> (the payment page's return link): close the payment and refresh.</summary>
+    public async Task HandleDismissUri(string uri)
+    {
+        FileLogger.Instance.LogInfo("MainViewModel", "dismiss uri received");
+        PaymentUrl = null;
+        NavigateToHome();
+        await LoadMainData();
+    }
+
+    [ObservableProperty] private bool _isRecurringConsentDialogVisible;
+
+    [RelayCommand]
+    private void CloseRecurringConsent() => IsRecurringConsentDialogVisible = false;
+
+    [ObservableProperty] private bool _isUnsubscribeDialogOpen;
+
+    [RelayCommand]
+    private void CloseUnsubscribeDialog() => IsUnsubscribeDialogOpen = false;
+}
