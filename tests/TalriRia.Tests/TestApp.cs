@@ -1,0 +1,14 @@
+using Avalonia;
+using Avalonia.Headless;
+
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(TalriRia.Tests.TestApp))]
+
+namespace TalriRia.Tests;
+
+/// <summary>The program's own App on Avalonia's headless platform, for the view tests.</summary>
+public static class TestApp
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseSkia().WithInterFont()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+}
