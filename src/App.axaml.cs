@@ -190,7 +190,11 @@ public partial class App : Application
             // queued below is attached to this window.
             desktop.MainWindow = mainWindow;
             // --minimized (autostart): the window starts hidden, the program runs in the tray.
-            if (Program.StartMinimized) mainWindow.Opened += (_, _) => mainWindow.Hide();
+            if (Program.StartMinimized)
+            {
+                void HideOnce(object? s, EventArgs e) { mainWindow.Opened -= HideOnce; mainWindow.Hide(); }
+                mainWindow.Opened += HideOnce;
+            }
 
             // Перенести отложенные тяжёлые подписки — после показа окна,
             // чтобы в критический путь старта не входил 503-ретрай трея.

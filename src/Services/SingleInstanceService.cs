@@ -75,7 +75,9 @@ namespace TalriRia.Services
                     PipeDirection.InOut,
                     1,
                     OperatingSystem.IsWindows() ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte,
-                    PipeOptions.Asynchronous | PipeOptions.FirstPipeInstance);
+                    // Off Windows the pipe is a socket file that a killed process leaves behind;
+                    // the mutex already makes this the only instance there.
+                    PipeOptions.Asynchronous | (OperatingSystem.IsWindows() ? PipeOptions.FirstPipeInstance : PipeOptions.None));
 
                 _cts = new CancellationTokenSource();
                 FileLogger.Instance.LogInfo("SingleInstance", "Successfully acquired single instance lock");

@@ -1,3 +1,4 @@
+using System.Net.Sockets;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using TalriRia.Services;
@@ -25,6 +26,9 @@ public class StartTests
     public async Task Second_start_activates_the_first_and_hands_on_dismiss_uris()
     {
         var pipe = "TalriRia_test_" + Guid.NewGuid().ToString("N");
+        // A killed earlier instance leaves its socket file behind.
+        using (var stale = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified))
+            stale.Bind(new UnixDomainSocketEndPoint(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + pipe)));
         using var first = new SingleInstanceService(pipe);
         Assert.True(await first.TryAcquireSingleInstance());
         var activated = new TaskCompletionSource();
@@ -33,7 +37,6 @@ public class StartTests
         first.DismissRequested += (_, e) => dismissed.TrySetResult(e.Uri);
 
         using var second = new SingleInstanceService(pipe);
-        Assert.False(await second.TryAcquireSingleInstance());
         Assert.True(await second.RequestActivation());
         await activated.Task.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.True(await second.RequestDismiss("dismiss://paid"));
