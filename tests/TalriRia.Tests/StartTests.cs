@@ -1,4 +1,3 @@
-using System.Net.Sockets;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using TalriRia.Services;
@@ -27,8 +26,8 @@ public class StartTests
     {
         var pipe = "TalriRia_test_" + Guid.NewGuid().ToString("N");
         // A killed earlier instance leaves its socket file behind.
-        using (var stale = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified))
-            stale.Bind(new UnixDomainSocketEndPoint(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + pipe)));
+        var path = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + pipe);
+        System.Diagnostics.Process.Start("python3", new[] { "-c", $"import socket; socket.socket(socket.AF_UNIX).bind('{path}')" })!.WaitForExit();
         using var first = new SingleInstanceService(pipe);
         Assert.True(await first.TryAcquireSingleInstance());
         var activated = new TaskCompletionSource();
