@@ -655,10 +655,10 @@ public partial class App : Application
                     window.WindowState = WindowState.Normal;
 
                 // TryGetPlatformHandle can return null; a zero handle skips the z-order change but
-                // still lets Activate run.
+                // still lets Activate run. The z-order call is Win32 only.
                 var platform = window.TryGetPlatformHandle();
                 var hwnd = platform?.Handle ?? IntPtr.Zero;
-                if (hwnd != IntPtr.Zero)
+                if (hwnd != IntPtr.Zero && OperatingSystem.IsWindows())
                 {
                     // TOPMOST→NOTOPMOST = поднять поверх всех окон без залипания
                     SetWindowPos(hwnd, HWND_TOPMOST, 0, 0, 0, 0,

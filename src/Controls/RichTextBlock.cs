@@ -98,10 +98,12 @@ public class RichTextBlock : TextBlock
     {
         if (_links.Count == 0) return null;
         var point = e.GetPosition(this) - new Point(Padding.Left, Padding.Top);
-        var hit = TextLayout.HitTestPoint(point);
-        if (!hit.IsInside) return null;
+        // HitTestPoint reports IsInside only on the first line of wrapped text, so the segment's own
+        // rectangles decide whether the point is on it.
+        var position = TextLayout.HitTestPoint(point).TextPosition;
         foreach (var (start, end, segment) in _links)
-            if (hit.TextPosition >= start && hit.TextPosition < end) return segment;
+            if (position >= start && position < end && TextLayout.HitTestTextRange(start, end - start).Any(r => r.Contains(point)))
+                return segment;
         return null;
     }
 

@@ -4,7 +4,8 @@
  * system browser and the control shows a short note with the address. A `dismiss://` address is
  * the payment provider's "finished" signal and raises PaymentCompleted instead. ContentReady is
  * raised once the browser has been started, LoadingFailed (with the error text) when it could not
- * be. A server-page window (PageHooks set, no Url) is told at once that its web view failed.
+ * be. A server-page window (PageHooks set) whose host gives it no Url right after attaching is
+ * told that its web view failed.
  */
 using System.Diagnostics;
 using Avalonia;
@@ -79,9 +80,10 @@ public class WebViewControl : UserControl
     {
         base.OnAttachedToVisualTree(e);
         Open();
-        // Posted, so the host finishes attaching this control before it hears of the failure.
-        if (string.IsNullOrEmpty(Url) && PageHooks is { } hooks)
-            Dispatcher.UIThread.Post(hooks.WebViewFailed);
+        // Posted, so the host finishes attaching this control (and may give it the page's Url)
+        // before it hears of the failure.
+        if (PageHooks is { } hooks)
+            Dispatcher.UIThread.Post(() => { if (string.IsNullOrEmpty(Url)) hooks.WebViewFailed(); });
     }
 
     /// <summary>Opens the current Url once; re-attaching or setting the same Url again does nothing.</summary>

@@ -21,7 +21,7 @@ namespace TalriRia.Services;
 /// <summary>
 /// Service for managing application settings with file persistence and atomic writes
 /// </summary>
-public class AppSettingsService
+public class AppSettingsService : Email.IEmailKeyValueStore, ILaunchPageMemory
 {
     /// <summary>
     /// Full path of settings.json, fixed in the constructor and used by every load and save this
@@ -1111,7 +1111,7 @@ public class AppSettingsService
         }
     }
 
-    /// <summary>Launch-page per-page: first-shown epoch ms (0 = never shown).</summary>
+    /// <summary>Launch-page per-page: last-shown time in unix seconds (absent = never shown).</summary>
     public Dictionary<string, double> GetLaunchPageShownAt()
     {
         // Returns a copy; a null stored map gives an empty dictionary, not null.
@@ -1139,12 +1139,21 @@ public class AppSettingsService
         }
     }
 
+    IReadOnlyDictionary<string, double> ILaunchPageMemory.ShownAt() => GetLaunchPageShownAt();
+    IReadOnlyDictionary<string, int> ILaunchPageMemory.ShownCount() => GetLaunchPageShownCount();
+    void ILaunchPageMemory.Save(Dictionary<string, double> shownAt, Dictionary<string, int> shownCount) =>
+        SetLaunchPageShown(shownAt, shownCount);
+
     /// <summary>Email-activation persistent state by key (null = key absent).</summary>
     public string? GetEmailValue(string key)
     {
         // Returns null both when no state dictionary exists and when the key is missing.
         lock (_lockObject) return GetSettings().EmailState is { } d && d.TryGetValue(key, out var v) ? v : null;
     }
+
+    string? Email.IEmailKeyValueStore.Get(string key) => GetEmailValue(key);
+
+    void Email.IEmailKeyValueStore.Set(string key, string? value) => SetEmailValue(key, value);
 
     public void SetEmailValue(string key, string? value)
     {

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.ServiceProcess;
 using System.Threading.Tasks;
@@ -32,8 +33,9 @@ public class ServiceManager
     /// <summary>
     /// Checks if the service exists and is running
     /// </summary>
-    public static ServiceStatus CheckServiceStatus()
+    public static ServiceStatus CheckServiceStatus(string? pipeName = null)
     {
+        if (!OperatingSystem.IsWindows()) return PipeStatus(pipeName ?? ServiceName);
         try
         {
             // Reading Status on a service that is not installed throws InvalidOperationException,
@@ -68,6 +70,26 @@ public class ServiceManager
                 IsRunning = false,
                 Status = $"Error: {ex.Message}"
             };
+        }
+    }
+
+    /// <summary>
+    /// Without the Windows service manager the service is whatever listens on its pipe (the
+    /// stand-in): running when the pipe takes a connection, stopped when only its socket file is
+    /// left, not installed otherwise.
+    /// </summary>
+    private static ServiceStatus PipeStatus(string pipeName)
+    {
+        try
+        {
+            using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut);
+            pipe.Connect(500);
+            return new ServiceStatus { Exists = true, IsRunning = true, Status = "Running" };
+        }
+        catch (Exception)
+        {
+            bool exists = File.Exists(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + pipeName));
+            return new ServiceStatus { Exists = exists, IsRunning = false, Status = exists ? "Stopped" : "Not Installed" };
         }
     }
 

@@ -42,7 +42,7 @@ public partial class TextParsingService
     private static partial Regex WwwRegexGen();
 
     // Phone: +7 800 555-35-35, +78005553535, 8505 3535, etc.
-    [GeneratedRegex(@"\+?(?:\d{1,3}[\s\(\)-]?)?(?:\d{1,4}[\s\(\)-]?)(?:\d{1,4}[\s\(\)-]?)(?:\d{1,9})", RegexOptions.None, 100)]
+    [GeneratedRegex(@"\+?(?:\d{1,3}[\s\(\)-]?)?(?:\d{1,4}[\s\(\)-]?)(?:\d{1,4}[\s\(\)-]?)(?:\d{1,4}[\s\(\)-]?)?(?:\d{1,9})", RegexOptions.None, 100)]
     private static partial Regex PhoneRegexGen();
 
     /// <summary>

@@ -57,6 +57,12 @@ public class VpnService
         }
     }
 
+    /// <summary>A client of the service on another pipe (tests).</summary>
+    internal VpnService(string pipeName) : this() => _pipeName = pipeName;
+
+    /// <summary>The pipe the service listens on.</summary>
+    public string PipeName => _pipeName;
+
     // ---- tunnel ----
 
     public Task<CommandResponse> ConnectAsync(string keyData) =>
@@ -91,6 +97,13 @@ public class VpnService
             services = services?.ToArray() ?? [],
             domains = domains?.ToArray() ?? [],
         });
+
+    // ---- always-on ----
+
+    /// <summary>AlwaysOnSubGuard.ServicePayload: em keeps the tunnel up on its own, scg lets the
+    /// service stop it once the subscription has been dead for deadAfter seconds.</summary>
+    public Task<CommandResponse> SetAlwaysOnAsync(bool em, bool scg, int deadAfter) =>
+        CommandAsync("set_always_on", new { em, scg, deadAfter });
 
     // ---- desync ----
 

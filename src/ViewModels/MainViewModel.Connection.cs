@@ -11,12 +11,12 @@ namespace TalriRia.ViewModels;
 public partial class MainViewModel
 {
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsMainBtnEnabled), nameof(CanChangeServer), nameof(StatusText))]
-    [NotifyCanExecuteChangedFor(nameof(ChangeServerCommand))]
+    [NotifyPropertyChangedFor(nameof(IsMainBtnEnabled), nameof(CanChangeServer), nameof(StatusText), nameof(SwitchStatus), nameof(IsStatusCheckEntry))]
+    [NotifyCanExecuteChangedFor(nameof(ChangeServerCommand), nameof(ShowHealthDiagnosisCommand))]
     private bool _isConnected;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsMainBtnEnabled), nameof(CanChangeServer), nameof(StatusText))]
+    [NotifyPropertyChangedFor(nameof(IsMainBtnEnabled), nameof(CanChangeServer), nameof(StatusText), nameof(SwitchStatus))]
     [NotifyCanExecuteChangedFor(nameof(ChangeServerCommand))]
     private bool _isConnecting;
 
@@ -26,7 +26,7 @@ public partial class MainViewModel
     private bool _isDisconnecting;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsMainBtnEnabled), nameof(CanChangeServer), nameof(StatusText))]
+    [NotifyPropertyChangedFor(nameof(IsMainBtnEnabled), nameof(CanChangeServer), nameof(StatusText), nameof(SwitchStatus))]
     [NotifyCanExecuteChangedFor(nameof(ChangeServerCommand))]
     private bool _isChangingServer;
 
@@ -42,13 +42,14 @@ public partial class MainViewModel
         IsChangingServer ? "Меняем сервер…"
         : IsConnecting ? "Подключение…"
         : IsDisconnecting ? "Отключение…"
-        : IsConnected ? "Защищено" : "Выключено";
+        : IsConnected ? HealthStatusText : "Выключено";
 
     [RelayCommand]
     private async Task ToggleConnection()
     {
         if (!IsMainBtnEnabled) return;
-        if (IsConnected) await DisconnectAsync();
+        if (!IsConnected && IsBuyState) await OpenSubscriptionPage();
+        else if (IsConnected) await DisconnectAsync();
         else await ConnectAsync(changeServer: false);
     }
 
@@ -61,19 +62,28 @@ public partial class MainViewModel
         if (changeServer) IsChangingServer = true; else IsConnecting = true;
         try
         {
+            // A service that does not answer is reported before a key is taken from the backend.
+            if (await _vpn.GetStatusAsync() == null)
+            {
+                await ShowServiceDownAsync();
+                return;
+            }
             var api = _vpn.ApiClient ?? throw new ApiException("API client unavailable");
             string? key = changeServer
                 ? (await api.ChangeServerAsync()).KeyData
                 : (await api.GetKeyAsync()).KeyData;
             if (string.IsNullOrEmpty(key)) throw new ApiException("Сервер не выдал ключ");
+            if (MainData != null) await DeliverDesyncProfileAsync(MainData);
             var reply = await _vpn.ConnectAsync(key);
             if (!reply.Success)
             {
                 ShowError("Не удалось подключиться", string.IsNullOrEmpty(reply.Message) ? "Служба VPN не отвечает" : reply.Message);
                 return;
             }
+            Health = VpnHealth.None;
             await RefreshStatusAsync();
             _settings.SetHasConnectedOnce();
+            RememberRunningKey(key);
         }
         catch (ApiException ex)
         {
@@ -98,6 +108,7 @@ public partial class MainViewModel
         {
             var reply = await _vpn.DisconnectAsync();
             if (!reply.Success) ShowError("Не удалось отключиться", reply.Message ?? "");
+            Health = VpnHealth.None;
             await RefreshStatusAsync();
         }
         finally { IsDisconnecting = false; }
@@ -108,21 +119,25 @@ public partial class MainViewModel
         var status = await _vpn.GetStatusAsync();
         IsConnected = status?.IsConnected == true;
         ServerName = status?.ServerName ?? "";
-        OnPropertyChanged(nameof(IsStatusCheckEntry));
     }
 
     // ---- Health check (status pill) ----
 
-    [ObservableProperty] private VpnHealth _health = VpnHealth.None;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(StatusText))]
+    private VpnHealth _health = VpnHealth.None;
 
-    [RelayCommand]
+    /// <summary>Probes a domestic and a foreign site through the service and shows what is wrong.</summary>
+    [RelayCommand(CanExecute = nameof(IsStatusCheckEntry))]
     private async Task ShowHealthDiagnosis()
     {
+        if (TryOpenServiceCheckFromStatus()) return;
+        if (Health == VpnHealth.Checking) return;
         Health = VpnHealth.Checking;
         var probe = await _vpn.HealthProbeAsync();
-        Health = probe is { RuOk: true, ForeignOk: true } ? VpnHealth.Protected : VpnHealth.Problem;
-        if (Health == VpnHealth.Problem)
-            ShowError("Проблема с подключением", probe == null ? "Служба VPN не отвечает" : "Часть сайтов недоступна. Попробуйте сменить сервер.");
+        var net = await _vpn.GetNetStatusAsync();
+        var problem = HealthVerdict.Of(probe, Online, MainData != null && !IsSubscriptionActive, net?.RxBytes > 0);
+        ShowHealthProblem(problem);
     }
 
     // ---- Quit ----
@@ -155,7 +170,9 @@ public partial class MainViewModel
     /// <summary>Turns the VPN off before the program exits.</summary>
     public async Task CleanupBeforeExit(bool silent)
     {
-        if (IsConnected) await _vpn.DisconnectAsync();
+        if (!IsConnected) return;
+        await _vpn.DisconnectAsync();
+        await RefreshStatusAsync();
     }
 
     // ---- Traffic monitor (debug window) ----

@@ -84,6 +84,14 @@ public partial class MainViewModel
     {
         IsModesTabVisible = main.Routing?.Enabled == true;
         ApplyInfoAlert(main.Info);
+        ApplyServerKey(main);
+        ApplyLaunchPage(main.Main?.LaunchPage);
+        ApplyRouting(main);
+        _ = DeliverDesyncProfileAsync(main);
+        ApplyEmail();
+        ApplySubscriptionData();
+        ApplyRenewalNudges(main);
+        ApplySettingsRows(main);
     }
 
     // ---- Server info alert ----

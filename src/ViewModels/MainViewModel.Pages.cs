@@ -47,20 +47,25 @@ public partial class MainViewModel
         return recreate;
     }
 
-    public void AttachPageWeb(WebViewControl web) => _pageWeb = web;
+    /// <summary>The window made the page's web view: it reports to the page's controller and loads the page.</summary>
+    public void AttachPageWeb(WebViewControl web)
+    {
+        _pageWeb = web;
+        web.ContentReady += (_, _) => OnPageContentReady(web);
+        web.LoadingFailed += (_, _) => OnPageLoadFailed(web);
+        if (_pageUrl.Length > 0) web.Url = _pageUrl;
+    }
 
     /// <summary>Escape goes to the page first (its history), then closes the window.</summary>
     public bool OnPageWindowEscape()
     {
         if (!IsPageWindowVisible) return false;
-        if (_pageWeb?.TryGoBack() == true) return true;
-        IsPageWindowVisible = false;
-        _pageWeb = null;
-        PageWindowWebRequested?.Invoke();
+        if (_page != null) _page.Back(fromHeader: false);
+        else ClosePageWindow();
         return true;
     }
 
-    public void OnPageWindowAppResumed() { }
+    public void OnPageWindowAppResumed() => _page?.OnAppResumed();
 
     // ---- Web modal ----
 
@@ -75,9 +80,9 @@ public partial class MainViewModel
         if (!string.IsNullOrEmpty(url)) OpenInBrowser(url);
     }
 
-    internal static void OpenInBrowser(string url)
+    internal static bool OpenInBrowser(string url)
     {
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
-        catch (Exception ex) { FileLogger.Instance.LogWarning("MainViewModel", $"browser open failed: {ex.Message}"); }
+        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); return true; }
+        catch (Exception ex) { FileLogger.Instance.LogWarning("MainViewModel", $"browser open failed: {ex.Message}"); return false; }
     }
 }

@@ -22,24 +22,32 @@ public partial class MainViewModel
 
     public void HandlePaymentContentReady() => SupportLogService.Instance.Log("payment_page_ready");
 
+    /// <summary>The payment page could not open its link: the payment error page offers to try again.</summary>
     public void HandlePaymentLoadingFailed(string error)
     {
         SupportLogService.Instance.Log("payment_page_failed", error);
+        var url = PaymentUrl;
         PaymentUrl = null;
-        ShowError("Не удалось открыть оплату", error);
+        if (string.IsNullOrEmpty(url)) return;
+        ShowPaymentError("Страница оплаты не открылась. Попробуйте ещё раз.", () => OpenPaymentAsync(url, inBrowser: false));
     }
 
-    /// <summary>Back from the browser: the payment may have finished there.</summary>
+    /// <summary>Back from the browser: the payment may have finished there (page or result 300).</summary>
     public async Task OnPaymentWindowActivated()
     {
-        if (PaymentUrl != null) await LoadMainData();
+        if (PaymentUrl != null || IsPaymentPending) await LoadMainData();
     }
 
-    /// <summary><c>dismiss://…</c> (the payment page's return link): close the payment and refresh.</summary>
+    /// <summary>
+    /// <c>dismiss://…</c> (the payment page's return link): close the payment and refresh. A
+    /// <c>dismiss://close2?…</c> address is a server page's command instead.
+    /// </summary>
     public async Task HandleDismissUri(string uri)
     {
+        if (OnPageCommandAddress(uri)) return;
         FileLogger.Instance.LogInfo("MainViewModel", "dismiss uri received");
         PaymentUrl = null;
+        IsSubscriptionPageVisible = false;
         NavigateToHome();
         await LoadMainData();
     }

@@ -47,7 +47,7 @@ public partial class MainViewModel
         if (IsModeSelectorLocked) return;
         SelectedRoutingMode = mode;
         _settings.SaveSitesState(ModeName(mode), _settings.GetSitesSelectedServices(), _settings.GetSitesCustomDomains());
-        await _vpn.SetRoutingModeAsync(ModeName(mode), _settings.GetSitesSelectedServices(), _settings.GetSitesCustomDomains());
+        await SendRoutingAsync();
     }
 
     // ---- Smart mode switch (Settings) with its confirm dialog ----

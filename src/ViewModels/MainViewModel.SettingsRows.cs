@@ -6,6 +6,7 @@ using TalriRia.Services;
 using TalriRia.Services.Avatar;
 using TalriRia.Services.Email;
 using TalriRia.Services.Update;
+using MainResponse = TalriRia.Services.VpnApi.MainResponse;
 
 namespace TalriRia.ViewModels;
 
@@ -68,21 +69,38 @@ public partial class MainViewModel
     public bool IsSupportLogsRowVisible =>
         ProfileRows.SupportLogsVisible(ProfileRows.LogsFlag(MainData?.Main?.Logs), DebugBuild, false);
 
-    /// <summary>The rows above follow MainData (OnMainDataChanged is taken by the Home card).</summary>
+    /// <summary>The rows above follow MainData (their texts may be replaced by /main's e-mail texts).</summary>
+    private static readonly string[] MainDataRows =
+    [
+        nameof(ProfileTitle), nameof(ProfileSubtitle), nameof(ProfileLetter), nameof(IsProfileOfferTappable),
+        nameof(IsAvatarEditable), nameof(AvatarBadgeText), nameof(IsSubscriptionRowVisible),
+        nameof(SubscriptionRowText), nameof(SubscriptionRowValue), nameof(IsEmailLinkedRowVisible),
+        nameof(EmailLinkedValue), nameof(IsEmailChangeRowVisible), nameof(EmailChangeRowText),
+        nameof(IsEmailSaveRowVisible), nameof(EmailSaveRowText), nameof(IsEmailRestoreRowVisible),
+        nameof(EmailRestoreRowText), nameof(IsSupportLogsRowVisible)
+    ];
+
+    /// <summary>
+    /// Every change of MainData (a new /main, or a part of it replaced and MainData raised again)
+    /// refreshes those rows; OnMainDataChanged is taken by the Home card and the chat.
+    /// </summary>
     protected override void OnPropertyChanged(PropertyChangedEventArgs e)
     {
         base.OnPropertyChanged(e);
         if (e.PropertyName != nameof(MainData)) return;
-        foreach (var name in new[]
-                 {
-                     nameof(ProfileTitle), nameof(ProfileSubtitle), nameof(ProfileLetter), nameof(IsProfileOfferTappable),
-                     nameof(IsAvatarEditable), nameof(AvatarBadgeText), nameof(IsSubscriptionRowVisible),
-                     nameof(SubscriptionRowText), nameof(SubscriptionRowValue), nameof(IsEmailLinkedRowVisible),
-                     nameof(EmailLinkedValue), nameof(IsEmailChangeRowVisible), nameof(EmailChangeRowText),
-                     nameof(IsEmailSaveRowVisible), nameof(EmailSaveRowText), nameof(IsEmailRestoreRowVisible),
-                     nameof(EmailRestoreRowText), nameof(IsSupportLogsRowVisible)
-                 })
-            OnPropertyChanged(name);
+        foreach (var name in MainDataRows) OnPropertyChanged(name);
+    }
+
+    /// <summary>
+    /// /main's parts for this tab: always-on and the update-check row (kept for the next start).
+    /// Runs last in ApplyMainData, so the rows are read again once the other parts (e-mail texts) are in.
+    /// </summary>
+    private void ApplySettingsRows(MainResponse main)
+    {
+        foreach (var name in MainDataRows) OnPropertyChanged(name);
+        ApplyAlwaysOnConfig(main.Main?.AlwaysOn);
+        _settings.SetUpdateCheckRowVisible(ManualUpdateCheck.RowVisible(main.Main?.UpdateCheckRow));
+        OnPropertyChanged(nameof(IsUpdateCheckRowVisible));
     }
 
     // ---- Screens opened from the rows (each screen reads its flag) ----
@@ -145,7 +163,12 @@ public partial class MainViewModel
         get => AlwaysOnGate.Effective(IsAlwaysOnAllowed, _settings.GetAlwaysOnVpnEnabled());
         set
         {
-            if (!value || IsAlwaysOnAllowed) _settings.SetAlwaysOnVpnEnabled(value);
+            // Refused where the server does not allow it: the switch falls back to off.
+            if (!value || IsAlwaysOnAllowed)
+            {
+                _settings.SetAlwaysOnVpnEnabled(value);
+                _ = SendAlwaysOnAsync();
+            }
             OnPropertyChanged();
             CheckAlwaysOnReminder();
         }
@@ -159,15 +182,36 @@ public partial class MainViewModel
     {
         IsAlwaysOnAllowed = AlwaysOnGate.Allowed(field);
         _settings.SetAlwaysOnSubGuardJson(AlwaysOnSubGuardConfig.Parse(field).ToJson());
+        _ = SendAlwaysOnAsync();
         CheckAlwaysOnReminder();
     }
 
-    /// <summary>While the guard is active, reminds once per threshold before the subscription ends.</summary>
+    /// <summary>Hands the VPN service the effective always-on state and its subscription guard.</summary>
+    private async Task SendAlwaysOnAsync()
+    {
+        var (em, scg, deadAfter) = AlwaysOnSubGuard.ServicePayload(IsAlwaysOnAllowed, _settings.GetAlwaysOnVpnEnabled(),
+            AlwaysOnSubGuardConfig.FromJson(_settings.GetAlwaysOnSubGuardJson()));
+        var reply = await _vpn.SetAlwaysOnAsync(em, scg, deadAfter);
+        if (!reply.Success) FileLogger.Instance.LogWarning("MainViewModel", "always-on not delivered: " + reply.Message);
+    }
+
+    /// <summary>
+    /// While the guard is active, reminds once per threshold before the subscription ends, unless
+    /// the renewal reminders already cover it or the subscription renews itself. Waits while
+    /// another alert is on screen.
+    /// </summary>
     private void CheckAlwaysOnReminder()
     {
         var cfg = AlwaysOnSubGuardConfig.FromJson(_settings.GetAlwaysOnSubGuardJson());
         var expire = MainData?.Main?.SubExpireTs ?? MainData?.SubExpireTs ?? 0;
-        if (!AlwaysOnSubGuard.Active(IsAlwaysOnAllowed, _settings.GetAlwaysOnVpnEnabled(), cfg) || expire <= 0) return;
+        if (!AlwaysOnSubGuard.Active(IsAlwaysOnAllowed, _settings.GetAlwaysOnVpnEnabled(), cfg) || expire <= 0
+            || IsInfoAlertDialogVisible) return;
+        var renewal = MainData?.Main?.RenewalNudges;
+        var nudges = renewal ?? RenewalNudgeConfig.Default;
+        var variant = nudges.ResolveVariant(nudges.ResolveVariantName(HardwareIdService.Instance.GetVendorId()));
+        if (AlwaysOnSubGuard.SkipForRenewalNudges(renewal != null && nudges.IsEnabled, variant.ToastPreEff,
+                nudges.PreDaysEff.Length > 0, nudges.SkipRecurringEff, MainData?.SubPanel?.State == "active_recurring"))
+            return;
         var (savedExpire, shown) = _settings.GetSubGuardRemindState();
         if (savedExpire != expire) shown = [];
         var now = MainData?.Main?.ServerTime ?? MainData?.ServerTime ?? DateTimeOffset.UtcNow.ToUnixTimeSeconds();

@@ -20,6 +20,9 @@ public partial class MainViewModel
 
     [ObservableProperty] private bool _isSubscriptionPageVisible;
 
+    /// <summary>/main's main_btn "payment" or "exp" (no access): Home's main button buys instead of connecting.</summary>
+    public bool IsBuyState => MainData?.MainBtn is "payment" or "exp";
+
     /// <summary>
     /// Opens plan choice: the store page from /st_open when /main turns it on and it gives a link,
     /// else the program's own subscription page.
@@ -235,10 +238,8 @@ public partial class MainViewModel
         if (!await PaymentHostAnswersAsync(url))
         {
             _ = LogPaymentProbeAsync(url);
-            PaymentError = new PaymentErrorViewModel(
-                "Сервер оплаты не отвечает. Проверьте подключение к интернету и попробуйте ещё раз.",
-                () => OpenPaymentAsync(url, inBrowser),
-                () => PaymentError = null);
+            ShowPaymentError("Сервер оплаты не отвечает. Проверьте подключение к интернету и попробуйте ещё раз.",
+                () => OpenPaymentAsync(url, inBrowser));
             return;
         }
         PaymentError = null;
@@ -247,16 +248,21 @@ public partial class MainViewModel
         else PaymentUrl = url;
     }
 
-    /// <summary>Any HTTP answer counts; HEAD, so the page itself is not fetched.</summary>
+    private void ShowPaymentError(string message, Func<Task> retry) =>
+        PaymentError = new PaymentErrorViewModel(message, retry, () => PaymentError = null);
+
+    /// <summary>Any HTTP answer counts; HEAD, so the page itself is not fetched. Other schemes are not checked.</summary>
     private static async Task<bool> PaymentHostAnswersAsync(string url)
     {
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+            return true;
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Head, url);
+            using var request = new HttpRequestMessage(HttpMethod.Head, uri);
             using var response = await PaymentProbeClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
             return true;
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             FileLogger.Instance.LogWarning("MainViewModel", $"payment host: {ex.Message}");
             return false;

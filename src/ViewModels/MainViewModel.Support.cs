@@ -30,12 +30,16 @@ public partial class MainViewModel
     {
         if (!IsSupportPage || ChatMessages.Count == 0) return;
         var msgs = ChatMessages.Select(m => new ChatFreshness.Msg(m.IsUser, m.Text ?? "", m.Timestamp.ToUniversalTime())).ToList();
-        var decision = ChatFreshness.Evaluate(msgs, DateTime.UtcNow, "");
+        var decision = ChatFreshness.Evaluate(msgs, DateTime.UtcNow, ChatPersistenceService.WelcomeText);
         if (!decision.Changed) return;
         var keep = decision.Keep.Select(i => ChatMessages[i]).ToList();
         ChatMessages.Clear();
         foreach (var m in keep) ChatMessages.Add(m);
-        if (decision.FreshWelcome) IsSupportChat = false;
+        if (!decision.FreshWelcome) return;
+        // The chat starts over: the next StartChat greets anew instead of reloading the stale file.
+        try { _chatStore.ClearHistory(); }
+        catch (Exception ex) { FileLogger.Instance.LogError("MainViewModel", "stale chat history not cleared", ex); }
+        IsSupportChat = false;
     }
 
     // ---- FAQ answer ----
@@ -46,6 +50,12 @@ public partial class MainViewModel
     private void CloseFaqAnswerDialog()
     {
         IsFaqAnswerDialogVisible = false;
-        if (IsSheetFaq) SheetKind = SheetKind.None;
+        if (IsSheetFaq) CloseSheet();
+    }
+
+    /// <summary>The scrim, Escape or a drag also close the answer sheet: the flag follows it.</summary>
+    partial void OnSheetKindChanged(SheetKind value)
+    {
+        if (value != SheetKind.FaqAnswer) IsFaqAnswerDialogVisible = false;
     }
 }

@@ -26,7 +26,9 @@ public partial class MainViewModel : ViewModelBase
     public MainViewModel(VpnService vpnService)
     {
         _vpn = vpnService;
+        WatchProactiveMessages();
         DeferredStartup.Enqueue("main_data", () => _ = LoadMainData(), 20);
+        DeferredStartup.Enqueue("vpn_status", () => _ = RefreshStatusAsync(), 20);
     }
 
     // ---- Tabs ----
@@ -84,6 +86,7 @@ public partial class MainViewModel : ViewModelBase
     public async Task OnWindowRestored()
     {
         RefreshChatFreshnessIfSupportOpen();
+        ShowConfigurationChangedIfFlagged();
         await RefreshMainDataIfStaleAsync();
     }
 

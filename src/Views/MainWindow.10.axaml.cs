@@ -1,6 +1,6 @@
 /*
  * Builds in code the Smart mode confirmation as one overlay whose visibility follows
- * IsSmartModeConfirmVisible. The overlay holds a fixed-size canvas that a Viewbox scales, and on
+ * IsSmartModeDialogVisible. The overlay holds a fixed-size canvas that a Viewbox scales, and on
  * it a centred card with an icon, a title, two paragraphs and three buttons. Helper methods give
  * the text and buttons a shared font and sizing. Every theme-dependent brush goes through
  * BindConfirmResource, so it follows resource changes. The buttons hold no click logic; each binds
@@ -9,6 +9,7 @@
 using System.Net.Http;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -50,7 +51,7 @@ public partial class MainWindow : Window
         {
             Background = new ImmutableSolidColorBrush(0x00FFFFFF)
         };
-        overlay.Bind(Visual.IsVisibleProperty, new Binding("IsSmartModeConfirmVisible"));
+        overlay.Bind(Visual.IsVisibleProperty, new Binding("IsSmartModeDialogVisible"));
         overlay.PointerPressed += OnSmartModeOverlayClick;
 
         // Sized in design units; the Viewbox below scales it uniformly, so the card keeps its
@@ -78,9 +79,9 @@ public partial class MainWindow : Window
             Padding = new Thickness(28, SheetSnapDistance, 28, 24)
         };
         card.Classes.Add("dlgCard");
-        // Adds the "shown" class while IsSmartModeConfirmVisible is true and removes it when
+        // Adds the "shown" class while IsSmartModeDialogVisible is true and removes it when
         // false, so styles on .dlgCard.shown react to the same flag as the overlay's visibility.
-        card.BindClass("shown", new Binding("IsSmartModeConfirmVisible"), null);
+        card.BindClass("shown", new Binding("IsSmartModeDialogVisible"), null);
         BindConfirmResource(card, Border.BackgroundProperty, "DialogBg");
         // PointerPressed bubbles, so a press on the card reaches OnDialogClick first and then the
         // overlay's handler unless it is marked handled on the way.
@@ -110,6 +111,7 @@ public partial class MainWindow : Window
             FontSize = 21,
             FontWeight = FontWeight.SemiBold,
             TextAlignment = TextAlignment.Center,
+            TextWrapping = TextWrapping.Wrap,
             HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 0, 0, 17)
         };

@@ -1,7 +1,7 @@
 /*
  * Builds the overlay dialog as a control tree and returns its root; nothing here shows or hides it
  * directly. Visibility, the card's "shown" class and the OK command all come from bindings on the
- * inherited DataContext, so the view model's IsServerUpdatedDialogVisible flag controls it from
+ * inherited DataContext, so the view model's IsConfigurationChangedDialogVisible flag controls it from
  * outside. Colors come from resource observables, so they update when the resources change. A
  * fixed-size surface inside a uniform Viewbox scales the whole layout with the window.
  */
@@ -22,7 +22,6 @@ using TalriRia.Services;
 using TalriRia.ViewModels;
 using Microsoft.Win32;
 using QRCoder;
-using Microsoft.Toolkit.Uwp.Notifications;
 using Avalonia.Controls.Documents;
 
 namespace TalriRia.Views;
@@ -43,7 +42,7 @@ public partial class MainWindow : Window
         };
         // The binding resolves against the inherited DataContext, so the overlay shows and hides
         // with the view model flag and blocks input behind it only while visible.
-        overlay.Bind(Visual.IsVisibleProperty, new Binding("IsServerUpdatedDialogVisible"));
+        overlay.Bind(Visual.IsVisibleProperty, new Binding("IsConfigurationChangedDialogVisible"));
         overlay.Bind(Panel.BackgroundProperty, overlay.GetResourceObservable("BgOverlay"));
 
         // Uniform stretch scales the fixed surface below to fit the window without distortion.
@@ -74,7 +73,7 @@ public partial class MainWindow : Window
         card.Classes.Add("dlgCard");
         // Toggles the "shown" class together with visibility, so styles targeting dlgCard.shown
         // can react when the dialog opens.
-        card.BindClass("shown", new Binding("IsServerUpdatedDialogVisible"), null);
+        card.BindClass("shown", new Binding("IsConfigurationChangedDialogVisible"), null);
         card.Bind(Border.BackgroundProperty, card.GetResourceObservable("DialogBg"));
         surface.Children.Add(card);
 
@@ -205,8 +204,8 @@ public partial class MainWindow : Window
         if (appFont != null)
             okButton.FontFamily = appFont;
         // Clicking runs the view model command; closing relies on that command clearing
-        // IsServerUpdatedDialogVisible.
-        okButton.Bind(Button.CommandProperty, new Binding("CloseServerUpdatedDialogCommand"));
+        // IsConfigurationChangedDialogVisible.
+        okButton.Bind(Button.CommandProperty, new Binding("CloseConfigurationChangedDialogCommand"));
         stack.Children.Add(okButton);
 
         // Returns a new tree on every call; the caller must place it in the window.

@@ -37,9 +37,9 @@ public partial class MainWindow : Window
         {
             Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
         };
-        // Visibility follows IsExitConfirmOpen on the DataContext, so the overlay is created once
+        // Visibility follows IsExitDialogVisible on the DataContext, so the overlay is created once
         // and only shown or hidden afterwards.
-        overlay.Bind(IsVisibleProperty, new Binding("IsExitConfirmOpen"));
+        overlay.Bind(IsVisibleProperty, new Binding("IsExitDialogVisible"));
         // The background is a brush rather than null, so the whole overlay area takes hits, not
         // just its children. Direct plus Bubble means presses on any descendant also arrive here,
         // not only presses on the bare background.
@@ -76,9 +76,9 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
         };
         card.Classes.Add("dlgCard");
-        // The "shown" class is added while IsExitConfirmOpen is true and removed when it is false,
+        // The "shown" class is added while IsExitDialogVisible is true and removed when it is false,
         // alongside the overlay's own visibility.
-        card.BindClass("shown", new Binding("IsExitConfirmOpen"), null);
+        card.BindClass("shown", new Binding("IsExitDialogVisible"), null);
         // A dynamic resource, so the card background follows later changes to "DialogBg"; the same
         // holds for the other DynamicResourceExtension bindings below.
         card.Bind(Border.BackgroundProperty, new DynamicResourceExtension("DialogBg"));
@@ -141,7 +141,7 @@ public partial class MainWindow : Window
 
         // Two strokes, from (8.7, 8.7) to (15.3, 15.3) and from (15.3, 8.7) to (8.7, 15.3), cross
         // at (12, 12), the circle's centre.
-        var cross = new Path
+        var cross = new Avalonia.Controls.Shapes.Path
         {
             Stroke = accent,
             StrokeThickness = 1.9,

@@ -14,6 +14,12 @@ public partial class MainWindow
         if (sender is not Panel host || host.Children.Count > 0) return;
         host.Children.AddRange(new Control[]
         {
+            new ServiceCheckSheetView(),
+            BuildExitConfirmOverlay(),
+            BuildSupportLogsOverlay(),
+            BuildSmartModeConfirmOverlay(),
+            BuildServerUpdatedDialog(),
+            BuildMessageDialog(),
         });
     }
 }

@@ -1,7 +1,7 @@
 /*
  * Builds two control templates in code, each a function that creates a fresh visual tree for every
  * control it dresses and returns the root. Content and layout values flow from the dressed control
- * to the inner presenters through template bindings, while the fixed background brushes are set
+ * to the inner presenters through bindings to it, while the fixed background brushes are set
  * directly. Parts are registered by name so styles and code can find them.
  */
 using Avalonia;
@@ -27,13 +27,13 @@ public partial class SettingsPage : UserControl
         ContentPresenter presenter = new ContentPresenter { Name = "avTapContent" };
         scope.Register("avTapContent", presenter);
         AvaloniaObjectExtensions.Bind(presenter, ContentPresenter.ContentProperty,
-            new TemplateBinding(ContentControl.ContentProperty));
+            parent.GetObservable(ContentControl.ContentProperty));
         // Any non-null background lets the whole presenter area take pointer input, not only the
         // drawn content.
         presenter.SetValue(ContentPresenter.BackgroundProperty,
             (IBrush)new ImmutableSolidColorBrush(16777215u), BindingPriority.Template);
         AvaloniaObjectExtensions.Bind(presenter, ContentPresenter.CornerRadiusProperty,
-            new TemplateBinding(TemplatedControl.CornerRadiusProperty));
+            parent.GetObservable(TemplatedControl.CornerRadiusProperty));
         // Stretching both ways makes the content fill the whole tappable area.
         presenter.SetValue(ContentPresenter.HorizontalContentAlignmentProperty,
             HorizontalAlignment.Stretch, BindingPriority.Template);
@@ -58,15 +58,15 @@ public partial class SettingsPage : UserControl
         panel.Children.Add(content);
         scope.Register("setRowContent", content);
         AvaloniaObjectExtensions.Bind(content, ContentPresenter.ContentProperty,
-            new TemplateBinding(ContentControl.ContentProperty));
+            parent.GetObservable(ContentControl.ContentProperty));
         // Padding is bound only on the content presenter, so the highlight still covers the padded
         // edge of the row.
         AvaloniaObjectExtensions.Bind(content, ContentPresenter.PaddingProperty,
-            new TemplateBinding(TemplatedControl.PaddingProperty));
+            parent.GetObservable(TemplatedControl.PaddingProperty));
         AvaloniaObjectExtensions.Bind(content, ContentPresenter.HorizontalContentAlignmentProperty,
-            new TemplateBinding(ContentControl.HorizontalContentAlignmentProperty));
+            parent.GetObservable(ContentControl.HorizontalContentAlignmentProperty));
         AvaloniaObjectExtensions.Bind(content, ContentPresenter.VerticalContentAlignmentProperty,
-            new TemplateBinding(ContentControl.VerticalContentAlignmentProperty));
+            parent.GetObservable(ContentControl.VerticalContentAlignmentProperty));
 
         return panel;
     });

@@ -25,6 +25,9 @@ public sealed class Api(State state, Crypto crypto)
     private static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
     private string Prefix => crypto.Str(1);
 
+    /// <summary>This stand-in's HTTPS address (https://127.0.0.1:port), once it listens.</summary>
+    public Func<string?> TlsBase { get; init; } = () => null;
+
     public static async Task<byte[]> ReadBody(HttpContext ctx)
     {
         using var ms = new MemoryStream();
@@ -187,13 +190,17 @@ public sealed class Api(State state, Crypto crypto)
         var avatar = (JsonObject)AvatarReply(dev, false)["avatar"]!.DeepClone();
         var main = new JsonObject
         {
-            ["main_btn"] = active ? "connect" : "buy",
-            ["main_btn_text"] = active ? "Подключить" : "Выбрать тариф",
+            // The client's button types: "payment" and "exp" mean no access, anything else access.
+            ["main_btn"] = active ? "connect" : exp > 0 ? "exp" : "payment",
+            ["main_btn_text"] = active ? "Подключить" : exp > 0 ? "Продлить" : "Выбрать тариф",
             ["main_title"] = S(g["main_title"]),
             ["main_text"] = S(g[active ? "main_text_paid" : "main_text_unpaid"]),
             ["second_btn_visible"] = false,
             ["sub"] = active ? "1" : "0",
             ["support_link_api"] = req.Base + Prefix + "support",
+            ["conditions_link"] = req.Base + "/offer",
+            ["renewal_nudges"] = g["renewal_nudges"]?.DeepClone(),
+            ["home_offer"] = g["home_offer"]?.DeepClone(),
             ["geoip_version"] = S(g["geoip"]?["version"]),
             ["sub_active"] = active,
             ["sub_expire_ts"] = exp,
@@ -203,24 +210,36 @@ public sealed class Api(State state, Crypto crypto)
             ["logs"] = g["logs"]?.DeepClone(),
             ["net_probe"] = g["net_probe"]?.DeepClone(),
             ["desync"] = g["desync"]?.DeepClone(),
+            ["net_guard"] = g["net_guard"]?.DeepClone(),
+            ["net_profile"] = g["net_profile"]?.DeepClone(),
+            ["smart_status"] = g["smart_status"]?.DeepClone(),
+            ["service_check"] = ServiceCheck(),
         };
+        main["launch_page"] = PageConfig(dev["launch_page"] ?? g["launch_page"], req.Base);
+        main["profile_page"] = PageConfig(dev["profile_page"] ?? g["profile_page"], req.Base);
+        // Settings: always-on VPN (true, or {"enabled","sub_guard","remind_days","dead_after_s"}) and the update-check row.
+        main["always_on"] = (dev["always_on"] ?? g["always_on"])?.DeepClone();
+        main["update_check_row"] = (dev["update_check_row"] ?? g["update_check_row"])?.DeepClone();
         if (active && server != null)
         {
             main["key_data"] = KeyData(server, req.Device, L(dev["key_serial"]));
             main["key_ip"] = S(server["endpoint"])?.Split(':')[0];
         }
         var plan = PlanOf(planType);
-        string panelState = active ? (autoRenew ? "active" : "cancelling") : exp > 0 ? "expired" : "none";
+        // The client's sub_panel states (SubPanelLogic).
+        string panelState = active ? (autoRenew ? "active_recurring" : "active_manual") : exp > 0 ? "expired" : "none";
         var reply = new JsonObject
         {
             ["main"] = main,
             ["tariffs"] = new JsonObject
             {
                 ["plans"] = g["plans"]?.DeepClone(),
-                ["accept"] = true,
+                // Home shows its offer only while accept is false.
+                ["accept"] = B(g["tariffs_accept"], true),
                 ["agree_reccur"] = true,
                 ["depend"] = new JsonObject { ["papi"] = req.Base + "/papi/activate", ["title_label"] = "Тарифы",
-                    ["description_label"] = "Тестовый стенд: оплата не проводится", ["price"] = S(plan?["price_current"]) ?? "" },
+                    ["description_label"] = "Тестовый стенд: оплата не проводится", ["price"] = S(plan?["price_current"]) ?? "",
+                    ["about_view"] = S(g["about_view"]), ["about_view_2"] = S(g["about_view_2"]) },
                 ["store_page"] = new JsonObject { ["enabled"] = B(g["store_page"]) },
             },
             ["routing"] = new JsonObject
@@ -235,7 +254,6 @@ public sealed class Api(State state, Crypto crypto)
             ["sub_panel"] = new JsonObject
             {
                 ["state"] = panelState,
-                ["title"] = "Моя подписка",
                 ["plan_name"] = S(plan?["name"]) ?? "",
                 ["price"] = S(plan?["price_current"]) ?? "",
                 ["valid_until"] = exp > 0 ? exp : null,
@@ -258,6 +276,16 @@ public sealed class Api(State state, Crypto crypto)
         };
         if ((dev["info"] as JsonObject ?? g["info"] as JsonObject) is { } info) reply["info"] = info.DeepClone();
         return J(reply);
+    }
+
+    /// <summary>global.service_check with "{tls}" in its item URLs replaced by this stand-in's HTTPS address.</summary>
+    private JsonNode? ServiceCheck()
+    {
+        if (state.Global["service_check"] is not JsonObject config) return null;
+        var copy = (JsonObject)config.DeepClone();
+        foreach (var item in (copy["items"] as JsonArray)?.OfType<JsonObject>() ?? [])
+            if (S(item["url"]) is { } url) item["url"] = url.Replace("{tls}", TlsBase() ?? "");
+        return copy;
     }
 
     private IResult ServiceLists()
@@ -403,7 +431,9 @@ public sealed class Api(State state, Crypto crypto)
             Append((JsonArray)(state.Device(req.Device)["payments"] ??= new JsonArray()), id, 100);
             state.Save();
             Log("papi", req.Device, "payment " + id);
-            return J(new JsonObject { ["result"] = 200, ["link"] = req.Base + "/pay/" + id, ["title"] = "", ["message"] = "" });
+            // global.pay_base moves the payment pages elsewhere (e.g. to a host that does not answer).
+            var payBase = S(state.Global["pay_base"]) is { Length: > 0 } b ? b.TrimEnd('/') : req.Base;
+            return J(new JsonObject { ["result"] = 200, ["link"] = payBase + "/pay/" + id, ["title"] = "", ["message"] = "" });
         }
     }
 
@@ -417,6 +447,44 @@ public sealed class Api(State state, Crypto crypto)
             return Html($"Оплата {Esc(S(p["name"]))}",
                 $"<p>Тариф: {Esc(S(p["name"]))} — {Esc(S(p["price"]))}</p><p>Заказ {Esc(id)}.</p>" +
                 "<p>Это тестовый стенд: оплата не проводится, подписка не меняется.</p>");
+        }
+    }
+
+    /// <summary>The offer the subscription page links to (main.conditions_link).</summary>
+    public IResult OfferPage()
+    {
+        lock (state.Lock)
+            return Html("Оферта", "<p>Тестовый стенд: условия подписки. Оплата не проводится.</p>" + string.Concat(
+                (state.Global["plans"] as JsonArray)?.OfType<JsonObject>()
+                    .Select(p => $"<p>{Esc(S(p["name"]))}: {Esc(S(p["price_current"]))}, продлевается автоматически.</p>") ?? []));
+    }
+
+    /// <summary>A launch_page / profile_page config (device's, else global) with its "/..." link and alt made absolute.</summary>
+    private static JsonNode? PageConfig(JsonNode? config, string baseUrl)
+    {
+        if (config is not JsonObject o) return null;
+        var copy = (JsonObject)o.DeepClone();
+        string? Abs(string? link) => link != null && link.StartsWith('/') ? baseUrl + link : link;
+        if (copy["link"] is JsonValue) copy["link"] = Abs(S(copy["link"]));
+        if (copy["alt"] is JsonArray alt)
+            copy["alt"] = new JsonArray(alt.Select(a => (JsonNode?)Abs(S(a))).ToArray());
+        return copy;
+    }
+
+    /// <summary>
+    /// GET /pages/{name}: global.pages[name] as plain HTML, its buttons are close2 links in the scheme
+    /// the program takes back from the browser (dismiss://close2?open=support, …); counts the views.
+    /// </summary>
+    public IResult ServerPage(string name)
+    {
+        lock (state.Lock)
+        {
+            if (state.Global["pages"]?[name] is not JsonObject page) return Results.NotFound();
+            page["views"] = L(page["views"]) + 1;
+            state.Save();
+            var buttons = (page["buttons"] as JsonArray)?.OfType<JsonObject>().Select(b =>
+                $"<p><a href=\"dismiss://close2{(S(b["open"]) is { } open ? "?open=" + Uri.EscapeDataString(open) : "")}\">{Esc(S(b["text"]))}</a></p>");
+            return Html(Esc(S(page["title"])), $"<p>{Esc(S(page["text"]))}</p>" + string.Concat(buttons ?? []));
         }
     }
 

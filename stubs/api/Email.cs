@@ -80,7 +80,8 @@ public static class Email
         {
             long left = L(rec["attempts_left"]) - 1;
             rec["attempts_left"] = left;
-            if (left <= 0) rec["resend_at"] = rec["expires_at"] = Now + BlockMinutes * 60;
+            // Two nodes: one JsonNode cannot have two parents.
+            if (left <= 0) { rec["resend_at"] = Now + BlockMinutes * 60; rec["expires_at"] = Now + BlockMinutes * 60; }
             return left <= 0
                 ? No("code_blocked", "Слишком много попыток", "Попробуйте позже", new JsonObject { ["wait_minutes"] = BlockMinutes })
                 : No("wrong_code", "Неверный код", "Проверьте код из письма", new JsonObject { ["attempts_left"] = left });

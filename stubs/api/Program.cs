@@ -1,22 +1,29 @@
 // TalriRia.StubApi: local stand-in for the program's backend API, for development and tests.
-// It listens on 127.0.0.1 (default http://127.0.0.1:18080), checks request signatures and opens
+// It listens on 127.0.0.1 (default http://127.0.0.1:18080; also HTTPS on a free port for the
+// service check's probes), checks request signatures and opens
 // the encrypted vendor ids with the TEST keys of stubs/test-keys.conf (env SYTARO_CONFIG
 // overrides; the sytaro stand-in reads the same file), keeps per-device state and answers from it.
 // Run: dotnet run --project stubs/api [-- --urls http://127.0.0.1:18080] [--state-file path]
 // Test/admin API under /_test/ (see the routes below). No real payments, mail or VPN servers.
 using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json.Nodes;
 using TalriRia.StubApi;
 
 var builder = WebApplication.CreateBuilder(args);
-if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls("http://127.0.0.1:18080");
+// Besides the API's address, an HTTPS listener on a free loopback port with a self-signed
+// certificate: the service check's probes (global.service_check, "{tls}" in its URLs) reach it.
+var urls = builder.Configuration["urls"] is { Length: > 0 } given ? given : "http://127.0.0.1:18080";
+builder.WebHost.UseUrls(urls + ";https://127.0.0.1:0");
+builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificate = SelfSigned()));
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 
 var crypto = Crypto.Load(builder.Configuration["keys"]);
 var state = new State(builder.Configuration["state-file"]);
-var api = new Api(state, crypto);
+var api = new Api(state, crypto) { TlsBase = () => app.Urls.FirstOrDefault(u => u.StartsWith("https://")) };
 var prefix = crypto.Str(1) is { Length: > 0 } p ? p : "/api/";
 Console.WriteLine($"[stub-api] keys: {crypto.Source}; API prefix {prefix}; state file: {builder.Configuration["state-file"] ?? "(none)"}");
 
@@ -26,6 +33,8 @@ app.MapPost(prefix + "{**name}", (HttpContext ctx, string name) => api.Signed(ct
 app.MapPost("/papi/activate", (Delegate)((HttpContext ctx) => api.Papi(ctx)));
 app.MapGet("/pay/{id}", api.PayPage);
 app.MapGet("/store", api.StorePage);
+app.MapGet("/pages/{name}", (string name) => api.ServerPage(name));
+app.MapGet("/offer", api.OfferPage);
 app.MapGet("/files/{name}", (string name) => Results.Bytes(api.FileBytes(name), "application/octet-stream", name));
 app.MapGet("/generate_204", () => Results.StatusCode(204));
 
@@ -81,6 +90,17 @@ app.MapGet("/_test/sentry", () => { lock (state.Lock) return Api.J(new JsonObjec
 app.MapPost("/_test/files/{name}", async (HttpContext ctx, string name) => Api.J(api.PutFile(name, await Api.ReadBody(ctx))));
 
 app.Run();
+
+static X509Certificate2 SelfSigned()
+{
+    using var rsa = RSA.Create(2048);
+    var req = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+    var san = new SubjectAlternativeNameBuilder();
+    san.AddIpAddress(System.Net.IPAddress.Loopback);
+    req.CertificateExtensions.Add(san.Build());
+    using var cert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+    return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null);
+}
 
 // Keeps what a Sentry SDK sends: each envelope item's type and payload (JSON when it parses).
 async Task<IResult> SentryIn(HttpContext ctx, int project, string kind)

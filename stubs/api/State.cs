@@ -116,6 +116,15 @@ public sealed class State
                 Service("telegram", "Telegram", "telegram.org", "t.me"),
                 Service("discord", "Discord", "discord.com", "discord.gg", "discordapp.com")),
             ["lists_version"] = "1",
+            ["service_check"] = new JsonObject
+            {
+                ["enabled"] = true,
+                ["items"] = new JsonArray(
+                    Probe("youtube", "YouTube", "{tls}/generate_204", "Зарубежные"),
+                    Probe("telegram", "Telegram", "{tls}/generate_204", "Зарубежные"),
+                    Probe("discord", "Discord", "{tls}/generate_204", "Зарубежные"),
+                    Probe("gosuslugi", "Госуслуги", "https://127.0.0.1:9/", "Российские", local: true)),
+            },
             ["geoip"] = new JsonObject { ["version"] = "1", ["count"] = 1200 },
             ["faq"] = new JsonArray(
                 new JsonObject { ["question"] = "Как подключиться?", ["answer"] = "Нажмите кнопку на главном экране." },
@@ -133,19 +142,48 @@ public sealed class State
             ["net_probe"] = new JsonObject { ["enabled"] = true, ["path"] = "/net_probe" },
             ["desync"] = new JsonObject { ["stats"] = new JsonObject { ["path"] = "/desync_stats", ["minutes"] = 5 } },
             ["store_page"] = false,
+            // The About sheet's texts (tariffs.depend about_view, about_view_2).
+            ["about_view"] = "Тестовый стенд: защищённое соединение через серверы стенда.",
+            ["about_view_2"] = "Подписка продлевается автоматически; отключить продление можно в «Моя подписка».",
+            ["pay_base"] = null,
+            ["renewal_nudges"] = null,
+            ["home_offer"] = null,
+            ["tariffs_accept"] = true,
             ["info"] = null,
             ["update"] = null,
+            // Server-driven pages: main.launch_page / main.profile_page configs ("/pages/…" links are
+            // made absolute) and the pages GET /pages/{name} serves.
+            // Settings rows (main.always_on, main.update_check_row); a device's own value wins.
+            ["always_on"] = null,
+            ["update_check_row"] = true,
+            ["launch_page"] = null,
+            ["profile_page"] = null,
+            ["pages"] = new JsonObject
+            {
+                ["launch"] = ServerPage("Новое в приложении", "Тестовая страница запуска со стенда.",
+                    ("Написать в поддержку", "support"), ("Выбрать тариф", "paywall"), ("Закрыть", null)),
+                ["profile"] = ServerPage("Профиль", "Тестовая страница профиля со стенда.",
+                    ("Написать в поддержку", "support"), ("Закрыть", null))
+            },
             ["device_defaults"] = new JsonObject()
         },
         ["devices"] = new JsonObject(),
         ["last_device"] = null
     };
 
+    private static JsonObject ServerPage(string title, string text, params (string Text, string? Open)[] buttons) =>
+        new() { ["title"] = title, ["text"] = text, ["buttons"] = new JsonArray(buttons.Select(b =>
+            (JsonNode?)new JsonObject { ["text"] = b.Text, ["open"] = b.Open }).ToArray()) };
+
     private static JsonObject Server(string id, string name, string endpoint) =>
         new() { ["id"] = id, ["name"] = name, ["endpoint"] = endpoint };
 
     private static JsonObject Plan(string name, string price, string high, string type) =>
         new() { ["name"] = name, ["price_current"] = price, ["price_high"] = high, ["type"] = type };
+
+    /// <summary>A service-check item; "{tls}" in the URL stands for the stand-in's HTTPS address.</summary>
+    private static JsonObject Probe(string id, string title, string url, string group, bool local = false) =>
+        new() { ["id"] = id, ["title"] = title, ["url"] = url, ["group"] = group, ["local"] = local };
 
     private static JsonObject Service(string key, string name, params string[] domains) =>
         new() { ["key"] = key, ["name"] = name, ["domains"] = new JsonArray(domains.Select(d => (JsonNode?)d).ToArray()) };

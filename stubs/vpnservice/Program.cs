@@ -7,6 +7,9 @@
  * State: connected or not, the key and the server taken from it, byte counters and handshake age
  * that grow while connected, routing mode with services and domains, the desync profile and its
  * event journal, net-probe runs and the traffic-monitor accounting. `status`/`state` return it all.
+ * `set_always_on` {em, scg, deadAfter} is kept as given (state.alwaysOn).
+ * Tests: `test_health` {ru_ok, foreign_ok} makes health_probe fail those targets while connected
+ * (a missing field clears that override).
  * Run: dotnet run --project stubs/vpnservice
  */
 using System.IO.Pipes;
@@ -120,6 +123,9 @@ sealed class StubState
     double _direct, _vpn;
     readonly Dictionary<string, (double Direct, double Vpn)> _perService = new();
     readonly Dictionary<long, long> _probes = new();   // run id -> start ms
+    bool? _ruOk, _foreignOk;                           // test_health overrides
+    bool _alwaysOn, _subGuard;                         // set_always_on: em, scg
+    int _deadAfter = 180;
     long _nextProbe;
 
     static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -144,7 +150,9 @@ sealed class StubState
                 "desync_events" => DrainEvents(),
                 "desync_flush" => Flush(Str(data, "why"), now),
                 "net_probe" => NetProbe(data, now),
-                "health_probe" => (true, "", new JsonObject { ["ru_ok"] = _connected, ["foreign_ok"] = _connected }),
+                "health_probe" => (true, "", Health()),
+                "test_health" => SetHealth(data),
+                "set_always_on" => SetAlwaysOn(data),
                 "status" or "state" => (true, "", State(now)),
                 _ => (false, "unknown command: " + command, null),
             };
@@ -467,6 +475,31 @@ sealed class StubState
         return (true, "", reply);
     }
 
+    JsonObject Health() => new()
+    {
+        ["ru_ok"] = _connected && (_ruOk ?? true),
+        ["foreign_ok"] = _connected && (_foreignOk ?? true),
+    };
+
+    (bool, string, JsonNode?) SetHealth(JsonElement data)
+    {
+        _ruOk = OptBool(data, "ru_ok");
+        _foreignOk = OptBool(data, "foreign_ok");
+        return (true, "", new JsonObject { ["ru_ok"] = _ruOk, ["foreign_ok"] = _foreignOk });
+    }
+
+    /// <summary>The UI's always-on payload: em keeps the tunnel up, scg stops it after deadAfter
+    /// seconds without a live subscription (the stand-in only keeps it).</summary>
+    (bool, string, JsonNode?) SetAlwaysOn(JsonElement data)
+    {
+        _alwaysOn = Bool(data, "em");
+        _subGuard = Bool(data, "scg");
+        _deadAfter = data.TryGetProperty("deadAfter", out var v) && v.TryGetInt32(out var n) && n > 0 ? n : 180;
+        return (true, "always-on " + (_alwaysOn ? "on" : "off"), AlwaysOn());
+    }
+
+    JsonObject AlwaysOn() => new() { ["em"] = _alwaysOn, ["scg"] = _subGuard, ["deadAfter"] = _deadAfter };
+
     JsonObject State(long now) => new()
     {
         ["connected"] = _connected,
@@ -479,6 +512,8 @@ sealed class StubState
         ["routing"] = Routing(),
         ["desync"] = DesyncStatus(),
         ["desyncProfile"] = _profile,
+        ["health"] = Health(),
+        ["alwaysOn"] = AlwaysOn(),
         ["journal"] = new JsonArray(_journal.Select(e => e.DeepClone()).ToArray()),
         ["monitor"] = MonitorSnapshot(now),
         ["probes"] = new JsonArray(_probes.Select(p => (JsonNode?)new JsonObject
@@ -492,6 +527,10 @@ sealed class StubState
 
     static bool Bool(JsonElement o, string name) =>
         o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.True;
+
+    static bool? OptBool(JsonElement o, string name) =>
+        o.TryGetProperty(name, out var v) && v.ValueKind is JsonValueKind.True or JsonValueKind.False
+            ? v.ValueKind == JsonValueKind.True : null;
 
     static string[] Strs(JsonElement o, string name) =>
         o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array

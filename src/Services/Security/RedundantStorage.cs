@@ -39,8 +39,9 @@ namespace TalriRia.Services.Security
             _programDataPath = Path.Combine(programDataPath, ProfileFileName);
 
             // Location 3: AppData (User scope, visible in app folder)
+            // Create: off Windows the folder may not exist yet, and an empty path would land in the working directory.
             var appDataPath = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
                 "TalriRia");
             EnsureDirectoryExists(appDataPath, hidden: false, location: "AppData");
             _appDataPath = Path.Combine(appDataPath, ProfileFileName);
@@ -394,6 +395,11 @@ namespace TalriRia.Services.Security
                         DataProtectionScope.CurrentUser
                     );
                 }
+                catch (PlatformNotSupportedException)
+                {
+                    // No DPAPI off Windows: the user's own folder keeps the profile as it is.
+                    encrypted = (byte[])jsonBytes.Clone();
+                }
                 finally
                 {
                     Array.Clear(jsonBytes, 0, jsonBytes.Length);
@@ -421,11 +427,20 @@ namespace TalriRia.Services.Security
 
                 var encryptedData = File.ReadAllBytes(_appDataPath);
 
-                var decrypted = ProtectedData.Unprotect(
-                    encryptedData,
-                    _entropy,
-                    DataProtectionScope.CurrentUser
-                );
+                byte[] decrypted;
+                try
+                {
+                    decrypted = ProtectedData.Unprotect(
+                        encryptedData,
+                        _entropy,
+                        DataProtectionScope.CurrentUser
+                    );
+                }
+                catch (PlatformNotSupportedException)
+                {
+                    // Written without DPAPI (see SaveToAppData).
+                    decrypted = encryptedData;
+                }
 
                 try
                 {

@@ -44,7 +44,8 @@ public interface IPageWindowHost
     Task<PageCommandResult> PerformInPlaceAsync(PageCommand command);
     /// <summary>Hand a page URL to the system browser.</summary>
     bool OpenOutside(string url);
-    void CloseWindow(PageCloseReason reason, PageCommand command);
+    /// <summary>Closes the window; a Command close carries the command to run.</summary>
+    void CloseWindow(PageCloseReason reason, PageCommand? command = null);
 
     void Changed();
     void Log(string message);

@@ -17,7 +17,6 @@ public enum PageErrorKind
     Timeout,
     Server,
     NoAddress,
-    Connection,
     Failure
 }
 

@@ -7,7 +7,7 @@ public abstract record PageLoadState
 {
     public sealed record Shown : PageLoadState;
 
-    public sealed record Loading(bool Resumed) : PageLoadState;
+    public sealed record Loading(bool Resumed = false) : PageLoadState;
 
     public sealed record Failed(PageError Error) : PageLoadState;
 }

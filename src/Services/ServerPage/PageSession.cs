@@ -11,7 +11,7 @@ namespace TalriRia.Services.ServerPage;
 /// Platform-free: everything the window can do arrives as an IPageWindowHost call,
 /// everything the window learns arrives as a call on this class.
 /// </summary>
-public sealed class PageSession
+public sealed class PageController
 {
     /// <summary>
     /// Every navigation event first checks _closed, because the host may still deliver events after
@@ -71,7 +71,7 @@ public sealed class PageSession
 
     /// <param name="addresses">Where to load from, in order.</param>
     /// <param name="sourceName">For operator logs.</param>
-    public PageSession(IPageWindowHost host, IEnumerable<string> addresses, string sourceName = "profile_page")
+    public PageController(IPageWindowHost host, IEnumerable<string> addresses, string sourceName = "profile_page")
     {
         _host = host;
         _sourceName = sourceName;
@@ -134,7 +134,7 @@ public sealed class PageSession
     public void Back(bool fromHeader)
     {
         if (_closed) return;
-        if (BackAction == PageCloseRule.Back.GoBack)
+        if (BackAction == PageCloseRule.Back.History)
         {
             if (IsFailed)
             {
@@ -342,7 +342,7 @@ public sealed class PageSession
             _host.StartTimer(PageTimer.AbortGrace, 500);
             return;
         }
-        if (!PageLoadRule.IsFailure(_navCommitted ? PageLoadRule.Event.ContentCommitted : PageLoadRule.Event.StatusFailure, _firstPageDone)) { FinishBar(); return; }
+        if (!PageLoadRule.IsFailure(_navCommitted ? PageLoadRule.Event.FailedAfterCommit : PageLoadRule.Event.ProvisionalFailed, _firstPageDone)) { FinishBar(); return; }
         Abandon();
         FirstPageFailed(PageError.FromWebError(webErrorCode, disconnected, _host.IsOnline));
     }
@@ -413,7 +413,7 @@ public sealed class PageSession
         }
         // Only connection failures are retried automatically. HTTP errors and timeouts wait for
         // the user.
-        if (State is not PageLoadState.Failed f || f.Error == null || f.Error.Kind != PageErrorKind.Connection) return;
+        if (State is not PageLoadState.Failed f || f.Error == null || f.Error.Kind != PageErrorKind.Offline) return;
         _autoRetries++;
         Retry(resumed: true);
     }
@@ -522,7 +522,7 @@ public sealed class PageSession
         LogFailure(error);
         SetState(new PageLoadState.Failed(error));
         // Watching the network is only useful for connection errors.
-        if (error.Kind == PageErrorKind.Connection) StartNetworkWatch();
+        if (error.Kind == PageErrorKind.Offline) StartNetworkWatch();
     }
 
     private void LogFailure(PageError error)

@@ -145,7 +145,9 @@ public partial class VpnApiClient
         HardwareIdService hwIdService, FileLogger logger, EncryptionService? encryptionService = null)
     {
         _httpClient = httpClient;
-        _httpClient.Timeout = TimeSpan.FromSeconds(15);
+        // The client is shared: once it has sent a request its Timeout can no longer be set, so a
+        // second VpnApiClient leaves the value that the first one set in place.
+        if (_httpClient.Timeout != TimeSpan.FromSeconds(15)) _httpClient.Timeout = TimeSpan.FromSeconds(15);
         _config = config;
         _crypto = crypto;
         _hwIdService = hwIdService;

@@ -284,6 +284,18 @@ namespace TalriRia.Services.VpnApi
         [JsonConverter(typeof(TalriRia.Services.ServerPage.ProfilePageSafeConverter))]
         public TalriRia.Services.ServerPage.ProfilePageSpec? ProfilePage { get; set; }
 
+        /// <summary>Read by LaunchPageConfig.Parse.</summary>
+        [JsonPropertyName("launch_page")]
+        public JsonElement? LaunchPage { get; set; }
+
+        /// <summary>Read by AlwaysOnGate.Allowed and AlwaysOnSubGuardConfig.Parse.</summary>
+        [JsonPropertyName("always_on")]
+        public JsonElement? AlwaysOn { get; set; }
+
+        /// <summary>Read by ManualUpdateCheck.RowVisible.</summary>
+        [JsonPropertyName("update_check_row")]
+        public JsonElement? UpdateCheckRow { get; set; }
+
         [JsonPropertyName("service_check")]
         [JsonConverter(typeof(ServiceCheckConfigSafeConverter))]
         public ServiceCheckConfig? ServiceCheck { get; set; }
