@@ -681,7 +681,7 @@ public partial class App : Application
 
     /// <summary>
     /// Переключает изображение значка в трее: alert=true → красный значок (срочный баннер),
-    /// alert=false → обычный значок. Вызывается из MainViewModel.RefreshNotificationIconAsync.
+    /// alert=false → обычный значок. Вызывается из MainViewModel.ApplyInfoAlert (alert типа "alert") и CloseInfoAlertDialog.
     /// </summary>
     public static void SetTrayAlert(bool alert, string? tooltip = null)
     {

@@ -104,6 +104,7 @@ sealed class Program
         });
 
         TalriRia.Services.AppSettingsService.ProbeFreshInstall();
+        TalriRia.ViewModels.MainViewModel.StartTesterJournal();
         Console.OutputEncoding = Encoding.UTF8;
         Console.InputEncoding = Encoding.UTF8;
         _sentry = InitSentry();
@@ -271,7 +272,7 @@ sealed class Program
             if (File.Exists(Path.Combine(Path.GetTempPath(), "talriria-update-exit.txt")))
                 return false;
             var ver = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "0";
-            var verPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TalriRia", "last_run_ver.txt");
+            var verPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "TalriRia", "last_run_ver.txt");
             if (!File.Exists(verPath) || File.ReadAllText(verPath).Trim() != ver)
                 return false;
 
@@ -462,7 +463,7 @@ sealed class Program
         try
         {
             var dir = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
                 "TalriRia", "Updates");
             if (!Directory.Exists(dir))
                 return;
@@ -478,7 +479,7 @@ sealed class Program
     private static void ReportVersionTransition()
     {
         var current = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "0";
-        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TalriRia", "last_run_ver.txt");
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "TalriRia", "last_run_ver.txt");
         string last = "";
         try { if (File.Exists(path)) last = File.ReadAllText(path).Trim(); } catch { }
         if (last == current)
@@ -502,7 +503,8 @@ sealed class Program
     /// </summary>
     private static void CheckCriticalDlls()
     {
-        if (string.IsNullOrEmpty(System.Reflection.Assembly.GetEntryAssembly()?.Location))
+        // The list is the Windows install's (WinRT, Avalonia.Win32): elsewhere it can only raise a false alarm.
+        if (!OperatingSystem.IsWindows() || string.IsNullOrEmpty(System.Reflection.Assembly.GetEntryAssembly()?.Location))
             return;
         string[] required =
         {
@@ -797,13 +799,15 @@ private static void RegisterDismissUriScheme()
         }
     }
 
-    private static IDisposable? InitSentry()
+    internal static IDisposable? InitSentry()
     {
-        if (string.IsNullOrWhiteSpace(SentryDsn))
+        // A run can point Sentry elsewhere (e.g. the backend stand-in): env TALRIRIA_SENTRY_DSN.
+        var dsn = Environment.GetEnvironmentVariable("TALRIRIA_SENTRY_DSN") is { Length: > 0 } set ? set.Trim() : SentryDsn;
+        if (string.IsNullOrWhiteSpace(dsn))
             return null;
 
 #if DEBUG
-        if (!ForceSentryInDebug)
+        if (!ForceSentryInDebug && dsn == SentryDsn)
             return null;
 #endif
 
@@ -813,7 +817,7 @@ private static void RegisterDismissUriScheme()
             var ver = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0.0.0";
             var disposable = SentrySdk.Init(o =>
             {
-                o.Dsn = SentryDsn;
+                o.Dsn = dsn;
                 o.Release = $"talriria@{ver}";
                 o.Environment = env;
                 o.AutoSessionTracking = false;   // Дед Proxy — трей-приложение; сессии здесь не нужны —
@@ -827,7 +831,7 @@ private static void RegisterDismissUriScheme()
                 o.AttachStacktrace = false;
                 o.InitCacheFlushTimeout = TimeSpan.Zero;
                 o.CacheDirectoryPath = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
                     "TalriRia", "SentryCache");
 
                 // Список загруженных сборок (Modules) не отправляем — чистим вручную.

@@ -442,12 +442,14 @@ namespace TalriRia.Services
         {
             if (_dir != null) return _dir;
             string primary = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TalriRia", DirName);
-            if (TryWritable(primary))
+            // The machine-wide folder is Windows' ProgramData; elsewhere it is a system folder
+            // (/usr/share), so the per-user one under the home folder is used.
+            if (OperatingSystem.IsWindows() && TryWritable(primary))
             {
                 _dir = primary;
                 return _dir;
             }
-            string fallback = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TalriRia", DirName);
+            string fallback = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "TalriRia", DirName);
             try { Directory.CreateDirectory(fallback); } catch { }
             _dir = fallback;
             return _dir;

@@ -32,11 +32,15 @@ public static class TrayStatusIcon
     {
         try
         {
-            if (_vm != null) return;
+            // A later Attach starts over: the old icon goes and the new view model is followed.
+            if (_vm != null) Detach();
             _vm = vm;
             vm.PropertyChanged += OnVmPropertyChanged;
             // The main window closes only when the program ends; the icon goes with it.
-            window.Closed += (_, _) => Detach();
+            window.Closed += (_, _) =>
+            {
+                if (ReferenceEquals(_vm, vm)) Detach();
+            };
             Sync();
         }
         catch (Exception ex)
@@ -114,8 +118,8 @@ public static class TrayStatusIcon
             string uri = _alert ? IconAlert : on ? IconOn : IconOff;
             if (LoadIcon(uri) is { } image) icon.Icon = image;
             icon.ToolTipText = _alert
-                ? _alertTooltip ?? "Дед Proxy — есть важное уведомление"
-                : on ? "Дед Proxy — VPN включён" : "Дед Proxy — VPN выключен";
+                ? _alertTooltip ?? "Есть важное уведомление"
+                : on ? "VPN включён" : "VPN выключен";
         }
         catch (Exception ex)
         {

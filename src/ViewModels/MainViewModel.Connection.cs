@@ -170,6 +170,7 @@ public partial class MainViewModel
     /// <summary>Turns the VPN off before the program exits.</summary>
     public async Task CleanupBeforeExit(bool silent)
     {
+        Services.LogShip.LogShipService.Instance.MarkCleanExit();
         if (!IsConnected) return;
         await _vpn.DisconnectAsync();
         await RefreshStatusAsync();

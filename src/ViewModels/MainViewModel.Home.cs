@@ -91,7 +91,10 @@ public partial class MainViewModel
         ApplyEmail();
         ApplySubscriptionData();
         ApplyRenewalNudges(main);
+        ApplyAvatar(main);
         ApplySettingsRows(main);
+        Services.LogShip.LogShipService.Instance.ApplyMain(main.Main?.Logs, main.Main?.Desync);
+        Services.NetProbe.NetProbeService.Instance.ApplyMain(main.Main?.NetProbe);
     }
 
     // ---- Server info alert ----
@@ -110,12 +113,15 @@ public partial class MainViewModel
         InfoAlertTitle = alert.Title ?? "";
         InfoAlertMessage = alert.Message ?? alert.Url ?? "";
         IsInfoAlertDialogVisible = true;
+        // An "alert" (not "success") is urgent: the tray status icon turns red until it is closed.
+        App.SetTrayAlert(string.Equals(alert.Type?.Trim(), "alert", StringComparison.OrdinalIgnoreCase), alert.Title);
     }
 
     [RelayCommand]
     private void CloseInfoAlertDialog()
     {
         IsInfoAlertDialogVisible = false;
+        App.SetTrayAlert(false);
         if (_shownAlert != null) _alerts.DismissAlert(_shownAlert.Id);
         _shownAlert = null;
     }

@@ -31,10 +31,7 @@ public partial class MainViewModel
 
     private static SiteRowItem SiteRow(string name) => new() { Domain = name, Letter = ServiceCheckRule.Letter(name) };
 
-    /// <summary>
-    /// Hands /main's routing to the tab (service rows), makes sure the VPN service holds the
-    /// routing the user chose, and starts the routing data sync.
-    /// </summary>
+    /// <summary>Hands /main's routing to the tab (service rows) and starts the routing data sync.</summary>
     private void ApplyRouting(MainResponse main)
     {
         var selected = _settings.GetSitesSelectedServices() ?? [];
@@ -50,7 +47,6 @@ public partial class MainViewModel
             item.PropertyChanged += OnServiceRowChanged;
             SitesServices.Add(item);
         }
-        _ = SendRoutingAsync();
         SyncRoutingData(main.Main?.GeoipVersion, main.Routing?.ListsVersion);
     }
 

@@ -37,13 +37,14 @@ public partial class MainViewModel
 
     public string ProfileTitle => ProfileHeader.Title;
     public string? ProfileSubtitle => ProfileHeader.Subtitle;
-    public string ProfileLetter => ProfileHeader.Email is { } e ? ProfileAvatarRule.Letter(e) : "";
+    /// <summary>The linked e-mail the header shows (its avatar draws the letter or the photo of it).</summary>
+    public string? ProfileEmail => ProfileHeader.Email;
 
     /// <summary>The header offers to save or restore the subscription by e-mail.</summary>
     public bool IsProfileOfferTappable => !ProfileHeader.Passive && ProfileHeader.Email == null;
 
     /// <summary>The photo can be changed once an e-mail is linked and the server allows it.</summary>
-    public bool IsAvatarEditable => ProfileHeader.Email != null && AvatarRule.Editable(MainData?.Main?.Avatar, false);
+    public bool IsAvatarEditable => ProfileHeader.Email != null && AvatarRule.Editable(MainData?.Main?.Avatar, _avatarStore?.HasPhoto == true);
 
     public string AvatarBadgeText => AvatarTexts.Badge;
 
@@ -67,12 +68,12 @@ public partial class MainViewModel
 #endif
 
     public bool IsSupportLogsRowVisible =>
-        ProfileRows.SupportLogsVisible(ProfileRows.LogsFlag(MainData?.Main?.Logs), DebugBuild, false);
+        ProfileRows.SupportLogsVisible(ProfileRows.LogsFlag(MainData?.Main?.Logs), DebugBuild, TesterBuild);
 
     /// <summary>The rows above follow MainData (their texts may be replaced by /main's e-mail texts).</summary>
     private static readonly string[] MainDataRows =
     [
-        nameof(ProfileTitle), nameof(ProfileSubtitle), nameof(ProfileLetter), nameof(IsProfileOfferTappable),
+        nameof(ProfileTitle), nameof(ProfileSubtitle), nameof(ProfileEmail), nameof(IsProfileOfferTappable),
         nameof(IsAvatarEditable), nameof(AvatarBadgeText), nameof(IsSubscriptionRowVisible),
         nameof(SubscriptionRowText), nameof(SubscriptionRowValue), nameof(IsEmailLinkedRowVisible),
         nameof(EmailLinkedValue), nameof(IsEmailChangeRowVisible), nameof(EmailChangeRowText),
@@ -250,7 +251,7 @@ public partial class MainViewModel
         var api = _vpn.ApiClient;
         if (api == null) { UpdateCheckStatus = UpdateCheckTexts.Failed; return; }
         UpdateCheckStatus = UpdateCheckTexts.Checking;
-        var (outcome, _) = await AppUpdateManager.CheckManualAsync(() => api.CheckAppVersionAsync());
+        var (outcome, _) = await AppUpdateManager.CheckManualAsync(() => FetchAppVersion(api));
         UpdateCheckStatus = outcome switch
         {
             ManualCheckOutcome.Latest => UpdateCheckTexts.Latest,

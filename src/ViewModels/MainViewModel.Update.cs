@@ -18,6 +18,11 @@ public partial class MainViewModel
     /// <summary>A soft update dialog can be closed.</summary>
     public bool IsUpdateCloseVisible => IsUpdateDialogVisible && !IsAlertUpdateMode;
 
+    /// <summary>Closes the soft update dialog and stops its download, if one runs.</summary>
     [RelayCommand]
-    private void CancelUpdateDialog() => IsUpdateDialogVisible = false;
+    private void CancelUpdateDialog()
+    {
+        Services.Update.MsiUpdater.Cancel();
+        IsUpdateDialogVisible = false;
+    }
 }

@@ -17,7 +17,12 @@ public static class DesktopWidgetHost
 
     public static void Attach(MainViewModel vm)
     {
+        // A later Attach starts over: the old view model's widget closes.
         if (_vm != null) _vm.PropertyChanged -= OnVmPropertyChanged;
+        var old = _window;
+        _window = null;
+        try { old?.CloseWidget(); }
+        catch (Exception ex) { FileLogger.Instance.LogError("DesktopWidget", "old widget close failed", ex); }
         _vm = vm;
         vm.PropertyChanged += OnVmPropertyChanged;
         // Posted, so a widget enabled at startup opens after the main window.

@@ -19,6 +19,9 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using TalriRia.Controls;
 using TalriRia.Converters;
+using Avalonia.Input;
+using Avalonia.Controls.Primitives;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace TalriRia.Views;
 

@@ -318,8 +318,8 @@ public partial class DesktopWidgetWindow : Window
 
     private (int W, int H, int Margin) PhysicalSize()
     {
-        // Converts window size and card inset with the same scale; a 118x176 window at 1.5 gives
-        // (177, 264, 21).
+        // Converts window size and card inset with the same scale; a 132x190 window at 1.5 gives
+        // (198, 285, 21).
         double scale = DesktopScaling > 0 ? DesktopScaling : 1;
         return ((int)Math.Round(Bounds.Width * scale), (int)Math.Round(Bounds.Height * scale),
                 (int)Math.Round(CardInset * scale));

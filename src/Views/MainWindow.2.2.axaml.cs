@@ -5,7 +5,6 @@ using TalriRia.Services;
 using TalriRia.ViewModels;
 using System;
 using Avalonia;
-using TalriRia.Resources;
 #pragma warning disable CA1416 // Проверка на совместимость платформы
 
 namespace TalriRia.Views

@@ -342,6 +342,12 @@ public partial class MainWindow : Window
     private void OnRootKeyDown(object? sender, KeyEventArgs e)
     {
         if (DataContext is not MainViewModel vm) return;
+        // F2 opens and closes the tester journal where the build has it (debug and tester builds).
+        if (e.Key == Key.F2 && vm.ToggleTesterJournal(Clipboard))
+        {
+            e.Handled = true;
+            return;
+        }
         // Only these two keys are handled. Any other key passes through without being marked
         // handled.
         if (e.Key is not (Key.Escape or Key.Enter)) return;

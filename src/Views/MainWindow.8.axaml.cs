@@ -23,6 +23,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using TalriRia.Controls;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace TalriRia.Views;
 

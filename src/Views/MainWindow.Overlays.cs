@@ -14,12 +14,15 @@ public partial class MainWindow
         if (sender is not Panel host || host.Children.Count > 0) return;
         host.Children.AddRange(new Control[]
         {
-            new ServiceCheckSheetView(),
+            BuildServiceCheckSheetView(),
+            BuildAvatarSheetView(), BuildAvatarCropSheetView(), BuildEmailSheetView(), BuildRestorePromoView(),
             BuildExitConfirmOverlay(),
             BuildSupportLogsOverlay(),
+            BuildTesterJournalOverlay(),
             BuildSmartModeConfirmOverlay(),
             BuildServerUpdatedDialog(),
             BuildMessageDialog(),
+            BuildUpdateOverlays(),
         });
     }
 }

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using TalriRia.Core;
 using TalriRia.ViewModels;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;

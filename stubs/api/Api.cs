@@ -312,14 +312,18 @@ public sealed class Api(State state, Crypto crypto)
 
     // ---- update offer and its file ----
 
-    /// <summary>global.update offered to clients older than its target_version; "file" names a /files/ entry.</summary>
+    /// <summary>
+    /// global.update offered to clients older than its target_version; "file" names a /files/ entry
+    /// (msi_url, size and msi_sha256 then describe it). Otherwise an update block with no
+    /// update_type: the program reads that as "you have the latest version".
+    /// </summary>
     private IResult AppVersion(Req req, JsonObject dev)
     {
         var u = state.Global["update"] as JsonObject;
         if (u != null && Version.TryParse(S(u["target_version"]), out var target)
                       && Version.TryParse(S(dev["version_info"]), out var have) && have >= target)
             u = null;
-        if (u == null) return J(new JsonObject { ["update"] = null, ["request"] = "no update" });
+        if (u == null) return J(new JsonObject { ["update"] = new JsonObject(), ["request"] = "no update" });
         var offer = (JsonObject)u.DeepClone();
         if (S(offer["file"]) is { Length: > 0 } name)
         {

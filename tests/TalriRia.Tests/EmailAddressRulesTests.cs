@@ -31,8 +31,11 @@ public class EmailAddressRulesTests
     [InlineData("a@ya", "yandex.ru,ya.ru")]
     [InlineData("a@YA.RU", "")]
     [InlineData("a@b@", "")]
-    public void DomainSuggestionsFilterByTypedPrefix(string input, string expected) =>
+    public void DomainSuggestionsFilterByTypedPrefix(string input, string expected)
+    {
+        TalriRia.Services.Email.EmailTextOverrides.Update(new TalriRia.Services.Email.EmailConfig()); // the built-in list, not one a /main test left
         Assert.Equal(expected, string.Join(",", EmailAddressRules.EmailDomainSuggestions(input)));
+    }
 
     [Fact]
     public void WithoutAtAllDomainsAreSuggested() =>

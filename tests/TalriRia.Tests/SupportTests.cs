@@ -23,14 +23,10 @@ public class SupportTests
 {
     private static readonly FaqItem Faq = new() { Question = "Как подключиться?", Answer = "Нажмите **Подключить**." };
 
-    // One service client for the class: a second VpnApiClient over the shared HttpClient fails once
-    // that client has sent a request (its constructor sets the timeout again).
-    private static readonly VpnService Vpn = new();
-
     [AvaloniaFact]
     public void Faq_answer_opens_in_the_sheet_and_closes()
     {
-        var vm = new MainViewModel(Vpn);
+        var vm = new MainViewModel(new VpnService());
         var window = new MainWindow { DataContext = vm };
         window.Show();
         var sheet = window.FindControl<ScrollViewer>("FaqAnswerScroll")!;
@@ -65,7 +61,7 @@ public class SupportTests
 
         var texts = chat.Select(m => m.Text).ToList();
         await Eventually(() => new ChatPersistenceService().LoadMessages().Count == texts.Count);
-        var next = new MainViewModel(Vpn);
+        var next = new MainViewModel(new VpnService());
         next.StartChatCommand.Execute(null);
         Assert.Equal(texts, next.ChatMessages.Select(m => m.Text));
         Assert.True(next.ChatMessages[2].FormattedContent.Segments.Count > 0);
@@ -101,7 +97,7 @@ public class SupportTests
     [AvaloniaFact]
     public async Task An_empty_message_is_not_sent()
     {
-        var vm = new MainViewModel(Vpn);
+        var vm = new MainViewModel(new VpnService());
         vm.StartChatCommand.Execute(null);
         var count = vm.ChatMessages.Count;
 
@@ -115,7 +111,7 @@ public class SupportTests
     [AvaloniaFact]
     public async Task Logs_page_opened_from_Settings_copies_and_saves_the_log()
     {
-        var vm = new MainViewModel(Vpn);
+        var vm = new MainViewModel(new VpnService());
         var window = new MainWindow { DataContext = vm };
         window.Show();
         SupportLogService.Instance.Log(SupportLogService.Event.AppOpen, "support-logs-test");
@@ -143,7 +139,7 @@ public class SupportTests
     [AvaloniaFact]
     public void Closing_the_sheet_by_scrim_or_Escape_also_closes_the_faq_answer()
     {
-        var vm = new MainViewModel(Vpn);
+        var vm = new MainViewModel(new VpnService());
         vm.OpenFaqCommand.Execute(Faq);
         vm.CloseSheetCommand.Execute(null);
         Assert.False(vm.IsFaqAnswerDialogVisible);
@@ -205,7 +201,7 @@ public class SupportTests
     {
         new ChatPersistenceService().SaveMessages([
             new ChatMessage { Text = ChatPersistenceService.WelcomeText, Timestamp = DateTime.Now.AddMinutes(-15) }]);
-        var vm = new MainViewModel(Vpn);
+        var vm = new MainViewModel(new VpnService());
         vm.NavigateToSupport();
         vm.StartChatCommand.Execute(null);
 
@@ -239,7 +235,7 @@ public class SupportTests
     {
         new ChatPersistenceService().SaveMessages([
             new ChatMessage { Text = "в пути", IsUser = true, Timestamp = DateTime.Now, Status = MessageStatus.Sending }]);
-        var vm = new MainViewModel(Vpn);
+        var vm = new MainViewModel(new VpnService());
         vm.StartChatCommand.Execute(null);
 
         var message = Assert.Single(vm.ChatMessages);
@@ -259,7 +255,7 @@ public class SupportTests
     /// <summary>A view model with /main loaded from the API stand-in (support link, quick replies) and a fresh chat.</summary>
     private static async Task<MainViewModel> ChatWithSupportLinkAsync()
     {
-        var vm = new MainViewModel(Vpn);
+        var vm = new MainViewModel(new VpnService());
         await vm.LoadMainData();
         Assert.Equal(MainDataLoadingState.Success, vm.MainDataLoadingState);
         vm.ClearChatCommand.Execute(null);

@@ -485,7 +485,7 @@ namespace TalriRia.Services.LogShip
         public string DebugState() => _engine.DebugState()
             + $" session={_session.Id} stats_due={_stats.DueAt} stats={_stats.Config}";
 
-        private sealed class Transport : ILogShipTransport
+        internal sealed class Transport : ILogShipTransport
         {
             private readonly LogShipService _s;
             /// <summary>

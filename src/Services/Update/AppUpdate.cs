@@ -52,7 +52,7 @@ public sealed class AppUpdate
         // Either a blocking mode or an alert type makes the offer hard. Pinned only removes the
         // Later option, so a pinned update stays soft in level but is not dismissible.
         var hard = string.Equals(u.UpdateMode, "blocking", StringComparison.OrdinalIgnoreCase)
-                   || string.Equals(u.UpdateType, "alert", StringComparison.OrdinalIgnoreCase); // alert == жёсткое
+                   || t == "alert"; // alert == жёсткое (тип уже обрезан и в нижнем регистре)
         var pinned = string.Equals(u.UpdateMode, "pinned", StringComparison.OrdinalIgnoreCase); // без «Позже»
         var msi = u.MsiUrl?.Trim() ?? "";
         var link = u.UpdateLink?.Trim() ?? "";

@@ -373,6 +373,10 @@ namespace TalriRia.Services.VpnApi
         /// <summary>Идентификатор инструкции обновления.</summary>
         [JsonPropertyName("update_id")]
         public string? UpdateId { get; set; }
+
+        /// <summary>The block's other keys, e.g. the update-check row's texts (UpdateCheckTexts).</summary>
+        [JsonExtensionData]
+        public Dictionary<string, System.Text.Json.JsonElement>? Other { get; set; }
     }
 
 }
