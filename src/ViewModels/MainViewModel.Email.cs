@@ -21,6 +21,10 @@ public partial class MainViewModel
     /// <summary>The next sheet opens as the after-payment invitation.</summary>
     private bool _emailSheetAfterPay;
 
+    /// <summary>When the e-mail sheet last opened, and whether this launch invited after a payment: a launch page waits (LaunchPageRule).</summary>
+    private long? _lastEmailSheetMs;
+    private bool _afterPayShownThisLaunch;
+
     /// <summary>The open sheet (EmailSheetView's data context); null while it is closed.</summary>
     [ObservableProperty] private EmailSheetViewModel? _emailSheet;
 
@@ -45,6 +49,7 @@ public partial class MainViewModel
         }
         if (!value) return;
 
+        _lastEmailSheetMs = Environment.TickCount64;
         var config = SettingsEmailConfig;
         var flow = new EmailLinkFlow(EmailSheetPurpose, EmailRepo,
             track: name => SupportLogService.Instance.Log(name),
@@ -79,7 +84,7 @@ public partial class MainViewModel
         if (!memory.Check(config?.Enabled == true && config.AfterPayPrompt == true, config?.Linked == true,
                 IsSubscriptionActive, expire) || IsEmailSheetVisible) return;
         memory.MarkShown(expire);
-        _emailSheetAfterPay = true;
+        _emailSheetAfterPay = _afterPayShownThisLaunch = true;
         OpenEmailSheet("link");
     }
 

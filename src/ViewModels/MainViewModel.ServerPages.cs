@@ -81,32 +81,49 @@ public partial class MainViewModel : IPageWindowHost
         PageWindowWebRequested?.Invoke();
     }
 
-    /// <summary>/main's launch_page: its web page shows once it is due and Home is free, at most a few tries.</summary>
-    private async void ApplyLaunchPage(JsonElement? raw)
+    /// <summary>
+    /// /main's launch_page, once it is due and Home is free (at most a few tries): a client screen it
+    /// names (the e-mail sheet or the widget news card) or else its web page. Nothing starts within a
+    /// minute of the e-mail sheet or after this launch's payment invitation.
+    /// </summary>
+    private void ApplyLaunchPage(JsonElement? raw)
     {
         ILaunchPageMemory memory = _settings;
         if (LaunchPageConfig.Parse(raw) is not { } config
-            || LaunchPageRule.PagePlanOf(config, memory.ShownAt(), memory.ShownCount(), NowSec) is not { } plan
-            || !_launchDecision.TryBegin(plan.Id)) return;
-        await Task.Delay(plan.DelayMs);
+            || LaunchPageRule.EmailSheetRecentlyShown(_lastEmailSheetMs, Environment.TickCount64, _afterPayShownThisLaunch)) return;
+        if (LaunchPageRule.ScreenPlanOf(config, memory.ShownAt(), memory.ShownCount(), NowSec) is { } screen)
+            ShowLaunchWhenClear(screen.Id, screen.DelayMs,
+                () => LaunchPageRule.StillWanted(screen, LaunchPageConfig.Parse(MainData?.Main?.LaunchPage))
+                      && LaunchPageRule.ScreenAvailable(screen.Screen, SettingsEmailConfig, EmailRows, !IsDesktopWidgetEnabled),
+                () => { if (screen.Screen == "email") OpenEmailSheet("link"); else IsWidgetNewsVisible = true; });
+        else if (LaunchPageRule.PagePlanOf(config, memory.ShownAt(), memory.ShownCount(), NowSec) is { } plan)
+            ShowLaunchWhenClear(plan.Id, plan.DelayMs,
+                () => LaunchPageRule.StillWanted(plan, LaunchPageConfig.Parse(MainData?.Main?.LaunchPage)),
+                () => OpenPageWindow(() => LaunchAddresses(plan.Id), plan.Style, LaunchSource));
+    }
+
+    private async void ShowLaunchWhenClear(string id, int delayMs, Func<bool> stillWanted, Action show)
+    {
+        if (!_launchDecision.TryBegin(id)) return;
+        await Task.Delay(delayMs);
         for (var attempt = 0; attempt < LaunchPageRule.Attempts; attempt++)
         {
             if (attempt > 0) await Task.Delay(LaunchPageRule.RetryMs);
-            if (!LaunchPageRule.StillWanted(plan, LaunchPageConfig.Parse(MainData?.Main?.LaunchPage))) break;
+            if (!stillWanted()) break;
             if (!IsLaunchHomeClear) continue;
-            LaunchPageMemoryOps.MarkShown(memory, plan.Id, NowSec);
-            _launchDecision.Done(plan.Id);
-            OpenPageWindow(() => LaunchAddresses(plan.Id), plan.Style, LaunchSource);
+            LaunchPageMemoryOps.MarkShown(_settings, id, NowSec);
+            _launchDecision.Done(id);
+            show();
             return;
         }
-        _launchDecision.Retry(plan.Id);
+        _launchDecision.Retry(id);
     }
 
     private static double NowSec => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
     private bool IsLaunchHomeClear => LaunchPageRule.HomeClear(IsForeground, IsHomePage, IsOnboardingPending,
         IsUpdateDialogVisible, IsSheetOpen, IsWebModalVisible || IsErrorDialogVisible || IsInfoAlertDialogVisible,
-        IsPageWindowVisible, IsSubscriptionPageVisible);
+        IsPageWindowVisible, IsSubscriptionPageVisible || IsEmailSheetVisible || IsWidgetNewsVisible || RestorePromo != null);
 
     private IReadOnlyList<string> LaunchAddresses(string id) =>
         LaunchPageConfig.Parse(MainData?.Main?.LaunchPage) is { } c && c.Id == id

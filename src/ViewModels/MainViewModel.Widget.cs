@@ -42,6 +42,19 @@ public partial class MainViewModel
     [RelayCommand]
     private void OpenApp() => App.ActivateMainWindow();
 
+    /// <summary>The widget news card (WidgetNewsOverlay) that a launch_page screen "widget" shows.</summary>
+    [ObservableProperty] private bool _isWidgetNewsVisible;
+
+    [RelayCommand]
+    private void EnableDesktopWidget()
+    {
+        IsWidgetNewsVisible = false;
+        SetDesktopWidgetEnabled(true, "widget_news");
+    }
+
+    [RelayCommand]
+    private void DismissWidgetNews() => IsWidgetNewsVisible = false;
+
     [RelayCommand]
     private void RemoveDesktopWidget() => SetDesktopWidgetEnabled(false, "widget");
 }

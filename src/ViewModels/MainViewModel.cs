@@ -91,7 +91,9 @@ public partial class MainViewModel : ViewModelBase
     {
         RefreshChatFreshnessIfSupportOpen();
         ShowConfigurationChangedIfFlagged();
+        _launchDecision.NewLaunch();
         await RefreshMainDataIfStaleAsync();
+        ApplyLaunchPage(MainData?.Main?.LaunchPage);
     }
 
     public event Action<int>? DebugCornerStyleRequested;

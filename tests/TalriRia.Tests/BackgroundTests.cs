@@ -63,7 +63,8 @@ public class BackgroundTests
 
         NetProbeService.Instance.ApplyMain(block.RootElement);
         Assert.Equal(1, await Until(Sent, n => n > 0));
-        Assert.Contains(new AppSettingsService().GetNetProbeSent()!.Keys, k => k.StartsWith("wifi|"));
+        var marks = await Until(() => Task.FromResult(new AppSettingsService().GetNetProbeSent()), m => m != null);
+        Assert.Contains(marks!.Keys, k => k.StartsWith("wifi|"));
 
         // Another pass on the same network (as after a network change): measured, not sent.
         var runs = await Until(ProbeRuns, n => n > 0);

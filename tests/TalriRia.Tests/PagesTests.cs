@@ -115,6 +115,51 @@ public class PagesTests
     }
 
     [AvaloniaFact]
+    public async Task A_launch_screen_widget_shows_the_widget_news_card_whose_button_turns_the_widget_on()
+    {
+        new AppSettingsService().MarkOnboardingShown();
+        await DeviceState($$"""{"launch_page":{"id":"test-{{Guid.NewGuid():N}}","screen":"widget","delay_s":0},"info":null}""");
+        var vm = new MainViewModel(new VpnService());
+        try
+        {
+            vm.SetDesktopWidgetEnabled(false, "test");
+            var window = new MainWindow { DataContext = vm };
+            window.Show();
+            await vm.LoadMainData();
+            Assert.True(window.GetVisualDescendants().OfType<WidgetNewsOverlay>().Single().IsEffectivelyVisible);
+
+            vm.EnableDesktopWidgetCommand.Execute(null);
+
+            Assert.False(vm.IsWidgetNewsVisible);
+            Assert.True(vm.IsDesktopWidgetEnabled);
+        }
+        finally
+        {
+            vm.SetDesktopWidgetEnabled(false, "test");
+            await DeviceState("""{"launch_page":null}""");
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_launch_page_waits_while_the_email_sheet_was_open_within_a_minute()
+    {
+        new AppSettingsService().MarkOnboardingShown();
+        await DeviceState($$"""{"launch_page":{"id":"test-{{Guid.NewGuid():N}}","link":"/pages/launch","delay_s":0},"info":null}""");
+        try
+        {
+            var vm = new MainViewModel(new VpnService());
+            vm.OpenEmailSheetCommand.Execute("link");
+            vm.IsEmailSheetVisible = false;
+            await vm.LoadMainData();
+            Assert.False(vm.IsPageWindowVisible);
+        }
+        finally
+        {
+            await DeviceState("""{"launch_page":null}""");
+        }
+    }
+
+    [AvaloniaFact]
     public async Task The_profile_pages_close2_support_command_opens_the_Support_tab()
     {
         var vm = WithProfilePage();

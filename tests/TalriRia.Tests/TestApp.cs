@@ -4,6 +4,8 @@ using Avalonia.Headless;
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(TalriRia.Tests.TestApp))]
 // The program keeps settings and caches in static state and files; tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// One Avalonia session for all tests: work a test leaves running (timers, delays) must not meet a torn-down one.
+[assembly: Avalonia.Headless.AvaloniaTestIsolation(Avalonia.Headless.AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace TalriRia.Tests;
 
