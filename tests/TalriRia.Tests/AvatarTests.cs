@@ -5,6 +5,7 @@ using TalriRia.Services;
 using TalriRia.Services.Avatar;
 using TalriRia.Services.VpnApi;
 using TalriRia.ViewModels;
+using static TalriRia.Tests.StandIns;
 
 namespace TalriRia.Tests;
 
@@ -16,10 +17,7 @@ namespace TalriRia.Tests;
 public class AvatarTests : IDisposable
 {
     private const string Email = "Photo.Owner@Example.ru";
-    private static readonly HttpClient Http = new();
     private static readonly VpnService Vpn = new();
-    private static string Api => (Environment.GetEnvironmentVariable("TALRIRIA_API_URL") ?? "http://127.0.0.1:18080").TrimEnd('/');
-    private static string Device => HardwareIdService.Instance.GetVendorId();
     private static ApiAvatarApi AvatarApi => new(() => Vpn.ApiClient);
 
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "avatar-tests-" + Guid.NewGuid().ToString("N"));

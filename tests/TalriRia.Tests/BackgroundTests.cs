@@ -5,6 +5,7 @@ using Sentry;
 using TalriRia.Services;
 using TalriRia.Services.LogShip;
 using TalriRia.Services.NetProbe;
+using static TalriRia.Tests.StandIns;
 
 namespace TalriRia.Tests;
 
@@ -12,9 +13,6 @@ namespace TalriRia.Tests;
 /// and the rules they rest on.</summary>
 public class BackgroundTests
 {
-    private static readonly HttpClient Http = new();
-    private static string Api => (Environment.GetEnvironmentVariable("TALRIRIA_API_URL") ?? "http://127.0.0.1:18080").TrimEnd('/');
-    private static string Device => HardwareIdService.Instance.GetVendorId();
 
     private static async Task<T> Until<T>(Func<Task<T>> read, Func<T, bool> done, int seconds = 20)
     {
@@ -75,14 +73,8 @@ public class BackgroundTests
     }
 
     /// <summary>Finished measurements in the VPN service stand-in.</summary>
-    private static async Task<int> ProbeRuns()
-    {
-        await using var pipe = new NamedPipeClientStream(".", new VpnService().PipeName, PipeDirection.InOut);
-        await pipe.ConnectAsync(2000);
-        await pipe.WriteAsync("{\"command\":\"state\",\"data\":{}}\n"u8.ToArray());
-        var state = JsonNode.Parse((await new StreamReader(pipe).ReadLineAsync())!)!["data"]!;
-        return state["probes"]!.AsArray().Count(p => (bool)p!["done"]!);
-    }
+    private static async Task<int> ProbeRuns() =>
+        (await Service("state")).GetProperty("probes").EnumerateArray().Count(p => p.GetProperty("done").GetBoolean());
 
     [Fact]
     public async Task Error_reports_reach_the_stand_in_when_the_dsn_setting_points_there()

@@ -14,6 +14,7 @@ using TalriRia.Services.VpnApi;
 using TalriRia.ViewModels;
 using MainResponse = TalriRia.Services.VpnApi.MainResponse;
 using TalriRia.Views;
+using static TalriRia.Tests.StandIns;
 
 namespace TalriRia.Tests;
 
@@ -21,30 +22,10 @@ namespace TalriRia.Tests;
 /// traffic monitor through MainViewModel against both stand-ins; then the rules they rest on.</summary>
 public class ConnectionTests
 {
-    private static readonly HttpClient Http = new()
-    {
-        BaseAddress = new Uri(Environment.GetEnvironmentVariable("TALRIRIA_API_URL") ?? "http://127.0.0.1:18080")
-    };
-
-    private static string Device => HardwareIdService.Instance.GetVendorId();
-
-    private static async Task Patch(string query, string json) =>
-        (await Http.PostAsync("/_test/state" + query, new StringContent(json))).EnsureSuccessStatusCode();
-
-    /// <summary>One command to the VPN service stand-in; returns its reply's data.</summary>
-    private static async Task<JsonElement> Service(string command, object? data = null)
-    {
-        using var pipe = new NamedPipeClientStream(".", new VpnService().PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
-        await pipe.ConnectAsync(2000);
-        var request = JsonSerializer.SerializeToUtf8Bytes(new { command, data = data ?? new { } }).Append((byte)'\n').ToArray();
-        var reply = await IpcJsonExchange.ExchangeAsync<JsonElement>(pipe, request, new JsonSerializerOptions(), () => { }, default);
-        return reply.GetProperty("data");
-    }
-
     /// <summary>A paid device and the service off.</summary>
     private static async Task<MainViewModel> Ready()
     {
-        await Patch("?device=" + Device, """{"subscription":{"active":true}}""");
+        await State("""{"subscription":{"active":true}}""", Device);
         await Service("disconnect");
         return new MainViewModel(new VpnService());
     }
@@ -74,8 +55,7 @@ public class ConnectionTests
         var vm = await Connected();
 
         var state = await Service("state");
-        var serial = JsonDocument.Parse(await Http.GetStringAsync("/_test/state")).RootElement
-            .GetProperty("devices").GetProperty(Device).GetProperty("key_serial").GetInt64();
+        var serial = (long)(await State())["devices"]![Device]!["key_serial"]!;
         Assert.True(state.GetProperty("connected").GetBoolean());
         Assert.Contains($"device={Device} issue={serial}\n", state.GetProperty("key").GetString());
         Assert.Equal(state.GetProperty("server").GetString(), vm.ServerName);
@@ -192,7 +172,7 @@ public class ConnectionTests
     [Fact]
     public async Task Main_hands_its_bypass_and_firewall_profile_to_the_service()
     {
-        await Patch("", """{"net_guard":{"ipv6_block":true,"dns_lock":"yes"}}""");
+        await State("""{"net_guard":{"ipv6_block":true,"dns_lock":"yes"}}""");
         await Service("set_desync_profile", new { bundle_json = "" });
         try
         {
@@ -206,7 +186,7 @@ public class ConnectionTests
         }
         finally
         {
-            await Patch("", """{"net_guard":null}""");
+            await State("""{"net_guard":null}""");
         }
     }
 

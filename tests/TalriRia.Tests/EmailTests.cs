@@ -9,6 +9,7 @@ using TalriRia.Services.Email;
 using TalriRia.Services.VpnApi;
 using TalriRia.ViewModels;
 using TalriRia.Views;
+using static TalriRia.Tests.StandIns;
 
 namespace TalriRia.Tests;
 
@@ -23,19 +24,10 @@ public class EmailStandInCollection;
 [Collection(nameof(EmailTests))]
 public class EmailTests
 {
-    private static readonly HttpClient Http = new();
     private static readonly VpnService Vpn = new();
-    private static string Api => (Environment.GetEnvironmentVariable("TALRIRIA_API_URL") ?? "http://127.0.0.1:18080").TrimEnd('/');
-    private static string Device => HardwareIdService.Instance.GetVendorId();
     private static ApiEmailLinkRepository Repo => new(() => Vpn.ApiClient);
     private const string Unpaid = """{"subscription":{"active":false,"expire_ts":0},"email":{"linked":false,"email":null}}""";
     private const string Paid = """{"subscription":{"active":true,"expire_ts":0},"email":{"linked":false,"email":null}}""";
-
-    private static async Task Patch(string json, string? device = null)
-    {
-        var url = Api + "/_test/state" + (device == null ? "" : "?device=" + Uri.EscapeDataString(device));
-        (await Http.PostAsync(url, new StringContent(json, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
-    }
 
     /// <summary>The code the stand-in issued for the address (it sends no mail).</summary>
     private static async Task<string> Code(string email) =>
@@ -66,7 +58,7 @@ public class EmailTests
     {
         var email = NewEmail("link");
         new AppSettingsService().SetEmailValue(KeyValueEmailPendingStore.Key, null);
-        await Patch(Paid, Device);
+        await State(Paid, Device);
         try
         {
             var vm = new MainViewModel(Vpn);
@@ -94,14 +86,14 @@ public class EmailTests
             sheet.CloseCommand.Execute(null);
             Assert.Null(vm.EmailSheet);
         }
-        finally { await Patch(Unpaid, Device); }
+        finally { await State(Unpaid, Device); }
     }
 
     [Fact]
     public async Task Change_replaces_the_linked_address()
     {
         var next = NewEmail("next");
-        await Patch($$$"""{"subscription":{"active":true,"expire_ts":0},"email":{"linked":true,"email":"{{{NewEmail("old")}}}"}}""", Device);
+        await State($$$"""{"subscription":{"active":true,"expire_ts":0},"email":{"linked":true,"email":"{{{NewEmail("old")}}}"}}""", Device);
         try
         {
             var flow = new EmailLinkFlow(EmailPurpose.Change, Repo);
@@ -113,7 +105,7 @@ public class EmailTests
             Assert.Equal(new EmailStep.Changed(next), flow.Step);
             Assert.Equal(next, (await LinkedConfig())!.Email);
         }
-        finally { await Patch(Unpaid, Device); }
+        finally { await State(Unpaid, Device); }
     }
 
     [Fact]
@@ -122,8 +114,8 @@ public class EmailTests
         var email = NewEmail("restore");
         var donor = "email-test-donor-" + Guid.NewGuid().ToString("N")[..8];
         var expire = DateTimeOffset.UtcNow.AddDays(30).ToUnixTimeSeconds();
-        await Patch($$$"""{"subscription":{"active":true,"expire_ts":{{{expire}}}},"email":{"linked":true,"email":"{{{email}}}"}}""", donor);
-        await Patch(Unpaid, Device);
+        await State($$$"""{"subscription":{"active":true,"expire_ts":{{{expire}}}},"email":{"linked":true,"email":"{{{email}}}"}}""", donor);
+        await State(Unpaid, Device);
         try
         {
             var flow = new EmailLinkFlow(EmailPurpose.Restore, Repo);
@@ -139,7 +131,7 @@ public class EmailTests
             Assert.True(main.Main?.SubActive == true || main.SubActive == true);
             Assert.Equal(email, (main.Main?.Email ?? main.Email)!.Email);
         }
-        finally { await Patch(Unpaid, Device); }
+        finally { await State(Unpaid, Device); }
     }
 
     [AvaloniaFact]
@@ -149,15 +141,15 @@ public class EmailTests
         settings.SetEmailValue(EmailAfterPayMemory.KeyLastExpireTs, null);
         settings.SetEmailValue(EmailAfterPayMemory.KeyShown, null);
         var expire = DateTimeOffset.UtcNow.AddDays(30).ToUnixTimeSeconds();
-        await Patch("""{"email":{"after_pay_prompt":true}}""");
-        await Patch($$$"""{"subscription":{"active":true,"expire_ts":{{{expire}}}},"email":{"linked":false,"email":null}}""", Device);
+        await State("""{"email":{"after_pay_prompt":true}}""");
+        await State($$$"""{"subscription":{"active":true,"expire_ts":{{{expire}}}},"email":{"linked":false,"email":null}}""", Device);
         try
         {
             var vm = new MainViewModel(Vpn);
             await vm.LoadMainData();
             Assert.Null(vm.EmailSheet);
 
-            await Patch($$$"""{"subscription":{"expire_ts":{{{expire + 2 * 86400}}}}}""", Device);
+            await State($$$"""{"subscription":{"expire_ts":{{{expire + 2 * 86400}}}}}""", Device);
             await vm.LoadMainData();
             Assert.True(vm.EmailSheet!.AfterPay);
             Assert.Equal(EmailSaveTexts.AfterPaySubtitle, EmailSheetPresenter.PlainText(vm.EmailSheet.StepSubtitleParts));
@@ -168,8 +160,8 @@ public class EmailTests
         }
         finally
         {
-            await Patch("""{"email":{"after_pay_prompt":false}}""");
-            await Patch(Unpaid, Device);
+            await State("""{"email":{"after_pay_prompt":false}}""");
+            await State(Unpaid, Device);
         }
     }
 
@@ -179,7 +171,7 @@ public class EmailTests
         var settings = new AppSettingsService();
         settings.MarkOnboardingShown();
         settings.SetEmailValue("restore_promo.seen", null);
-        await Patch(Unpaid, Device);
+        await State(Unpaid, Device);
 
         var vm = new MainViewModel(Vpn);
         await vm.LoadMainData();

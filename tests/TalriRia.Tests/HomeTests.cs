@@ -12,6 +12,7 @@ using TalriRia.ViewModels;
 using TalriRia.Views;
 using MainData = TalriRia.Services.VpnApi.MainData;
 using MainResponse = TalriRia.Services.VpnApi.MainResponse;
+using static TalriRia.Tests.StandIns;
 
 namespace TalriRia.Tests;
 
@@ -25,19 +26,8 @@ public class HomeStateCollection;
 [Collection(nameof(HomeTests))]
 public class HomeTests
 {
-    private static readonly HttpClient Http = new();
-    private static string Api => (Environment.GetEnvironmentVariable("TALRIRIA_API_URL") ?? "http://127.0.0.1:18080").TrimEnd('/');
-    private static string Device => HardwareIdService.Instance.GetVendorId();
     private const string ServerUpdatedTitle = "Сервер обновлен";
 
-    private static async Task<JsonNode> StandIn(string? patch = null, bool device = false)
-    {
-        var url = Api + "/_test/state" + (device ? "?device=" + Uri.EscapeDataString(Device) : "");
-        using var reply = patch == null ? await Http.GetAsync(url)
-            : await Http.PostAsync(url, new StringContent(patch, Encoding.UTF8, "application/json"));
-        reply.EnsureSuccessStatusCode();
-        return JsonNode.Parse(await reply.Content.ReadAsStringAsync())!;
-    }
 
     private static Window Show(MainViewModel vm)
     {
@@ -77,7 +67,7 @@ public class HomeTests
 
         await vm.LoadMainDataCommand.ExecuteAsync(null);
 
-        var state = await StandIn();
+        var state = await State();
         var global = state["global"]!;
         Assert.NotNull(state["devices"]![Device]);
         Assert.Equal(1, Shown(window, (string)global["main_title"]!));
@@ -88,7 +78,7 @@ public class HomeTests
     public async Task Info_alert_from_main_shows_once_closes_and_stays_closed_on_the_next_start()
     {
         var id = "test-" + Guid.NewGuid().ToString("N");
-        await StandIn($$$"""{"info":{"id":"{{{id}}}","type":"alert","title":"Плановые работы","message":"Ночью возможны перерывы."}}""", device: true);
+        await State($$$"""{"info":{"id":"{{{id}}}","type":"alert","title":"Плановые работы","message":"Ночью возможны перерывы."}}""", Device);
         try
         {
             var vm = new MainViewModel(new VpnService());
@@ -107,22 +97,22 @@ public class HomeTests
         }
         finally
         {
-            await StandIn("""{"info":null}""", device: true);
+            await State("""{"info":null}""", Device);
         }
     }
 
     [AvaloniaFact]
     public async Task Server_updated_notice_shows_when_main_holds_another_key_than_the_tunnel_and_closes()
     {
-        await StandIn("""{"subscription":{"active":true,"expire_ts":0}}""", device: true);
+        await State("""{"subscription":{"active":true,"expire_ts":0}}""", Device);
         var vm = new MainViewModel(new VpnService());
         var window = Show(vm);
         await vm.ToggleConnectionCommand.ExecuteAsync(null);
         Assert.True(vm.IsConnected, vm.ErrorDialogMessage);
         try
         {
-            var serial = (long)(await StandIn())["devices"]![Device]!["key_serial"]!;
-            await StandIn($$$"""{"key_serial":{{{serial + 1}}}}""", device: true);
+            var serial = (long)(await State())["devices"]![Device]!["key_serial"]!;
+            await State($$$"""{"key_serial":{{{serial + 1}}}}""", Device);
             await vm.LoadMainDataCommand.ExecuteAsync(null);
             Assert.Equal(1, Shown(window, ServerUpdatedTitle));
 
@@ -252,7 +242,7 @@ public class HomeTests
         Assert.Same(vm.LoadMainDataCommand, retry.Command);
 
         await vm.LoadMainDataCommand.ExecuteAsync(null);
-        Assert.Equal(1, Shown(window, (string)(await StandIn())["global"]!["main_title"]!));
+        Assert.Equal(1, Shown(window, (string)(await State())["global"]!["main_title"]!));
         Assert.False(retry.IsEffectivelyVisible);
     }
 }

@@ -14,6 +14,7 @@ using TalriRia.ViewModels;
 using TalriRia.Views;
 using MainResponse = TalriRia.Services.VpnApi.MainResponse;
 using MainData = TalriRia.Services.VpnApi.MainData;
+using static TalriRia.Tests.StandIns;
 
 namespace TalriRia.Tests;
 
@@ -25,13 +26,7 @@ namespace TalriRia.Tests;
 [Collection(nameof(SubscriptionTests))]
 public class PagesTests
 {
-    private static readonly HttpClient Http = new();
-    private static string Api => (Environment.GetEnvironmentVariable("TALRIRIA_API_URL") ?? "http://127.0.0.1:18080").TrimEnd('/');
-    private static string Device => HardwareIdService.Instance.GetVendorId();
-
-    private static async Task DeviceState(string patch) =>
-        (await Http.PostAsync(Api + "/_test/state?device=" + Uri.EscapeDataString(Device),
-            new StringContent(patch, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+    private static Task DeviceState(string patch) => State(patch, Device);
 
     /// <summary>A view model whose /main names a profile page (no stand-in needed).</summary>
     private static MainViewModel WithProfilePage(string link = "https://pages.test/profile")

@@ -11,21 +11,14 @@ using TalriRia.Models;
 using TalriRia.Services;
 using TalriRia.ViewModels;
 using TalriRia.Views;
+using static TalriRia.Tests.StandIns;
 
 namespace TalriRia.Tests;
 
 /// <summary>The routing tab: modes, sites and services, the routing data sync, the service check (jobs 24–26, 28).</summary>
 public class RoutingTests
 {
-    private static readonly HttpClient Http = new();
-    private static string Api => (Environment.GetEnvironmentVariable("TALRIRIA_API_URL") ?? "http://127.0.0.1:18080").TrimEnd('/');
     private static string AppData => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TalriRia");
-
-    private static async Task StandIn(string patch)
-    {
-        using var reply = await Http.PostAsync(Api + "/_test/state", new StringContent(patch, Encoding.UTF8, "application/json"));
-        reply.EnsureSuccessStatusCode();
-    }
 
     /// <summary>The routing the VPN service stand-in holds, once it shows <paramref name="mode"/> (or after 5 s).</summary>
     private static async Task<JsonNode> ServiceRouting(string mode)
@@ -117,7 +110,7 @@ public class RoutingTests
             stopped = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
         }
-        await StandIn($$$"""
+        await State($$$"""
             {"service_check":{"enabled":true,"items":[
               {"id":"youtube","title":"YouTube","url":"{tls}/generate_204","group":"Зарубежные"},
               {"id":"telegram","title":"Telegram","url":"{tls}/generate_204","group":"Зарубежные"},
@@ -208,14 +201,14 @@ public class RoutingTests
         var kept = new GeoDataService().GetCIDRs();
         try
         {
-            await StandIn("""{"geoip":{"count":10}}""");
+            await State("""{"geoip":{"count":10}}""");
             var geo = new GeoDataService(api);
             Assert.True(await geo.SyncIfVersionChangedAsync("test-" + Guid.NewGuid().ToString("N"), settings));
             Assert.Equal(kept, geo.GetCIDRs());
         }
         finally
         {
-            await StandIn("""{"geoip":{"count":1200}}""");
+            await State("""{"geoip":{"count":1200}}""");
         }
 
         File.Delete(Path.Combine(AppData, "net_cache.dat"));

@@ -13,6 +13,7 @@ using TalriRia.Services.Avatar;
 using TalriRia.Services.Email;
 using TalriRia.ViewModels;
 using TalriRia.Views;
+using static TalriRia.Tests.StandIns;
 
 namespace TalriRia.Tests;
 
@@ -24,26 +25,8 @@ public class SettingsStandInCollection;
 [Collection(nameof(SettingsTests))]
 public class SettingsTests
 {
-    private static readonly HttpClient Http = new()
-    {
-        BaseAddress = new Uri(Environment.GetEnvironmentVariable("TALRIRIA_API_URL") ?? "http://127.0.0.1:18080")
-    };
-
-    private static string Device => HardwareIdService.Instance.GetVendorId();
-
-    /// <summary>This device's main.always_on / main.update_check_row in the backend stand-in.</summary>
-    private static async Task Server(string json) =>
-        (await Http.PostAsync("/_test/state?device=" + Device, new StringContent(json, Encoding.UTF8))).EnsureSuccessStatusCode();
-
     /// <summary>What the VPN service stand-in was last told about always-on.</summary>
-    private static async Task<string> ServiceAlwaysOn()
-    {
-        using var pipe = new NamedPipeClientStream(".", new VpnService().PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
-        await pipe.ConnectAsync(2000);
-        var request = Encoding.UTF8.GetBytes("""{"command":"state","data":{}}""" + "\n");
-        var reply = await IpcJsonExchange.ExchangeAsync<JsonElement>(pipe, request, new JsonSerializerOptions(), () => { }, default);
-        return reply.GetProperty("data").GetProperty("alwaysOn").GetRawText();
-    }
+    private static async Task<string> ServiceAlwaysOn() => (await Service("state")).GetProperty("alwaysOn").GetRawText();
 
     private static async Task Until(Func<Task<bool>> done)
     {
@@ -88,7 +71,7 @@ public class SettingsTests
     {
         try
         {
-            await Server("""{"always_on":{"enabled":true,"sub_guard":true,"dead_after_s":300}}""");
+            await State("""{"always_on":{"enabled":true,"sub_guard":true,"dead_after_s":300}}""", Device);
             var vm = new MainViewModel(new VpnService());
             await vm.LoadMainData();
             vm.IsAlwaysOnVpnEnabled = true;
@@ -98,7 +81,7 @@ public class SettingsTests
             await next.LoadMainData();
             Assert.True(next.IsAlwaysOnVpnEnabled);
 
-            await Server("""{"always_on":false}""");
+            await State("""{"always_on":false}""", Device);
             await next.LoadMainData();
             Assert.False(next.IsAlwaysOnAllowed);
             next.IsAlwaysOnVpnEnabled = true;
@@ -107,7 +90,7 @@ public class SettingsTests
         }
         finally
         {
-            await Server("""{"always_on":null}""");
+            await State("""{"always_on":null}""", Device);
             new AppSettingsService().SetAlwaysOnVpnEnabled(false);
         }
     }
@@ -159,17 +142,17 @@ public class SettingsTests
         try
         {
             var vm = new MainViewModel(new VpnService());
-            await Server("""{"update_check_row":false}""");
+            await State("""{"update_check_row":false}""", Device);
             await vm.LoadMainData();
             Assert.False(vm.IsUpdateCheckRowVisible);
 
-            await Server("""{"update_check_row":true}""");
+            await State("""{"update_check_row":true}""", Device);
             await vm.LoadMainData();
             Assert.True(vm.IsUpdateCheckRowVisible);
             await vm.CheckForUpdatesCommand.ExecuteAsync(null);
             Assert.Equal(Services.Update.UpdateCheckTexts.Latest, vm.UpdateCheckStatus);
         }
-        finally { await Server("""{"update_check_row":null}"""); }
+        finally { await State("""{"update_check_row":null}""", Device); }
     }
 
     // ---- AlwaysOnGate and AlwaysOnSubGuard ----

@@ -8,6 +8,7 @@ using TalriRia.Services;
 using TalriRia.Services.VpnApi;
 using TalriRia.ViewModels;
 using static TalriRia.Services.RenewalNudgeRule;
+using static TalriRia.Tests.StandIns;
 
 namespace TalriRia.Tests;
 
@@ -19,32 +20,19 @@ public class StandInStateCollection;
 [Collection(nameof(SubscriptionTests))]
 public class SubscriptionTests
 {
-    private static readonly HttpClient Http = new();
-    private static string Api => (Environment.GetEnvironmentVariable("TALRIRIA_API_URL") ?? "http://127.0.0.1:18080").TrimEnd('/');
-    private static string Device => HardwareIdService.Instance.GetVendorId();
     private static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-
-    private static async Task<JsonNode> StandIn(string? patch = null, bool device = false)
-    {
-        var url = Api + "/_test/state" + (device ? "?device=" + Uri.EscapeDataString(Device) : "");
-        using var reply = patch == null ? await Http.GetAsync(url)
-            : await Http.PostAsync(url, new StringContent(patch, Encoding.UTF8, "application/json"));
-        reply.EnsureSuccessStatusCode();
-        return JsonNode.Parse(await reply.Content.ReadAsStringAsync())!;
-    }
 
     /// <summary>Also forgets an earlier test's payment attempt, which the next /main would judge.</summary>
     private static Task Unpaid()
     {
         new AppSettingsService().SetPaymentSnapshot(null);
-        return StandIn("""{"subscription":{"active":false,"expire_ts":0,"auto_renew":false}}""", device: true);
+        return State("""{"subscription":{"active":false,"expire_ts":0,"auto_renew":false}}""", Device);
     }
 
     private static Task Subscribed(long expireTs, bool autoRenew)
     {
         new AppSettingsService().SetPaymentSnapshot(null);
-        return StandIn($$$"""{"subscription":{"active":true,"expire_ts":{{{expireTs}}},"auto_renew":{{{(autoRenew ? "true" : "false")}}},"plan":"yearly"}}""",
-            device: true);
+        return State($$$"""{"subscription":{"active":true,"expire_ts":{{{expireTs}}},"auto_renew":{{{(autoRenew ? "true" : "false")}}},"plan":"yearly"}}""", Device);
     }
 
     /// <summary>Home's main button in the buy state, a plan, the offer ticked, Pay and the auto-renewal consent.</summary>
@@ -73,7 +61,7 @@ public class SubscriptionTests
 
         Assert.StartsWith(Api + "/pay/", vm.PaymentUrl);
         var id = vm.PaymentUrl![(Api + "/pay/").Length..];
-        Assert.Equal("yearly", (string?)(await StandIn())["payments"]![id]!["plan"]);
+        Assert.Equal("yearly", (string?)(await State())["payments"]![id]!["plan"]);
     }
 
     [AvaloniaFact]
@@ -90,7 +78,7 @@ public class SubscriptionTests
         await vm.HandleDismissUri("dismiss://payment");
         Assert.Null(vm.PaymentUrl);
         Assert.False(vm.IsSubscriptionPageVisible);
-        Assert.False((bool)(await StandIn())["devices"]![Device]!["subscription"]!["active"]!);
+        Assert.False((bool)(await State())["devices"]![Device]!["subscription"]!["active"]!);
     }
 
     [AvaloniaFact]
@@ -101,7 +89,7 @@ public class SubscriptionTests
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        await StandIn($$"""{"pay_base":"http://127.0.0.1:{{port}}"}""");
+        await State($$"""{"pay_base":"http://127.0.0.1:{{port}}"}""");
         try
         {
             var vm = await PayFor("monthly");
@@ -125,7 +113,7 @@ public class SubscriptionTests
         }
         finally
         {
-            await StandIn("""{"pay_base":null}""");
+            await State("""{"pay_base":null}""");
         }
     }
 
@@ -149,7 +137,7 @@ public class SubscriptionTests
             Assert.False(vm.IsSubAutoRenewOn);
             Assert.False(vm.CanCancelSubscription);
             Assert.Equal(SubTexts.CancelDone, vm.SubNote);
-            Assert.False((bool)(await StandIn())["devices"]![Device]!["subscription"]!["auto_renew"]!);
+            Assert.False((bool)(await State())["devices"]![Device]!["subscription"]!["auto_renew"]!);
         }
         finally
         {
@@ -162,7 +150,7 @@ public class SubscriptionTests
     {
         new AppSettingsService().SetRenewalNudgeState(0, 0, 0, 0, 0);
         await Subscribed(Now + 2 * 86_400 - 600, autoRenew: false);
-        await StandIn("""{"renewal_nudges":{"variants":{"default":{"toast_pre":false}}}}""");
+        await State("""{"renewal_nudges":{"variants":{"default":{"toast_pre":false}}}}""");
         try
         {
             var vm = new MainViewModel(new VpnService());
@@ -175,7 +163,7 @@ public class SubscriptionTests
         }
         finally
         {
-            await StandIn("""{"renewal_nudges":null}""");
+            await State("""{"renewal_nudges":null}""");
             await Unpaid();
         }
     }

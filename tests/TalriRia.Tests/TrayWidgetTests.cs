@@ -13,6 +13,7 @@ using Avalonia.VisualTree;
 using TalriRia.Services;
 using TalriRia.ViewModels;
 using TalriRia.Views;
+using static TalriRia.Tests.StandIns;
 
 namespace TalriRia.Tests;
 
@@ -24,32 +25,12 @@ public class TrayWidgetCollection;
 [Collection(nameof(TrayWidgetTests))]
 public class TrayWidgetTests
 {
-    private static readonly HttpClient Http = new()
-    {
-        BaseAddress = new Uri(Environment.GetEnvironmentVariable("TALRIRIA_API_URL") ?? "http://127.0.0.1:18080")
-    };
-
-    private static string Device => HardwareIdService.Instance.GetVendorId();
-
-    private static async Task StandIn(string json) =>
-        (await Http.PostAsync("/_test/state?device=" + Device, new StringContent(json, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
-
-    /// <summary>One command to the VPN service stand-in; returns its reply's data.</summary>
-    private static async Task<JsonElement> Service(string command)
-    {
-        using var pipe = new NamedPipeClientStream(".", new VpnService().PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
-        await pipe.ConnectAsync(2000);
-        var request = JsonSerializer.SerializeToUtf8Bytes(new { command, data = new { } }).Append((byte)'\n').ToArray();
-        var reply = await IpcJsonExchange.ExchangeAsync<JsonElement>(pipe, request, new JsonSerializerOptions(), () => { }, default);
-        return reply.GetProperty("data");
-    }
-
     private static async Task<bool> ServiceConnected() => (await Service("state")).GetProperty("connected").GetBoolean();
 
     /// <summary>A paid device with the service off, as the program sees it at start.</summary>
     private static async Task<MainViewModel> Paid()
     {
-        await StandIn("""{"subscription":{"active":true}}""");
+        await State("""{"subscription":{"active":true}}""", Device);
         await Service("disconnect");
         return new MainViewModel(new VpnService());
     }
@@ -305,7 +286,7 @@ public class TrayWidgetTests
     public async Task Urgent_info_alert_turns_the_tray_status_icon_red_until_it_is_closed()
     {
         var id = "test-" + Guid.NewGuid().ToString("N");
-        await StandIn($$$"""{"info":{"id":"{{{id}}}","type":"alert","title":"Срочно","message":"Проверка значка."}}""");
+        await State($$$"""{"info":{"id":"{{{id}}}","type":"alert","title":"Срочно","message":"Проверка значка."}}""", Device);
         try
         {
             var vm = new MainViewModel(new VpnService());
@@ -325,7 +306,7 @@ public class TrayWidgetTests
         }
         finally
         {
-            await StandIn("""{"info":null}""");
+            await State("""{"info":null}""", Device);
         }
     }
 

@@ -10,6 +10,7 @@ using TalriRia.Services.VpnApi;
 using TalriRia.ViewModels;
 using TalriRia.Views;
 using UpdateError = TalriRia.Services.Update.MsiUpdaterService.UpdateError;
+using static TalriRia.Tests.StandIns;
 
 namespace TalriRia.Tests;
 
@@ -22,8 +23,6 @@ public class UpdateStateCollection;
 [Collection(nameof(UpdateTests))]
 public class UpdateTests : IAsyncLifetime
 {
-    private static readonly HttpClient Http = new();
-    private static string Api => (Environment.GetEnvironmentVariable("TALRIRIA_API_URL") ?? "http://127.0.0.1:18080").TrimEnd('/');
 
     private static async Task<JsonNode> Post(string path, string body)
     {
