@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 
@@ -14,25 +15,6 @@ public partial class MainWindow
 {
     private Control BuildMessageDialog()
     {
-        var overlay = new Panel();
-        overlay.Bind(IsVisibleProperty, new Binding("IsMessageDialogVisible"));
-
-        var scrim = new Border();
-        scrim.Bind(Border.BackgroundProperty, scrim.GetResourceObservable("BgOverlay"));
-        overlay.Children.Add(scrim);
-
-        var card = new Border
-        {
-            Margin = new Thickness(32),
-            VerticalAlignment = VerticalAlignment.Center,
-            CornerRadius = new CornerRadius(18),
-            Padding = new Thickness(20)
-        };
-        card.Classes.Add("dlgCard");
-        card.Bind(Border.BackgroundProperty, card.GetResourceObservable("DialogBg"));
-        card.PointerPressed += OnDialogClick;
-        overlay.Children.Add(card);
-
         var title = new TextBlock { FontSize = 17, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
         title.Bind(TextBlock.TextProperty, new Binding("MessageDialogTitle"));
         title.Bind(TextBlock.ForegroundProperty, title.GetResourceObservable("TextPrimary"));
@@ -45,7 +27,32 @@ public partial class MainWindow
         ok.Classes.Add("macPrimary");
         ok.Bind(Button.CommandProperty, new Binding("DismissMessageCommand"));
 
-        card.Child = new StackPanel { Spacing = 10, Children = { title, message, ok } };
+        return DialogOverlay("IsMessageDialogVisible", new StackPanel { Spacing = 10, Children = { title, message, ok } });
+    }
+
+    /// <summary>A centred dialog card over the scrim, shown while the view model's <paramref name="visibleWhen"/> is true.</summary>
+    private Panel DialogOverlay(string visibleWhen, Control content, EventHandler<PointerPressedEventArgs>? scrimPressed = null)
+    {
+        var overlay = new Panel();
+        overlay.Bind(IsVisibleProperty, new Binding(visibleWhen));
+
+        var scrim = new Border();
+        scrim.Bind(Border.BackgroundProperty, scrim.GetResourceObservable("BgOverlay"));
+        if (scrimPressed != null) scrim.PointerPressed += scrimPressed;
+        overlay.Children.Add(scrim);
+
+        var card = new Border
+        {
+            Margin = new Thickness(32),
+            VerticalAlignment = VerticalAlignment.Center,
+            CornerRadius = new CornerRadius(18),
+            Padding = new Thickness(20),
+            Child = content
+        };
+        card.Classes.Add("dlgCard");
+        card.Bind(Border.BackgroundProperty, card.GetResourceObservable("DialogBg"));
+        card.PointerPressed += OnDialogClick;
+        overlay.Children.Add(card);
         return overlay;
     }
 }

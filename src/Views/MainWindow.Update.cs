@@ -24,26 +24,6 @@ public partial class MainWindow
 
     private Control BuildUpdateDialog()
     {
-        var overlay = new Panel();
-        overlay.Bind(IsVisibleProperty, new Binding("IsUpdateDialogVisible"));
-
-        var scrim = new Border();
-        scrim.Bind(Border.BackgroundProperty, scrim.GetResourceObservable("BgOverlay"));
-        scrim.PointerPressed += OnOverlayClick;
-        overlay.Children.Add(scrim);
-
-        var card = new Border
-        {
-            Margin = new Thickness(32),
-            VerticalAlignment = VerticalAlignment.Center,
-            CornerRadius = new CornerRadius(18),
-            Padding = new Thickness(20)
-        };
-        card.Classes.Add("dlgCard");
-        card.Bind(Border.BackgroundProperty, card.GetResourceObservable("DialogBg"));
-        card.PointerPressed += OnDialogClick;
-        overlay.Children.Add(card);
-
         TextBlock Text(string path, double size, string brush)
         {
             var text = new TextBlock { FontSize = size, TextWrapping = TextWrapping.Wrap };
@@ -85,7 +65,7 @@ public partial class MainWindow
         var buttons = new StackPanel { Spacing = 8, Children = { update, later } };
         buttons.Bind(IsVisibleProperty, new Binding("!AlertUpdate.IsDownloading"));
 
-        card.Child = new StackPanel { Spacing = 10, Children = { head, message, progress, error, buttons } };
-        return overlay;
+        return DialogOverlay("IsUpdateDialogVisible",
+            new StackPanel { Spacing = 10, Children = { head, message, progress, error, buttons } }, OnOverlayClick);
     }
 }
