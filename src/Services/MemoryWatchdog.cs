@@ -98,15 +98,19 @@ public static class MemoryWatchdog
             }
             long total = (sample.AppWsMb ?? 0) + (sample.WebViewWsMb ?? 0);
             bool firedThreshold = false;
-            int i = LevelDue(total, _maxLevelSent, ui.PaymentOpen);
-            if (i >= 0)
+            for (int i = Levels.Length - 1; i >= 0; i--)
             {
-                _maxLevelSent = i + 1;
-                _history.RecordThresholdReport(Levels[i].Item3);
-                ReportSnapshot("mem_high", 1, Levels[i].Item3,
-                    $"total={total}MB app={Number(sample.AppWsMb)}MB wv={Number(webview.WorkingSetMb)}MB×{Number(webview.Count)} up={sample.UptimeSeconds / 3600}h",
-                    sample, gc, Levels[i].Item2);
-                firedThreshold = true;
+                if (total >= Levels[i].Item1 && _maxLevelSent <= i)
+                {
+                    if (i == 0 && ui.PaymentOpen) break; // payment-window 800MB noise; dedup state intact
+                    _maxLevelSent = i + 1;
+                    _history.RecordThresholdReport(Levels[i].Item3);
+                    ReportSnapshot("mem_high", 1, Levels[i].Item3,
+                        $"total={total}MB app={Number(sample.AppWsMb)}MB wv={Number(webview.WorkingSetMb)}MB×{Number(webview.Count)} up={sample.UptimeSeconds / 3600}h",
+                        sample, gc, Levels[i].Item2);
+                    firedThreshold = true;
+                    break;
+                }
             }
             if (!firedThreshold && _history.TryTakeHighRepeat())
             {
@@ -123,16 +127,6 @@ public static class MemoryWatchdog
         }
         catch { }
         finally { Volatile.Write(ref _tickRunning, 0); }
-    }
-
-    /// <summary>Index into Levels of the threshold to report: the highest one reached and not yet
-    /// sent, or -1. The 800 MB level is held back while the payment page is open.</summary>
-    internal static int LevelDue(long totalMb, int maxLevelSent, bool paymentOpen)
-    {
-        for (int i = Levels.Length - 1; i >= 0; i--)
-            if (totalMb >= Levels[i].Item1 && maxLevelSent <= i)
-                return i == 0 && paymentOpen ? -1 : i; // payment-window 800MB noise; dedup state intact
-        return -1;
     }
 
     private static void ReportSnapshot(

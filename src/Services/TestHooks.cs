@@ -28,17 +28,6 @@ namespace TalriRia.Services
         public static readonly string MockUpdateType = "default";
         public static readonly string MockUpdateMode = "normal";
 
-        /// <summary>
-        /// The one exception to the https-only msi_url: a local backend stand-in. Http passes only for a
-        /// loopback host that is the very address TALRIRIA_API_URL (the program's test backend override)
-        /// names, itself http on loopback. Every other host still needs https.
-        /// </summary>
-        public static bool IsLocalStandInHttp(Uri uri) =>
-            uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback
-            && Uri.TryCreate(Environment.GetEnvironmentVariable("TALRIRIA_API_URL"), UriKind.Absolute, out var api)
-            && api.Scheme == Uri.UriSchemeHttp && api.IsLoopback
-            && string.Equals(api.Authority, uri.Authority, StringComparison.OrdinalIgnoreCase);
-
         /// <summary>Build a synthetic UpdateResponse used when MockUpdate is on.</summary>
         public static CheckAppVersionResponse BuildMockUpdateResponse() => new()
         {

@@ -1,3 +1,4 @@
+// Stand-in for the backend HTTP API: the program's endpoints, checked and answered from the stand-in's state.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -35,6 +36,10 @@ public sealed class Api(State state, Crypto crypto)
         return ms.ToArray();
     }
 
+    /// <summary>The program sends the signature under a header name it keeps hidden: any header whose value is it.</summary>
+    private static bool SignedWith(HttpContext ctx, string hex) =>
+        ctx.Request.Headers.Any(header => Crypto.SameHex(hex, header.Value.ToString()));
+
     /// <summary>
     /// Signature = hex HMAC-SHA256(key.N, raw body + X-Timestamp + X-Nonce); the timestamp within
     /// ±5 min and the nonce unused; the id field opens with AES key.M. Otherwise a refusal.
@@ -42,11 +47,11 @@ public sealed class Api(State state, Crypto crypto)
     private (Req?, IResult?) Verify(HttpContext ctx, byte[] body, int hmacKey, int aesKey, string idField)
     {
         var h = ctx.Request.Headers;
-        string ts = h["X-Timestamp"].ToString(), nonce = h["X-Nonce"].ToString(), sig = h["X-HMAC-Signature"].ToString();
-        if (ts.Length == 0 || nonce.Length == 0 || sig.Length == 0)
-            return (null, Refuse(401, "Ошибка подписи", "Нет подписи, времени или nonce запроса"));
+        string ts = h["X-Timestamp"].ToString(), nonce = h["X-Nonce"].ToString();
+        if (ts.Length == 0 || nonce.Length == 0)
+            return (null, Refuse(401, "Ошибка подписи", "Нет времени или nonce запроса"));
         var signed = body.Concat(Encoding.UTF8.GetBytes(ts + nonce)).ToArray();
-        if (!Crypto.SameHex(crypto.HmacHex(hmacKey, signed), sig))
+        if (!SignedWith(ctx, crypto.HmacHex(hmacKey, signed)))
             return (null, Refuse(401, "Ошибка подписи", "Подпись запроса не прошла проверку"));
         if (!long.TryParse(ts, out var t) || Math.Abs(Now - t) > ClockWindowSec)
             return (null, Refuse(401, "Ошибка времени", "Время запроса расходится с сервером больше чем на 5 минут"));
@@ -101,7 +106,6 @@ public sealed class Api(State state, Crypto crypto)
                 "avatar_get" => J(AvatarReply(dev, withImage: true)),
                 _ => AvatarDelete(dev),
             };
-            state.Save();
             Log(name, req.Device, "ok");
             return result;
         }
@@ -394,7 +398,7 @@ public sealed class Api(State state, Crypto crypto)
     public async Task<IResult> Support(HttpContext ctx)
     {
         var body = await ReadBody(ctx);
-        if (!Crypto.SameHex(crypto.HmacHex(3, crypto.Str(3)), ctx.Request.Headers["X-HMAC-Signature"].ToString()))
+        if (!SignedWith(ctx, crypto.HmacHex(3, crypto.Str(3))))
         { Log("support", null, "refused"); return Refuse(401, "Ошибка подписи", "Подпись поддержки не прошла проверку"); }
         JsonObject? json;
         try { json = JsonNode.Parse(body) as JsonObject; } catch { json = null; }
@@ -411,7 +415,6 @@ public sealed class Api(State state, Crypto crypto)
             var answer = $"Поддержка (тестовый стенд): получили ваше сообщение №{n} «{shortText}» ({text.Length} симв.).";
             Append(chat, new JsonObject { ["from"] = "user", ["text"] = text, ["ts"] = Now }, 500);
             Append(chat, new JsonObject { ["from"] = "support", ["text"] = answer, ["ts"] = Now }, 500);
-            state.Save();
             Log("support", device, "ok");
             return J(new JsonObject { ["response"] = answer });
         }
@@ -433,7 +436,6 @@ public sealed class Api(State state, Crypto crypto)
                 ["price"] = S(plan["price_current"]), ["created_at"] = Now, ["views"] = 0 };
             state.Map("payments")[id] = payment;
             Append((JsonArray)(state.Device(req.Device)["payments"] ??= new JsonArray()), id, 100);
-            state.Save();
             Log("papi", req.Device, "payment " + id);
             // global.pay_base moves the payment pages elsewhere (e.g. to a host that does not answer).
             var payBase = S(state.Global["pay_base"]) is { Length: > 0 } b ? b.TrimEnd('/') : req.Base;
@@ -447,7 +449,6 @@ public sealed class Api(State state, Crypto crypto)
         {
             if (state.Map("payments")[id] is not JsonObject p) return Results.NotFound();
             p["views"] = L(p["views"]) + 1;
-            state.Save();
             return Html($"Оплата {Esc(S(p["name"]))}",
                 $"<p>Тариф: {Esc(S(p["name"]))} — {Esc(S(p["price"]))}</p><p>Заказ {Esc(id)}.</p>" +
                 "<p>Это тестовый стенд: оплата не проводится, подписка не меняется.</p>");
@@ -485,7 +486,6 @@ public sealed class Api(State state, Crypto crypto)
         {
             if (state.Global["pages"]?[name] is not JsonObject page) return Results.NotFound();
             page["views"] = L(page["views"]) + 1;
-            state.Save();
             var buttons = (page["buttons"] as JsonArray)?.OfType<JsonObject>().Select(b =>
                 $"<p><a href=\"dismiss://close2{(S(b["open"]) is { } open ? "?open=" + Uri.EscapeDataString(open) : "")}\">{Esc(S(b["text"]))}</a></p>");
             return Html(Esc(S(page["title"])), $"<p>{Esc(S(page["text"]))}</p>" + string.Concat(buttons ?? []));

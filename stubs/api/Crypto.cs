@@ -1,3 +1,4 @@
+// Stand-in for the backend HTTP API: its TEST keys and strings, and the signature and vendor-id checks made with them.
 using System.Security.Cryptography;
 using System.Text;
 

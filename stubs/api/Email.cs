@@ -1,3 +1,4 @@
+// Stand-in for the backend HTTP API: its e-mail link, change and restore (no mail is sent).
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using static TalriRia.StubApi.State;

@@ -3,7 +3,7 @@
 // service check's probes), checks request signatures and opens
 // the encrypted vendor ids with the TEST keys of stubs/test-keys.conf (env SYTARO_CONFIG
 // overrides; the sytaro stand-in reads the same file), keeps per-device state and answers from it.
-// Run: dotnet run --project stubs/api [-- --urls http://127.0.0.1:18080] [--state-file path]
+// Run: dotnet run --project stubs/api [-- --urls http://127.0.0.1:18080]
 // Test/admin API under /_test/ (see the routes below). No real payments, mail or VPN servers.
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -22,10 +22,10 @@ builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 
 var crypto = Crypto.Load(builder.Configuration["keys"]);
-var state = new State(builder.Configuration["state-file"]);
+var state = new State();
 var api = new Api(state, crypto) { TlsBase = () => app.Urls.FirstOrDefault(u => u.StartsWith("https://")) };
 var prefix = crypto.Str(1) is { Length: > 0 } p ? p : "/api/";
-Console.WriteLine($"[stub-api] keys: {crypto.Source}; API prefix {prefix}; state file: {builder.Configuration["state-file"] ?? "(none)"}");
+Console.WriteLine($"[stub-api] keys: {crypto.Source}; API prefix {prefix}");
 
 // The program's calls.
 app.MapPost(prefix + "support", (Delegate)((HttpContext ctx) => api.Support(ctx)));
@@ -66,11 +66,9 @@ app.MapPost("/_test/state", async (HttpContext ctx) =>
                 result[id] = state.Devices[id]!.DeepClone();
             }
         }
-        state.Save();
         return Api.J(result);
     }
 });
-app.MapPost("/_test/reset", () => { lock (state.Lock) { state.Reset(); state.Save(); return Api.J(state.Root); } });
 app.MapGet("/_test/email-code", (string email) =>
 {
     lock (state.Lock)
@@ -157,7 +155,6 @@ async Task<IResult> SentryIn(HttpContext ctx, int project, string kind)
         State.Append(state.List("sentry"), new JsonObject { ["received_at"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
             ["project"] = project, ["kind"] = kind, ["auth"] = ctx.Request.Headers["X-Sentry-Auth"].ToString(),
             ["header"] = header?.DeepClone(), ["items"] = items }, 500);
-        state.Save();
     }
     Console.WriteLine($"[{DateTime.Now:HH:mm:ss}] sentry {kind} {items.Count} item(s)");
     return Api.J(new JsonObject { ["id"] = id });

@@ -1,3 +1,4 @@
+// Stand-in for the backend HTTP API: what it knows, kept in memory as one JSON tree.
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -7,7 +8,7 @@ namespace TalriRia.StubApi;
 /// <summary>
 /// All the stand-in knows, as one JSON tree: "global" settings, "devices" by vendor id, and what
 /// clients sent (client_logs, net_probe, desync_stats, sentry, email_codes, restore_tokens).
-/// Callers hold <see cref="Lock"/> while they read or change it; optionally saved to a file.
+/// Callers hold <see cref="Lock"/> while they read or change it.
 /// </summary>
 public sealed class State
 {
@@ -18,25 +19,14 @@ public sealed class State
     };
 
     public readonly object Lock = new();
-    private readonly string? _file;
-    public JsonObject Root { get; private set; }
-
-    public State(string? file)
-    {
-        _file = file;
-        Root = Defaults();
-        if (_file != null && File.Exists(_file))
-            Merge(Root, JsonNode.Parse(File.ReadAllText(_file)));
-    }
+    public JsonObject Root { get; } = Defaults();
 
     public JsonObject Global => (JsonObject)Root["global"]!;
     public JsonObject Devices => (JsonObject)Root["devices"]!;
     public JsonArray List(string name) => Root[name] as JsonArray ?? (JsonArray)(Root[name] = new JsonArray());
     public JsonObject Map(string name) => Root[name] as JsonObject ?? (JsonObject)(Root[name] = new JsonObject());
 
-    public void Reset() => Root = Defaults();
-
-    /// <summary>The device's record; a new one starts from global.device_defaults.</summary>
+    /// <summary>The device's record; a new one starts unpaid.</summary>
     public JsonObject Device(string id)
     {
         if (Devices[id] is JsonObject d) return d;
@@ -47,7 +37,6 @@ public sealed class State
             ["email"] = new JsonObject { ["linked"] = false, ["email"] = null },
             ["avatar"] = null, ["support"] = new JsonArray(), ["payments"] = new JsonArray()
         };
-        Merge(d, Global["device_defaults"]?.DeepClone());
         Devices[id] = d;
         Root["last_device"] = id;
         return d;
@@ -70,14 +59,6 @@ public sealed class State
             else if (value is JsonObject vo && target[key] is JsonObject to) Merge(to, vo);
             else target[key] = value.DeepClone();
         }
-    }
-
-    public void Save()
-    {
-        if (_file == null) return;
-        var tmp = _file + ".tmp";
-        File.WriteAllText(tmp, Root.ToJsonString(Json));
-        File.Move(tmp, _file, true);
     }
 
     public static bool B(JsonNode? n, bool def = false) => n is JsonValue v
@@ -164,8 +145,7 @@ public sealed class State
                     ("Написать в поддержку", "support"), ("Выбрать тариф", "paywall"), ("Закрыть", null)),
                 ["profile"] = ServerPage("Профиль", "Тестовая страница профиля со стенда.",
                     ("Написать в поддержку", "support"), ("Закрыть", null))
-            },
-            ["device_defaults"] = new JsonObject()
+            }
         },
         ["devices"] = new JsonObject(),
         ["last_device"] = null

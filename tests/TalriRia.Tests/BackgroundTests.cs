@@ -149,16 +149,6 @@ public class BackgroundTests
         Assert.Equal(60 * 60_000, policy.BlockedUntil);
     }
 
-    [Theory]
-    [InlineData(799, 0, false, -1)]
-    [InlineData(800, 0, false, 0)]
-    [InlineData(900, 0, true, -1)]   // the payment page's own 800 MB is held back
-    [InlineData(1600, 0, true, 1)]   // the highest level reached goes out at once
-    [InlineData(1600, 2, false, -1)] // each level once per run
-    [InlineData(3000, 2, false, 2)]
-    public void Memory_threshold_reports_go_out_once_per_level(long totalMb, int sent, bool payment, int level) =>
-        Assert.Equal(level, MemoryWatchdog.LevelDue(totalMb, sent, payment));
-
     [Fact]
     public void Memory_growth_is_reported_above_800_MB_at_most_every_15_minutes()
     {

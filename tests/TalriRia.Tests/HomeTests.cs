@@ -62,16 +62,14 @@ public class HomeTests
     [AvaloniaFact]
     public async Task Home_shows_the_card_of_the_stand_ins_main_answer_for_this_device()
     {
+        await State("""{"subscription":{"active":false}}""", Device);
         var vm = new MainViewModel(new VpnService());
         var window = Show(vm);
 
         await vm.LoadMainDataCommand.ExecuteAsync(null);
 
-        var state = await State();
-        var global = state["global"]!;
-        Assert.NotNull(state["devices"]![Device]);
-        Assert.Equal(1, Shown(window, (string)global["main_title"]!));
-        Assert.Equal(1, Shown(window, (string)global[vm.IsSubscriptionActive ? "main_text_paid" : "main_text_unpaid"]!));
+        Assert.Equal(1, Shown(window, "TalriRia (тестовый стенд)"));
+        Assert.Equal(1, Shown(window, "Подписка не оформлена. Выберите тариф, чтобы подключиться."));
     }
 
     [AvaloniaFact]

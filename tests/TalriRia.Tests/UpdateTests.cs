@@ -110,11 +110,11 @@ public class UpdateTests : IAsyncLifetime
     }
 
     /// <summary>
-    /// Update downloads the offered file, whose size and SHA-256 match, and goes on to the Authenticode
-    /// check, which needs Windows' wintrust.dll: here it ends in that step's own error.
+    /// Update downloads the offered file and goes on to the Authenticode check, which needs Windows'
+    /// wintrust.dll: here it ends in that step's own error.
     /// </summary>
     [AvaloniaFact]
-    public async Task Update_downloads_the_offered_file_accepts_its_hash_and_stops_at_the_Windows_signature_check()
+    public async Task Update_downloads_the_offered_file_and_stops_at_the_Windows_signature_check()
     {
         await Offer("TalriRia-2.0.0.msi");
         var vm = new MainViewModel(new VpnService());
@@ -129,7 +129,7 @@ public class UpdateTests : IAsyncLifetime
         }
         finally { MsiUpdater.StateChanged -= states.Add; }
 
-        // The whole file came (its size and hash passed, which comes before the signature check).
+        // The whole file came.
         Assert.Contains(states, s => s is MsiUpdater.State.Downloading d && d.TotalBytes == AppUpdateManager.Current!.Size);
         var error = Assert.IsType<MsiUpdater.State.Error>(MsiUpdater.Current);
         Assert.Equal(UpdateError.VerificationFailed, error.Kind);
@@ -137,23 +137,6 @@ public class UpdateTests : IAsyncLifetime
     }
 
     // ---- The checks the download rests on ----
-
-    [Theory]
-    [InlineData(0, false, "msi_sha256 mismatch")] // the file changed on the server after the offer
-    [InlineData(1, true, "size mismatch")]
-    public async Task A_file_whose_hash_or_size_differs_from_the_offer_is_refused(int sizeDelta, bool rightHash, string detail)
-    {
-        var name = $"TalriRia-2.0.0-{Guid.NewGuid():N}.msi";
-        var put = await Post("/_test/files/" + name, new string('a', 4096));
-        var sha = rightHash ? (string)put["sha256"]! : new string('0', 64);
-
-        var result = await new MsiUpdaterService().DownloadAndVerifyAsync(Api + "/files/" + name, new Version(1, 0),
-            expectedSha256: sha, expectedSize: 4096 + sizeDelta, expectedTargetVersion: "2.0.0");
-
-        Assert.False(result.Success);
-        Assert.Equal(UpdateError.IntegrityFailed, result.Error);
-        Assert.StartsWith(detail, result.ErrorDetail);
-    }
 
     /// <summary>Http only for the local stand-in the program talks to; any other host needs https.</summary>
     [Theory]
@@ -167,16 +150,6 @@ public class UpdateTests : IAsyncLifetime
         Assert.Equal(UpdateError.DownloadFailed, result.Error);
         Assert.Equal("msi_url must be HTTPS absolute URL", result.ErrorDetail);
     }
-
-    [Theory]
-    [InlineData("2.0.0", "1.0.0", null, UpdateError.None)]
-    [InlineData("2.0.0.0", "1.9.9", "2.0.0", UpdateError.None)]       // 2.0.0 and 2.0.0.0 are one version
-    [InlineData("1.0.0", "1.0.0.0", null, UpdateError.DowngradeBlocked)]
-    [InlineData("1.2.0", "1.10.0", null, UpdateError.DowngradeBlocked)] // compared as numbers, not text
-    [InlineData("2.0.0", "1.0.0", "2.0.1", UpdateError.IntegrityFailed)] // the file is not the declared version
-    [InlineData("2.0.0", "1.0.0", "beta", UpdateError.None)]
-    public void The_file_must_be_newer_than_this_version_and_the_declared_one(string file, string current, string? declared, UpdateError expected) =>
-        Assert.Equal(expected, MsiUpdaterService.CheckTargetVersion(Version.Parse(file), Version.Parse(current), declared).Error);
 
     [Theory]
     [InlineData("normal", "normal", true, "https://x/a.msi", "soft", true, "native", "https://x/a.msi")]

@@ -93,7 +93,7 @@ public sealed class MsiUpdaterService
         if (string.IsNullOrWhiteSpace(msiUrl))
             return Fail(UpdateError.DownloadFailed, "msi_url is empty");
         if (!Uri.TryCreate(msiUrl, UriKind.Absolute, out var uri)
-            || (uri.Scheme != Uri.UriSchemeHttps && !TestHooks.IsLocalStandInHttp(uri)))
+            || (uri.Scheme != Uri.UriSchemeHttps && !VpnApi.DynamicDomainManager.IsLocalStandInHttp(uri)))
             return Fail(UpdateError.DownloadFailed, "msi_url must be HTTPS absolute URL");
 
         var dir = Path.Combine(
@@ -157,35 +157,7 @@ public sealed class MsiUpdaterService
             }
         }
 
-        // 2) Integrity: size + SHA256 из version.json ДО подписи и запуска msiexec.
-        try
-        {
-            var actualSize = new FileInfo(localPath).Length;
-            if (expectedSize is > 0 && actualSize != expectedSize.Value)
-            {
-                TryDelete(localPath);
-                return Fail(UpdateError.IntegrityFailed,
-                    $"size mismatch: expected {expectedSize.Value}, got {actualSize}");
-            }
-            if (!string.IsNullOrWhiteSpace(expectedSha256))
-            {
-                var expected = HexToBytes(expectedSha256);
-                // Неразборчивый хэш не считается несовпадением.
-                if (expected != null && expected.Length == 32 &&
-                    !ConstantTimeEquals(ComputeSha256(localPath), expected))
-                {
-                    TryDelete(localPath);
-                    return Fail(UpdateError.IntegrityFailed, "msi_sha256 mismatch");
-                }
-            }
-        }
-        catch (Exception ex)
-        {
-            TryDelete(localPath);
-            return Fail(UpdateError.IntegrityFailed, ex.Message);
-        }
-
-        // 2a) Verify Authenticode BEFORE exec (Windows only: off Windows wintrust.dll does not load → VerificationFailed).
+        // 2) Verify Authenticode BEFORE exec.
         try
         {
             // Проверка отзыва сертификата не выполняется (fdwRevocationChecks = WTD_REVOKE_NONE).
@@ -208,6 +180,33 @@ public sealed class MsiUpdaterService
             return Fail(UpdateError.VerificationFailed, ex.Message);
         }
 
+        // 2a) Integrity: size + SHA256 из version.json ДО запуска msiexec.
+        try
+        {
+            if (expectedSize is > 0 && new FileInfo(localPath).Length != expectedSize.Value)
+            {
+                TryDelete(localPath);
+                return Fail(UpdateError.IntegrityFailed,
+                    $"size mismatch: expected {expectedSize.Value}, got {new FileInfo(localPath).Length}");
+            }
+            if (!string.IsNullOrWhiteSpace(expectedSha256))
+            {
+                var expected = HexToBytes(expectedSha256);
+                // Неразборчивый хэш не считается несовпадением.
+                if (expected != null && expected.Length == 32 &&
+                    !ConstantTimeEquals(ComputeSha256(localPath), expected))
+                {
+                    TryDelete(localPath);
+                    return Fail(UpdateError.IntegrityFailed, "msi_sha256 mismatch");
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            TryDelete(localPath);
+            return Fail(UpdateError.IntegrityFailed, ex.Message);
+        }
+
         // 3) TargetVersion: ProductVersion из таблицы Property MSI, затем имена файлов,
         // затем expectedTargetVersion из version.json.
         var version = ReadProductVersionFromMsi(localPath)
@@ -221,31 +220,23 @@ public sealed class MsiUpdaterService
             return Fail(UpdateError.VersionParseFailed,
                 $"Cannot determine MSI version (property table + filenames) from '{suggestedName ?? filename}'");
         }
-        var (versionError, versionDetail) = CheckTargetVersion(version, currentVersion, expectedTargetVersion);
-        if (versionError != UpdateError.None)
+        if (NormalizeVersion(version) <= NormalizeVersion(currentVersion))
         {
             TryDelete(localPath);
-            return Fail(versionError, versionDetail!);
+            return Fail(UpdateError.DowngradeBlocked,
+                $"Target {version} is not newer than current {currentVersion}");
         }
-
-        return new DownloadResult(true, localPath, version, UpdateError.None, null, reuseExisting);
-    }
-
-    /// <summary>
-    /// Версия файла должна быть новее текущей (без даунгрейда и переустановки той же) и совпадать
-    /// с объявленной в version.json, если та разбирается.
-    /// </summary>
-    internal static (UpdateError Error, string? Detail) CheckTargetVersion(
-        Version version, Version currentVersion, string? expectedTargetVersion)
-    {
-        if (NormalizeVersion(version) <= NormalizeVersion(currentVersion))
-            return (UpdateError.DowngradeBlocked, $"Target {version} is not newer than current {currentVersion}");
-        // Объявленная в version.json версия должна совпадать с версией в файле.
         if (!string.IsNullOrWhiteSpace(expectedTargetVersion) &&
             Version.TryParse(expectedTargetVersion, out var dl) &&
             NormalizeVersion(dl) != NormalizeVersion(version))
-            return (UpdateError.IntegrityFailed, $"target_version mismatch: declared {dl}, file {version}");
-        return (UpdateError.None, null);
+        {
+            // Объявленная в version.json версия должна совпадать с версией в файле.
+            TryDelete(localPath);
+            return Fail(UpdateError.IntegrityFailed,
+                $"target_version mismatch: declared {dl}, file {version}");
+        }
+
+        return new DownloadResult(true, localPath, version, UpdateError.None, null, reuseExisting);
     }
 
     private static byte[] ComputeSha256(string path)

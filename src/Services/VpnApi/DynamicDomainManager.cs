@@ -22,6 +22,17 @@ namespace TalriRia.Services.VpnApi
                 : SytaRo.GetString(SytaRo.STR_DEFAULT_DOMAIN));
         }
 
+        /// <summary>
+        /// The one exception to the https-only msi_url: a local backend stand-in. Http passes only for a
+        /// loopback host that is the very address TALRIRIA_API_URL names, itself http on loopback.
+        /// Every other host still needs https.
+        /// </summary>
+        public static bool IsLocalStandInHttp(Uri uri) =>
+            uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback
+            && Uri.TryCreate(Environment.GetEnvironmentVariable("TALRIRIA_API_URL"), UriKind.Absolute, out var api)
+            && api.Scheme == Uri.UriSchemeHttp && api.IsLoopback
+            && string.Equals(api.Authority, uri.Authority, StringComparison.OrdinalIgnoreCase);
+
         public async Task<string> GetEndpointUrlAsync(string name) =>
             await GetCurrentDomainAsync() + SytaRo.GetString(SytaRo.STR_API_PATH) + name;
 
