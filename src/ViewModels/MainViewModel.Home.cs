@@ -100,16 +100,25 @@ public partial class MainViewModel
     // ---- Server info alert ----
 
     private readonly AlertManager _alerts = new(new AppSettingsService());
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(InfoAlertPrimaryText), nameof(IsInfoAlertSecondaryVisible))]
     private InfoAlert? _shownAlert;
 
     [ObservableProperty] private bool _isInfoAlertDialogVisible;
     [ObservableProperty] private string _infoAlertTitle = "";
     [ObservableProperty] private string _infoAlertMessage = "";
 
+    /// <summary>The server's button_text opens the alert's url; with no url (and for the always-on reminder) the
+    /// button only closes.</summary>
+    public string InfoAlertPrimaryText => ShownAlert?.ButtonText ?? (IsInfoAlertSecondaryVisible ? "Открыть" : "Понятно");
+    public bool IsInfoAlertSecondaryVisible => !string.IsNullOrWhiteSpace(ShownAlert?.Url);
+    public string InfoAlertSecondaryText => "Закрыть";
+
     private void ApplyInfoAlert(InfoAlert? alert)
     {
         if (alert == null || !_alerts.ShouldShowAlert(alert)) return;
-        _shownAlert = alert;
+        ShownAlert = alert;
         InfoAlertTitle = alert.Title ?? "";
         InfoAlertMessage = alert.Message ?? alert.Url ?? "";
         IsInfoAlertDialogVisible = true;
@@ -122,8 +131,16 @@ public partial class MainViewModel
     {
         IsInfoAlertDialogVisible = false;
         App.SetTrayAlert(false);
-        if (_shownAlert != null) _alerts.DismissAlert(_shownAlert.Id);
-        _shownAlert = null;
+        if (ShownAlert != null) _alerts.DismissAlert(ShownAlert.Id);
+        ShownAlert = null;
+    }
+
+    [RelayCommand]
+    private void InfoAlertPrimary()
+    {
+        var url = ShownAlert?.Url;
+        CloseInfoAlertDialog();
+        if (!string.IsNullOrWhiteSpace(url)) OpenInBrowser(url);
     }
 
     // ---- "Configuration changed": reconnect to apply ----

@@ -46,25 +46,30 @@ public partial class MainViewModel
         }
         var s = SmartStatus;
         var t = s?.Texts;
-        var (title, message, status, show) = problem switch
+        // The primary button takes the dialog's step (check again, renew, change the server); the secondary closes.
+        var (title, message, status, show, primary, secondary, step) = problem switch
         {
             HealthProblem.NoInternet => (t?.DlgNoInternetTitle ?? "Нет интернета",
                 t?.DlgNoInternetMessage ?? "Сайты не открываются ни напрямую, ни через VPN. Проверьте подключение к сети.",
-                t?.StatusProblemNoInternet ?? "Нет интернета", s?.ShowDialogNoInternet != false),
+                t?.StatusProblemNoInternet ?? "Нет интернета", s?.ShowDialogNoInternet != false,
+                t?.DlgNoInternetPrimary ?? "Проверить снова", t?.DlgNoInternetSecondary, ShowHealthDiagnosisCommand),
             HealthProblem.SubExpired => (t?.DlgSubExpiredTitle ?? "Подписка закончилась",
                 t?.DlgSubExpiredMessage ?? "Продлите подписку, чтобы VPN снова заработал.",
-                t?.StatusProblemSubExpired ?? "Подписка закончилась", s?.ShowDialogSubExpired != false),
+                t?.StatusProblemSubExpired ?? "Подписка закончилась", s?.ShowDialogSubExpired != false,
+                t?.DlgSubExpiredPrimary ?? "Продлить", t?.DlgSubExpiredSecondary, OpenSubscriptionPageCommand),
             HealthProblem.Whitelist => (t?.DlgWhitelistTitle ?? "Сеть ограничена",
                 t?.DlgWhitelistMessage ?? "Похоже, сеть пропускает только разрешённые сайты. Смените сервер или подключитесь к другой сети.",
-                t?.StatusProblemWhitelist ?? "Сеть ограничена", s?.ShowDialogWhitelist != false),
+                t?.StatusProblemWhitelist ?? "Сеть ограничена", s?.ShowDialogWhitelist != false,
+                t?.DlgWhitelistPrimary ?? "Сменить сервер", t?.DlgWhitelistSecondary, ChangeServerCommand),
             _ => (t?.DlgOurSideTitle ?? "Проблема на нашей стороне",
                 t?.DlgOurSideMessage ?? "Сервер VPN сейчас не отвечает. Смените сервер или попробуйте позже.",
-                t?.StatusProblemOurSide ?? "Проблема с сервером", s?.ShowDialogOurSide != false),
+                t?.StatusProblemOurSide ?? "Проблема с сервером", s?.ShowDialogOurSide != false,
+                t?.DlgOurSidePrimary ?? "Сменить сервер", t?.DlgOurSideSecondary, ChangeServerCommand),
         };
         _problemStatus = status;
         Health = VpnHealth.Problem;
         FileLogger.Instance.LogWarning("MainViewModel", "health check: " + problem);
-        if (show) ShowError(title, message);
+        if (show) ShowError(title, message, primary, secondary ?? "Закрыть", step);
     }
 
     // ---- DPI-bypass / firewall profile ----

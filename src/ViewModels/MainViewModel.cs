@@ -134,6 +134,10 @@ public partial class MainViewModel : ViewModelBase
     [ObservableProperty] private bool _isErrorDialogVisible;
     [ObservableProperty] private string _errorDialogTitle = "";
     [ObservableProperty] private string _errorDialogMessage = "";
+    [ObservableProperty] private string _errorDialogPrimaryText = "OK";
+    [ObservableProperty] private string? _errorDialogSecondaryText;
+    /// <summary>What the primary button does after closing the dialog (none: it only closes).</summary>
+    private IAsyncRelayCommand? _errorDialogStep;
 
     [RelayCommand]
     private void CancelConfirmDialog() => IsConfirmDialogVisible = false;
@@ -141,10 +145,21 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     private void CloseErrorDialog() => IsErrorDialogVisible = false;
 
-    protected void ShowError(string title, string message)
+    [RelayCommand]
+    private async Task ErrorDialogPrimary()
+    {
+        IsErrorDialogVisible = false;
+        if (_errorDialogStep?.CanExecute(null) == true) await _errorDialogStep.ExecuteAsync(null);
+    }
+
+    protected void ShowError(string title, string message, string primary = "OK", string? secondary = null,
+        IAsyncRelayCommand? step = null)
     {
         ErrorDialogTitle = title;
         ErrorDialogMessage = message;
+        ErrorDialogPrimaryText = primary;
+        ErrorDialogSecondaryText = secondary;
+        _errorDialogStep = step;
         IsErrorDialogVisible = true;
     }
 }

@@ -27,10 +27,10 @@ namespace TalriRia.Views
             // element then checks for null and keeps its default font instead of receiving null.
             var appFont = this.FindResource("AppFont") as FontFamily;
 
-            // Binding IsVisible makes IsInfoAlertVisible the single switch for showing or hiding
+            // Binding IsVisible makes IsInfoAlertDialogVisible the single switch for showing or hiding
             // the whole alert, dialog included.
             var overlay = new Border();
-            overlay.Bind(Visual.IsVisibleProperty, new Binding("IsInfoAlertVisible"));
+            overlay.Bind(Visual.IsVisibleProperty, new Binding("IsInfoAlertDialogVisible"));
             // A Transparent brush is hit-testable in Avalonia, while a null background is not, so
             // this lets the backdrop receive presses anywhere outside the dialog.
             overlay.Background = Brushes.Transparent;
@@ -104,7 +104,7 @@ namespace TalriRia.Views
             var closeButton = new Button();
             header.Children.Add(closeButton);
             Grid.SetColumn(closeButton, 1);
-            closeButton.Bind(Button.CommandProperty, new Binding("CloseInfoAlertCommand"));
+            closeButton.Bind(Button.CommandProperty, new Binding("CloseInfoAlertDialogCommand"));
             closeButton.Background = Brushes.Transparent;
             closeButton.BorderThickness = new Thickness(0);
             closeButton.Width = 28;
@@ -171,7 +171,7 @@ namespace TalriRia.Views
             var secondaryButton = new Button();
             actions.Children.Add(secondaryButton);
             secondaryButton.Bind(ContentControl.ContentProperty, new Binding("InfoAlertSecondaryText"));
-            secondaryButton.Bind(Button.CommandProperty, new Binding("InfoAlertSecondaryCommand"));
+            secondaryButton.Bind(Button.CommandProperty, new Binding("CloseInfoAlertDialogCommand"));
             // Only the secondary action can be hidden separately, so an alert can show a single
             // button.
             secondaryButton.Bind(Visual.IsVisibleProperty, new Binding("IsInfoAlertSecondaryVisible"));

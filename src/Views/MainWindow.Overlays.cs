@@ -22,6 +22,7 @@ public partial class MainWindow
             BuildSmartModeConfirmOverlay(),
             BuildServerUpdatedDialog(),
             BuildMessageDialog(),
+            BuildInfoAlertOverlay(),
             BuildUpdateOverlays(),
         });
     }

@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using CommunityToolkit.Mvvm.Input;
 using TalriRia.Models;
 using TalriRia.Services;
 using TalriRia.Services.VpnApi;
@@ -40,6 +41,9 @@ public class HomeTests
     /// <summary>How many visible texts in the window read <paramref name="text"/>.</summary>
     private static int Shown(Window window, string text) =>
         window.GetVisualDescendants().OfType<TextBlock>().Count(t => t.Text == text && t.IsEffectivelyVisible);
+
+    private static Button ButtonOf(Window window, string text) =>
+        window.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == text && b.IsEffectivelyVisible);
 
     /// <summary>A server answer whose Date is off by <paramref name="skew"/>, as the API client's handler reports it.</summary>
     private static void ServerDate(TimeSpan skew)
@@ -84,6 +88,7 @@ public class HomeTests
             var vm = new MainViewModel(new VpnService());
             var window = Show(vm);
             await vm.LoadMainDataCommand.ExecuteAsync(null);
+            Dispatcher.UIThread.RunJobs();
             Assert.Equal(1, Shown(window, "Плановые работы"));
             Assert.Equal(1, Shown(window, "Ночью возможны перерывы."));
 
@@ -98,6 +103,62 @@ public class HomeTests
         finally
         {
             await State("""{"info":null}""", Device);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Info_alert_button_opens_its_url_in_the_browser_and_closes_the_alert()
+    {
+        var bin = Directory.CreateTempSubdirectory().FullName;
+        var opened = Path.Combine(bin, "opened");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > {opened}.t && mv {opened}.t {opened}\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        await State($$$"""{"info":{"id":"test-{{{Guid.NewGuid():N}}}","type":"success","title":"Новости","url":"https://example.com/news","button_text":"Читать"}}""", Device);
+        try
+        {
+            var vm = new MainViewModel(new VpnService());
+            var window = Show(vm);
+            await vm.LoadMainDataCommand.ExecuteAsync(null);
+            ButtonOf(window, "Читать").Command!.Execute(null);
+
+            Assert.Equal(0, Shown(window, "Новости"));
+            for (var i = 0; i < 50 && !File.Exists(opened); i++) await Task.Delay(100);
+            Assert.Equal("https://example.com/news\n", File.ReadAllText(opened));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            await State("""{"info":null}""", Device);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Health_problem_dialog_shows_mains_two_buttons_and_the_primary_changes_the_server()
+    {
+        await State("""{"service_check":{"enabled":false},"smart_status":{"texts":{"dlg_our_side_primary":"Другой сервер","dlg_our_side_secondary":"Не сейчас"}}}""");
+        await State("""{"subscription":{"active":true,"expire_ts":0}}""", Device);
+        var vm = new MainViewModel(new VpnService());
+        var window = Show(vm);
+        await vm.LoadMainDataCommand.ExecuteAsync(null);
+        await vm.ToggleConnectionCommand.ExecuteAsync(null);
+        var server = vm.ServerName;
+        await Service("test_health", new { foreign_ok = false });
+        try
+        {
+            await vm.ShowHealthDiagnosisCommand.ExecuteAsync(null);
+            Assert.NotNull(ButtonOf(window, "Не сейчас").Command);
+            await ((IAsyncRelayCommand)ButtonOf(window, "Другой сервер").Command!).ExecuteAsync(null);
+
+            Assert.False(vm.IsErrorDialogVisible);
+            Assert.NotEqual(server, vm.ServerName);
+        }
+        finally
+        {
+            await Service("test_health");
+            await State("""{"service_check":{"enabled":true},"smart_status":null}""");
+            await vm.ToggleConnectionCommand.ExecuteAsync(null);
         }
     }
 
