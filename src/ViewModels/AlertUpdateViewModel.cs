@@ -37,6 +37,7 @@ public sealed partial class AlertUpdateViewModel : ViewModelBase
 
     public void Show(AppUpdate? offer)
     {
+        MsiUpdater.Reset();
         Offer = offer;
         Title = offer is { Title.Length: > 0 } ? offer.Title : "Доступно обновление";
         Subtitle = ManualUpdateCheck.Message(offer?.Message, offer?.VersionName) ?? "";

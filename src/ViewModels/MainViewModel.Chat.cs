@@ -149,7 +149,8 @@ public partial class MainViewModel
                     Text = answer,
                     FormattedContent = new TextParsingService().Parse(answer),
                     IsUser = false,
-                    Timestamp = DateTime.Now
+                    Timestamp = DateTime.Now,
+                    ShowManageButton = (MainData?.SupportConfig ?? _settings.GetSupportConfig())?.ManageSubscriptionButton != false
                 });
             }
             else

@@ -20,7 +20,11 @@ public partial class MainViewModel
         await LoadMainData();
     }
 
-    public void HandlePaymentContentReady() => SupportLogService.Instance.Log("payment_page_ready");
+    public void HandlePaymentContentReady()
+    {
+        SupportLogService.Instance.Log("payment_page_ready");
+        HandlePaymentOpened();
+    }
 
     /// <summary>The payment page could not open its link: the payment error page offers to try again.</summary>
     public void HandlePaymentLoadingFailed(string error)

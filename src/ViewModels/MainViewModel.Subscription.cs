@@ -243,10 +243,11 @@ public partial class MainViewModel
             return;
         }
         PaymentError = null;
-        PaymentMessage = "Оплата открыта в браузере. После оплаты вернитесь в приложение.";
-        if (inBrowser) OpenInBrowser(url);
-        else PaymentUrl = url;
+        if (!inBrowser) PaymentUrl = url;
+        else if (OpenInBrowser(url)) HandlePaymentOpened();
     }
+
+    private void HandlePaymentOpened() => PaymentMessage = "Оплата открыта в браузере. После оплаты вернитесь в приложение.";
 
     private void ShowPaymentError(string message, Func<Task> retry) =>
         PaymentError = new PaymentErrorViewModel(message, retry, () => PaymentError = null);
@@ -430,7 +431,7 @@ public partial class MainViewModel
 
         if (outcome.IsDone)
         {
-            if (_subPanel != null) _subPanel = SubPanelLogic.AfterCancel(_subPanel);
+            if (MainData?.SubPanel is { } panel) _subPanel = MainData.SubPanel = SubPanelLogic.AfterCancel(panel);
             _subResultNote = SubTexts.CancelDone;
             foreach (var name in SubscriptionProperties) OnPropertyChanged(name);
         }

@@ -37,6 +37,8 @@ public partial class MainViewModel
     public ObservableCollection<JournalEntry> TesterJournalEntries { get; } = new();
 
     private string _journalFilter = JournalFilter.All;
+    private static string AppVersionText =>
+        "Версия " + (System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "0");
     private string? _journalStatus;
     private TesterJournal? _shownJournal;
     private IClipboard? _journalClipboard;

@@ -41,7 +41,7 @@ public partial class DesktopWidgetWindow : Window
         MenuOpen.Click += (_, _) =>
         {
             _vm?.NavigateToSettings();
-            App.ActivateMainWindow();
+            App.BringMainWindowToFront();
         };
         // The variant items carry their number in Tag ("8").
         foreach (var item in WidgetMenu.Items.OfType<MenuItem>().SelectMany(i => i.Items.OfType<MenuItem>()))

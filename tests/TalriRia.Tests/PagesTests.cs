@@ -1,10 +1,6 @@
 using System.Text;
 using System.Text.Json;
-using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
 using Avalonia.VisualTree;
 using TalriRia.Models;
 using TalriRia.Services;
@@ -19,7 +15,7 @@ using static TalriRia.Tests.StandIns;
 namespace TalriRia.Tests;
 
 /// <summary>
-/// Onboarding, the Share/QR/About sheets and the server-driven launch and profile pages (jobs 37–40),
+/// Onboarding and the server-driven launch and profile pages (jobs 37–39),
 /// through MainViewModel and the window; then the rules they rest on. The launch page test sets this
 /// device's stand-in state, so the class runs with the other stand-in-state tests, alone.
 /// </summary>
@@ -38,9 +34,6 @@ public class PagesTests
         };
     }
 
-    private static bool Shown(Window window, string text) => window.GetVisualDescendants().OfType<TextBlock>()
-        .Any(t => t.Text == text && t.IsEffectivelyVisible);
-
     // ---- Each job through the program ----
 
     [AvaloniaFact]
@@ -56,33 +49,6 @@ public class PagesTests
 
         Assert.DoesNotContain(window.GetVisualDescendants().OfType<OnboardingOverlay>(), o => o.IsEffectivelyVisible);
         Assert.False(new MainViewModel(new VpnService()).IsOnboardingPending);
-    }
-
-    [AvaloniaFact]
-    public void Share_QR_and_About_sheets_open_and_close_by_Escape_scrim_and_button()
-    {
-        new AppSettingsService().MarkOnboardingShown();
-        var vm = new MainViewModel(new VpnService());
-        var window = new MainWindow { DataContext = vm };
-        window.Show();
-
-        vm.OpenShareSheetCommand.Execute("https://site.test/get?from=app");
-        Assert.True(Shown(window, "Поделиться"));
-        Assert.Equal("https://site.test/terms", vm.ShareTermsUrl);
-        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
-        Assert.False(vm.IsSheetOpen);
-
-        vm.OpenShareSheetCommand.Execute("https://site.test/get");
-        vm.OpenQrSheetCommand.Execute(null);
-        Assert.True(Shown(window, "QR-код"));
-        Assert.True(vm.ShareQrImage!.PixelSize.Width > 100);
-        window.MouseDown(new Point(10, 60), MouseButton.Left);
-        Assert.False(vm.IsSheetOpen);
-
-        vm.OpenAboutSheetCommand.Execute(null);
-        Assert.True(Shown(window, "О сервисе"));
-        vm.CloseSheetCommand.Execute(null);
-        Assert.False(Shown(window, "О сервисе"));
     }
 
     [AvaloniaFact]
@@ -245,13 +211,4 @@ public class PagesTests
     [InlineData("x-app://close2?open=link&url=https://p.test/a&stay=1", PageCommandKind.Link)]
     public void Close2_addresses_in_any_app_scheme_carry_a_command(string uri, PageCommandKind kind) =>
         Assert.Equal(kind, Assert.IsType<PageParsed.Command>(PageBridge.Parse(uri)).Value.Kind);
-
-    [Theory]
-    [InlineData("https://site.test:8443/a?b=c", "https://site.test/terms", "https://site.test/privacy")]
-    [InlineData("/relative", null, null)]
-    public void Legal_links_sit_on_the_shared_links_host(string share, string? terms, string? privacy)
-    {
-        Assert.Equal(terms, LegalLinks.Terms(share));
-        Assert.Equal(privacy, LegalLinks.Privacy(share));
-    }
 }

@@ -108,6 +108,7 @@ public class SubscriptionTests
             // The payment page could not open the link (no browser): the same error page, and Retry opens it again.
             vm.HandlePaymentLoadingFailed("no browser");
             Assert.Null(vm.PaymentUrl);
+            Assert.Null(vm.PaymentMessage);
             await vm.PaymentError!.RetryCommand.ExecuteAsync(null);
             Assert.Equal(url, vm.PaymentUrl);
         }
@@ -137,6 +138,7 @@ public class SubscriptionTests
             Assert.False(vm.IsSubAutoRenewOn);
             Assert.False(vm.CanCancelSubscription);
             Assert.Equal(SubTexts.CancelDone, vm.SubNote);
+            Assert.False(vm.MainData!.SubPanel!.AutoRenew); // what My subscription shows again while /main fails
             Assert.False((bool)(await State())["devices"]![Device]!["subscription"]!["auto_renew"]!);
         }
         finally

@@ -57,6 +57,7 @@ public class SupportTests
         Assert.Equal(new[] { "Первое сообщение", quickReply.Query }, chat.Where(m => m.IsUser).Select(m => m.Text));
         Assert.All(chat.Where(m => m.IsUser), m => Assert.True(m.Status == MessageStatus.Sent && !m.IsError));
         Assert.Contains("«Первое сообщение»", chat[2].Text);
+        Assert.True(chat[2].ShowManageButton); // the stand-in's support_config turns it on
         Assert.Contains($"«{quickReply.Query}»", chat[4].Text);
 
         var texts = chat.Select(m => m.Text).ToList();

@@ -145,7 +145,7 @@ public class TrayWidgetTests
     }
 
     [AvaloniaFact]
-    public void Widget_open_brings_back_the_hidden_main_window_on_Home()
+    public void Widget_open_brings_back_the_hidden_main_window_on_Home_and_its_menu_on_Profile()
     {
         var vm = new MainViewModel(new VpnService());
         using var desktop = new Desktop(vm);
@@ -160,6 +160,12 @@ public class TrayWidgetTests
 
             Assert.True(desktop.Window.IsVisible);
             Assert.Equal(MainViewModel.PageHome, vm.CurrentPage);
+
+            desktop.Window.Close();
+            widget.FindControl<MenuItem>("MenuOpen")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(desktop.Window.IsVisible);
+            Assert.Equal(MainViewModel.PageSettings, vm.CurrentPage);
         }
         finally
         {
