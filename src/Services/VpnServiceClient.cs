@@ -87,15 +87,18 @@ public class VpnService
 
     // ---- routing ----
 
-    /// <summary>mode is "full", "smart" or "sites"; services are the selected service ids and
-    /// domains the user's own sites.</summary>
+    /// <summary>mode is "full", "smart" or "sites"; services are the selected service ids,
+    /// domains the user's own sites, modules each service's module text (its domains, one a line)
+    /// and geoip the smart mode's address list (one range a line).</summary>
     public Task<CommandResponse> SetRoutingModeAsync(string mode, IEnumerable<string>? services = null,
-        IEnumerable<string>? domains = null) =>
+        IEnumerable<string>? domains = null, IDictionary<string, string?>? modules = null, string? geoip = null) =>
         CommandAsync("set_routing_mode", new
         {
             mode,
             services = services?.ToArray() ?? [],
             domains = domains?.ToArray() ?? [],
+            modules,
+            geoip,
         });
 
     // ---- always-on ----

@@ -73,6 +73,9 @@ public partial class MainViewModel
                 ? (await api.ChangeServerAsync()).KeyData
                 : (await api.GetKeyAsync()).KeyData;
             if (string.IsNullOrEmpty(key)) throw new ApiException("Сервер не выдал ключ");
+            // A restarted service has lost the routing and the profile: both go before the tunnel comes up.
+            await SendRoutingAsync();
+            _desyncDelivered = null;
             if (MainData != null) await DeliverDesyncProfileAsync(MainData);
             var reply = await _vpn.ConnectAsync(key);
             if (!reply.Success)

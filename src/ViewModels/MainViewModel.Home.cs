@@ -15,7 +15,7 @@ public partial class MainViewModel
     private MainDataLoadingState _mainDataLoadingState = MainDataLoadingState.Initial;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HomeTitle), nameof(HomeText), nameof(IsHomeButtonVisible), nameof(HomeButtonText), nameof(IsSubscriptionActive), nameof(SwitchStatus))]
+    [NotifyPropertyChangedFor(nameof(HomeTitle), nameof(HomeText), nameof(IsHomeButtonVisible), nameof(HomeButtonText), nameof(IsSubscriptionActive), nameof(SwitchStatus), nameof(IsCustomDomainAllowed))]
     private MainResponse? _mainData;
 
     private DateTime _mainLoadedAt;
@@ -82,7 +82,7 @@ public partial class MainViewModel
     /// <summary>Hands each part of /main to the job that uses it.</summary>
     private void ApplyMainData(MainResponse main)
     {
-        IsModesTabVisible = main.Routing?.Enabled == true;
+        IsModesTabVisible = main.Routing is { Enabled: true, ShowModeTab: true };
         ApplyInfoAlert(main.Info);
         ApplyServerKey(main);
         ApplyLaunchPage(main.Main?.LaunchPage);

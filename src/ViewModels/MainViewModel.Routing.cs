@@ -29,6 +29,9 @@ public partial class MainViewModel
     [NotifyCanExecuteChangedFor(nameof(AddSiteCommand))]
     private string _newSiteDomain = "";
 
+    /// <summary>/main's routing may leave out the own-site entry.</summary>
+    public bool IsCustomDomainAllowed => MainData?.Routing?.AllowCustomDomain != false;
+
     private static SiteRowItem SiteRow(string name) => new() { Domain = name, Letter = ServiceCheckRule.Letter(name) };
 
     /// <summary>Hands /main's routing to the tab (service rows) and starts the routing data sync.</summary>
@@ -55,7 +58,7 @@ public partial class MainViewModel
     {
         if (e.PropertyName != nameof(SiteRowItem.IsEnabled)) return;
         _settings.SetSitesSelectedServices(SitesServices.Where(r => r.IsEnabled).Select(r => r.Key).ToList());
-        if (sender is SiteRowItem { IsEnabled: true } && SelectedRoutingMode != RoutingMode.Sites && !IsModeSelectorLocked)
+        if (sender is SiteRowItem { IsEnabled: true } && SelectedRoutingMode != RoutingMode.Sites && CanPick(RoutingMode.Sites))
             SelectMode(RoutingMode.Sites);
         else _ = SendRoutingAsync();
     }
@@ -83,9 +86,15 @@ public partial class MainViewModel
         return SendRoutingAsync();
     }
 
-    /// <summary>Hands the mode, the selected services and the own sites (in their ASCII form) to the VPN service.</summary>
-    private Task SendRoutingAsync() => _vpn.SetRoutingModeAsync(ModeName(SelectedRoutingMode),
-        _settings.GetSitesSelectedServices(), _settings.GetSitesCustomDomains()?.Select(d => Idn.GetAscii(d)));
+    /// <summary>Hands the mode, the selected services with their module texts (/service_lists), the own sites (in their
+    /// ASCII form) and in smart mode the address list to the VPN service; on each change and at Connect.</summary>
+    private Task SendRoutingAsync()
+    {
+        var services = _settings.GetSitesSelectedServices() ?? [];
+        return _vpn.SetRoutingModeAsync(ModeName(SelectedRoutingMode), services,
+            _settings.GetSitesCustomDomains()?.Select(d => Idn.GetAscii(d)), services.ToDictionary(k => k, ServiceListCache.ReadCached),
+            SelectedRoutingMode == RoutingMode.Smart ? new GeoDataService().GetCIDRs() : null);
+    }
 
     private static readonly System.Globalization.IdnMapping Idn = new();
 

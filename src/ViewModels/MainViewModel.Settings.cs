@@ -25,6 +25,9 @@ public partial class MainViewModel
     /// <summary>/main's routing may force one mode.</summary>
     public bool IsModeSelectorLocked => MainData?.Routing?.ForcedMode != null;
 
+    /// <summary>A mode can be chosen unless one is forced or /main's allowed_modes leaves it out.</summary>
+    private bool CanPick(RoutingMode mode) => !IsModeSelectorLocked && MainData?.Routing?.AllowedModes?.Contains((int)mode) != false;
+
     public bool IsSmartModeEnabled => SelectedRoutingMode == RoutingMode.Smart;
 
     private static RoutingMode ParseMode(string? mode) => mode switch
@@ -44,7 +47,7 @@ public partial class MainViewModel
     /// <summary>Chooses a routing mode, saves it and hands it to the VPN service.</summary>
     public async void SelectMode(RoutingMode mode, bool triggerAutoStart = false)
     {
-        if (IsModeSelectorLocked) return;
+        if (!CanPick(mode)) return;
         SelectedRoutingMode = mode;
         _settings.SaveSitesState(ModeName(mode), _settings.GetSitesSelectedServices(), _settings.GetSitesCustomDomains());
         await SendRoutingAsync();

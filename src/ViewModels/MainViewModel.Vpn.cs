@@ -73,7 +73,7 @@ public partial class MainViewModel
     private string? _desyncDelivered;
 
     /// <summary>Hands /main's profile to the service; a failed delivery is retried on the next
-    /// /main or connect.</summary>
+    /// /main, and each connect sends it again.</summary>
     private async Task DeliverDesyncProfileAsync(Services.VpnApi.MainResponse main)
     {
         var bundle = DesyncBundle.Of(main);

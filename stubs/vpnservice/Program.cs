@@ -5,8 +5,9 @@
  * connections. Each connection carries requests {"command":"<name>","data":{...}} one per line and
  * gets one reply per line {"success":bool,"message":"...","data":{...}}.
  * State: connected or not, the key and the server taken from it, byte counters and handshake age
- * that grow while connected, routing mode with services and domains, the desync profile and its
- * event journal, net-probe runs and the traffic-monitor accounting. `status`/`state` return it all.
+ * that grow while connected, routing mode with services (each with its module's domains), own
+ * domains and the count of smart-mode address ranges, the desync profile and its event journal,
+ * net-probe runs and the traffic-monitor accounting. `status`/`state` return it all.
  * `set_always_on` {em, scg, deadAfter} is kept as given (state.alwaysOn).
  * Tests: `test_health` {ru_ok, foreign_ok} makes health_probe fail those targets while connected
  * (a missing field clears that override).
@@ -113,6 +114,8 @@ sealed class StubState
     double _sent, _received;
     string _mode = "smart";
     string[] _services = [], _domains = [];
+    Dictionary<string, string[]> _modules = new();
+    int _geoipRanges;
     string? _profile;
     long _revision, _profileEpoch;
     readonly List<JsonObject> _journal = new();
@@ -364,6 +367,9 @@ sealed class StubState
         _mode = mode;
         _services = Strs(data, "services");
         _domains = Strs(data, "domains");
+        _modules = data.TryGetProperty("modules", out var m) && m.ValueKind == JsonValueKind.Object
+            ? m.EnumerateObject().ToDictionary(p => p.Name, p => Lines(p.Value)) : new();
+        _geoipRanges = data.TryGetProperty("geoip", out var g) ? Lines(g).Length : 0;
         return (true, "routing mode " + mode, Routing());
     }
 
@@ -373,6 +379,9 @@ sealed class StubState
         ["routing_mode"] = ModeNumber(_mode),
         ["services"] = new JsonArray(_services.Select(s => (JsonNode?)s).ToArray()),
         ["domains"] = new JsonArray(_domains.Select(s => (JsonNode?)s).ToArray()),
+        ["modules"] = new JsonObject(_modules.Select(m => KeyValuePair.Create(m.Key,
+            (JsonNode?)new JsonArray(m.Value.Select(d => (JsonNode?)d).ToArray())))),
+        ["geoipRanges"] = _geoipRanges,
     };
 
     (bool, string, JsonNode?) SetProfile(string bundle, long now)
@@ -531,6 +540,10 @@ sealed class StubState
     static bool? OptBool(JsonElement o, string name) =>
         o.TryGetProperty(name, out var v) && v.ValueKind is JsonValueKind.True or JsonValueKind.False
             ? v.ValueKind == JsonValueKind.True : null;
+
+    /// <summary>The non-blank lines of a string (a module's domains, the address ranges).</summary>
+    static string[] Lines(JsonElement v) => v.ValueKind == JsonValueKind.String
+        ? v.GetString()!.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToArray() : [];
 
     static string[] Strs(JsonElement o, string name) =>
         o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array

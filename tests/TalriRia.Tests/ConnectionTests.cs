@@ -190,6 +190,30 @@ public class ConnectionTests
         }
     }
 
+    [Fact]
+    public async Task Connect_gives_a_restarted_service_the_routing_with_its_lists_and_the_bypass_profile_again()
+    {
+        new AppSettingsService().SaveSitesState("sites", ["telegram", "discord"], ["пример.рф"]);
+        await ServiceListCache.SyncIfChangedAsync("test-" + Guid.NewGuid().ToString("N"), () => new VpnService().ApiClient!.FetchServiceListsAsync());
+        var vm = await Ready();
+        await Service("set_desync_profile", new { bundle_json = "" });
+        await vm.LoadMainData();
+        await Until(async () => (await Service("state")).GetProperty("desync").GetProperty("enabled").GetBoolean());
+        // What a restarted service holds.
+        await Service("set_routing_mode", new { mode = "smart" });
+        await Service("set_desync_profile", new { bundle_json = "" });
+
+        await vm.ToggleConnectionCommand.ExecuteAsync(null);
+
+        var state = await Service("state");
+        var routing = state.GetProperty("routing");
+        Assert.Equal("sites", routing.GetProperty("mode").GetString());
+        Assert.Equal("telegram.org t.me", string.Join(" ", routing.GetProperty("modules").GetProperty("telegram").EnumerateArray()));
+        Assert.Equal(3, routing.GetProperty("modules").GetProperty("discord").GetArrayLength());
+        Assert.Equal("xn--e1afmkfd.xn--p1ai", routing.GetProperty("domains")[0].GetString());
+        Assert.True(state.GetProperty("desync").GetProperty("enabled").GetBoolean());
+    }
+
     [AvaloniaFact]
     public async Task Traffic_monitor_window_runs_the_service_accounting_while_open()
     {

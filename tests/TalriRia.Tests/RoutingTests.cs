@@ -47,15 +47,43 @@ public class RoutingTests
     // ---- Each job through the view model, against the stand-ins ----
 
     [Fact]
-    public async Task Choosing_a_mode_hands_it_to_the_VPN_service()
+    public async Task Choosing_a_mode_hands_it_to_the_VPN_service_and_smart_its_address_list()
     {
         var vm = new MainViewModel(new VpnService());
 
         vm.SelectMode(RoutingMode.Sites);
         Assert.Equal("sites", (string?)(await ServiceRouting("sites"))["mode"]);
+        vm.SelectMode(RoutingMode.Smart);
+        Assert.Equal(new GeoDataService().GetCIDRs().Split('\n', StringSplitOptions.RemoveEmptyEntries).Length,
+            (int)(await ServiceRouting("smart"))["geoipRanges"]!);
         vm.SelectMode(RoutingMode.Full);
         Assert.Equal("full", (string?)(await ServiceRouting("full"))["mode"]);
         Assert.Equal("full", new AppSettingsService().GetRoutingMode());
+    }
+
+    [AvaloniaFact]
+    public async Task Mains_routing_options_hide_the_tab_and_the_own_site_entry_and_keep_out_a_mode()
+    {
+        await State("""{"routing":{"show_mode_tab":false,"allowed_modes":[1,2],"allow_custom_domain":false}}""");
+        try
+        {
+            var vm = await Loaded();
+            var window = new MainWindow { DataContext = vm };
+            window.Show();
+            vm.NavigateToCommand.Execute(MainViewModel.PageSites);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+
+            Assert.False(vm.IsModesTabVisible);
+            Assert.False(window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Watermark == "example.com").IsEffectivelyVisible);
+            vm.SelectMode(RoutingMode.Full);
+            vm.SelectMode(RoutingMode.Smart);
+            Assert.Equal(RoutingMode.Full, vm.SelectedRoutingMode);
+            window.Close();
+        }
+        finally
+        {
+            await State("""{"routing":null}""");
+        }
     }
 
     [Fact]
