@@ -27,6 +27,9 @@ public class JournalTests
         var vm = new MainViewModel(new VpnService());
         var window = new MainWindow { DataContext = vm };
         window.Show();
+        Dispatcher.UIThread.RunJobs();
+        // A window that another test left open may hold the keyboard focus; the keys go to this one.
+        window.FocusManager?.ClearFocus();
         return (vm, window);
     }
 

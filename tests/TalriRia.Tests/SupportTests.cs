@@ -115,6 +115,7 @@ public class SupportTests
         var vm = new MainViewModel(new VpnService());
         var window = new MainWindow { DataContext = vm };
         window.Show();
+        Dispatcher.UIThread.RunJobs(); // the window builds its overlays once loaded
         SupportLogService.Instance.Log(SupportLogService.Event.AppOpen, "support-logs-test");
 
         vm.OpenSupportLogsCommand.Execute(null);
