@@ -27,12 +27,14 @@ public partial class MainViewModel
     {
         var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
             Environment.SpecialFolderOption.Create), "TalriRia", "avatar");
-        var store = new AvatarStore(dir, () => new ApiAvatarApi(() => _vpn.ApiClient), AvatarImaging.CanDecode,
+        var store = new AvatarStore(dir, () => JournalAvatarApi.Wrap(new ApiAvatarApi(() => _vpn.ApiClient), TesterJournal.Instance),
+            AvatarImaging.CanDecode,
             () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             (delayMs, action) => DispatcherTimer.RunOnce(action, TimeSpan.FromMilliseconds(delayMs)),
             text => FileLogger.Instance.LogInfo("AvatarStore", text))
         {
             RefreshMain = () => _ = LoadMainData(),
+            Journal = (text, error) => TesterJournal.Instance.Avatar(text, error),
         };
         store.Load();
         store.Changed += OnAvatarChanged;

@@ -35,6 +35,9 @@ public partial class MainViewModel
     /// <summary>The status pill opens the health check only while connected.</summary>
     public bool IsStatusCheckEntry => IsConnected;
 
+    /// <summary>The tunnel went up or down: the log drains the bypass events.</summary>
+    partial void OnIsConnectedChanged(bool value) => Services.LogShip.LogShipService.Instance.OnVpnChanged(value);
+
     public bool IsMainBtnEnabled => !IsConnecting && !IsDisconnecting && !IsChangingServer;
     public bool CanChangeServer => IsConnected && IsMainBtnEnabled;
 

@@ -16,7 +16,8 @@ public partial class MainViewModel
     private IEmailLinkRepository? _emailRepo;
 
     /// <summary>The backend's e-mail endpoints, through the API client of the moment.</summary>
-    private IEmailLinkRepository EmailRepo => _emailRepo ??= new ApiEmailLinkRepository(() => _vpn.ApiClient);
+    private IEmailLinkRepository EmailRepo => _emailRepo ??=
+        JournalEmailRepository.Wrap(new ApiEmailLinkRepository(() => _vpn.ApiClient), TesterJournal.Instance);
 
     /// <summary>The next sheet opens as the after-payment invitation.</summary>
     private bool _emailSheetAfterPay;
@@ -52,7 +53,13 @@ public partial class MainViewModel
         _lastEmailSheetMs = Environment.TickCount64;
         var config = SettingsEmailConfig;
         var flow = new EmailLinkFlow(EmailSheetPurpose, EmailRepo,
-            track: name => SupportLogService.Instance.Log(name),
+            track: name =>
+            {
+                // The journal takes the track in its e-mail section, not as a support event.
+                SupportLogService.Instance.LogAt(name, null, DateTime.Now, journal: false);
+                var (text, error) = JournalText.EmailTrack(name);
+                TesterJournal.Instance.Email(text, error);
+            },
             maxEmailLength: config?.MaxLength ?? EmailLinkFlow.MaxEmailLength,
             linkedEmail: config?.Linked == true ? config.Email : null,
             pending: new KeyValueEmailPendingStore(_settings));

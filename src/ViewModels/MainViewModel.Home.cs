@@ -62,17 +62,31 @@ public partial class MainViewModel
         try
         {
             if (api == null) throw new InvalidOperationException("API client unavailable");
+            var watch = System.Diagnostics.Stopwatch.StartNew();
             var main = await api.GetMainAsync();
             MainData = main;
             _mainLoadedAt = DateTime.UtcNow;
             MainDataLoadingState = MainDataLoadingState.Success;
             ApplyMainData(main);
+            if (TesterJournal.Instance.Enabled) TesterJournal.Instance.Data(MainSummary(main, watch.ElapsedMilliseconds));
         }
         catch (Exception ex)
         {
             FileLogger.Instance.LogError("MainViewModel", "/main failed", ex);
             MainDataLoadingState = MainDataLoadingState.Error;
         }
+    }
+
+    /// <summary>The tester journal's one line on the /main just applied.</summary>
+    private string MainSummary(MainResponse main, long ms)
+    {
+        var m = main.Main;
+        var email = SettingsEmailConfig;
+        bool? keyDeleteRow = m?.KeyDeleteRow is { ValueKind: System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False } k
+            ? k.GetBoolean() : null;
+        return JournalText.MainSummary("load", ms, m?.SubActive ?? main.SubActive, m?.Sub, main.SubPanel?.State,
+            email?.Enabled, email?.Linked, email?.ChangeEnabled, m?.Avatar?.V, m?.Avatar != null, m?.ProfilePage != null,
+            keyDeleteRow, m?.Logs is { } logs ? Services.Avatar.ProfileRows.LogsFlag(logs) : null, m?.Desync != null, m?.NetGuard != null);
     }
 
     private Task RefreshMainDataIfStaleAsync() =>

@@ -263,5 +263,10 @@ public partial class MainViewModel : IPageWindowHost
         CanOpenPageNative = _pageSource == ProfileSource && _page?.OffersNative == true;
     }
 
-    void IPageWindowHost.Log(string message) => FileLogger.Instance.LogInfo("PageWindow", message);
+    void IPageWindowHost.Log(string message)
+    {
+        FileLogger.Instance.LogInfo("PageWindow", message);
+        var (text, error) = JournalText.PageLog(message);
+        TesterJournal.Instance.Page(text, error);
+    }
 }

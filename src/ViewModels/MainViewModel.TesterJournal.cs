@@ -22,8 +22,14 @@ public partial class MainViewModel
     /// <summary>At start: turns the journal on, in the folder of the support logs, where the build allows it.</summary>
     public static void StartTesterJournal()
     {
-        if (JournalGate.Enabled(DebugBuild, TesterBuild))
-            TesterJournal.Configure(true, SupportLogService.Instance.DataDir);
+        if (!JournalGate.Enabled(DebugBuild, TesterBuild)) return;
+        TesterJournal.Configure(true, SupportLogService.Instance.DataDir);
+        FileLogger.Mirror = (tag, message, error) =>
+            TesterJournal.Instance.Add(JournalText.SectionForTag(tag, message), $"[{tag}] {message}", error);
+        Services.LogShip.LogShipService.Instance.DesyncEvent += (_, ev, details) =>
+        {
+            if (JournalText.DesyncEvent(ev, details) is { } line) TesterJournal.Instance.Desync(line.Text, line.IsError);
+        };
     }
 
     [ObservableProperty] private bool _isTesterJournalVisible;

@@ -84,6 +84,7 @@ public partial class MainViewModel : ViewModelBase
     {
         IsForeground = foreground;
         FileLogger.Instance.LogInfo("MainViewModel", "foreground=" + foreground);
+        if (foreground) Services.LogShip.LogShipService.Instance.OnForeground();
     }
 
     /// <summary>The window came back from the tray: refresh what may have gone stale.</summary>

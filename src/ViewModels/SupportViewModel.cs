@@ -25,14 +25,11 @@ public partial class SupportViewModel : ViewModelBase
     /// <summary>The clipboard of the window that shows the page (set by the window).</summary>
     public IClipboard? Clipboard { get; set; }
 
-    /// <summary>Reads the log again once the entries still queued are written.</summary>
+    /// <summary>Reads the log again once the bypass events are drained and the entries still queued are written.</summary>
     public async Task RefreshAsync()
     {
-        LogsText = await Task.Run(() =>
-        {
-            _logs.WaitIdle(1000);
-            return _logs.ExportText();
-        });
+        await Services.LogShip.LogShipService.Instance.FreshenAsync("support_logs");
+        LogsText = await Task.Run(() => _logs.ExportText());
         LogsInfo = $"{LogsText.Count(c => c == '\n')} строк · {LogsText.Length / 1024.0:0.#} КБ";
     }
 

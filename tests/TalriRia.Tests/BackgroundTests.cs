@@ -1,10 +1,12 @@
 using System.IO.Pipes;
+using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Sentry;
 using TalriRia.Services;
 using TalriRia.Services.LogShip;
 using TalriRia.Services.NetProbe;
+using TalriRia.ViewModels;
 using static TalriRia.Tests.StandIns;
 
 namespace TalriRia.Tests;
@@ -47,6 +49,35 @@ public class BackgroundTests
         Assert.Equal(Device, (string?)batch["vendor"]);
         Assert.Equal(["vpn", "app"], batch["entries"]!.AsArray().Select(e => (string)e!["cat"]!));
         Assert.Equal(@"on <host> by <mail> from C:\Users\<user>\app token=<hid>", (string?)batch["entries"]![0]!["msg"]);
+    }
+
+    [Fact]
+    public async Task Bypass_events_of_a_disconnect_still_reach_the_support_log_and_the_journal_once()
+    {
+        MainViewModel.StartTesterJournal();
+        try
+        {
+            await State("""{"subscription":{"active":true}}""", Device);
+            await Service("disconnect");
+            await Service("desync_events"); // what earlier tests left in the service's journal
+            var vpn = new VpnService();
+            var vm = new MainViewModel(vpn);
+            LogShipService.Instance.Start(vpn, () => vm.IsConnected);
+            // A quit test earlier in the run may have marked the clean exit, which stops the log for good.
+            typeof(LogShipService).GetField("_stopped", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(LogShipService.Instance, false);
+            await vm.LoadMainData(); // its bypass profile goes to the service at Connect
+            await vm.ToggleConnectionCommand.ExecuteAsync(null);
+            await vm.ToggleConnectionCommand.ExecuteAsync(null);
+            Assert.False(vm.IsConnected);
+
+            var stops = await Until(() => Task.FromResult(TesterJournal.Instance.Filtered("desync")
+                .Count(e => e.Text == "engine_stop: disconnect")), n => n > 0);
+            Assert.Equal(1, stops);
+            Assert.DoesNotContain(TesterJournal.Instance.Snapshot(), e => e.Text.StartsWith("desync_"));
+            SupportLogService.Instance.WaitIdle(2000);
+            Assert.Contains(" desync_engine_stop disconnect\n", SupportLogService.Instance.ExportText());
+        }
+        finally { TesterJournal.Configure(false, ""); }
     }
 
     [Fact]

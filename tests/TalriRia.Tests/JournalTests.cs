@@ -5,6 +5,8 @@ using Avalonia.Input.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TalriRia.Services;
+using TalriRia.Services.Email;
+using TalriRia.Services.ServerPage;
 using TalriRia.ViewModels;
 using TalriRia.Views;
 
@@ -91,6 +93,36 @@ public class JournalTests
             Assert.Equal(copied, File.ReadAllText(path));
         }
         finally { StopJournal(); }
+    }
+
+    [AvaloniaFact]
+    public async Task Main_email_and_page_work_writes_its_lines_to_the_journal()
+    {
+        var journal = StartJournal();
+        await StandIns.State("""{"subscription":{"active":true,"expire_ts":0},"email":{"linked":false,"email":null}}""", StandIns.Device);
+        try
+        {
+            var vm = new MainViewModel(new VpnService());
+            await vm.LoadMainData();
+            vm.OpenProfileOfferCommand.Execute(null);
+            vm.EmailSheet!.Flow.OnEmailChanged($"journal.{Guid.NewGuid():N}"[..16] + "@example.ru");
+            await vm.EmailSheet.Flow.SendCodeAsync();
+            vm.MainData!.Main!.ProfilePage = new ProfilePageSpec { Link = "https://pages.test/profile" };
+            vm.NavigateToCommand.Execute(MainViewModel.PageSettings);
+            await vm.HandleDismissUri("dismiss://close2");
+
+            Assert.Contains(journal.Filtered("data"), e => e.Text.StartsWith("/main ok (load, ") && e.Text.Contains("email: enabled=да linked=нет"));
+            Assert.Contains(journal.Filtered("email"), e => e.Text.StartsWith("→ отправить код"));
+            Assert.Contains(journal.Filtered("email"), e => e.Text == "итог: код отправлен (link)");
+            // The e-mail track lands once: in its own section, not again as a support event.
+            Assert.DoesNotContain(journal.Snapshot(), e => e.Text.StartsWith("email_code_sent"));
+            Assert.Contains(journal.Filtered("page"), e => e.Text == "закрыть окно: по странице (dismiss)");
+        }
+        finally
+        {
+            StopJournal();
+            new AppSettingsService().SetEmailValue(KeyValueEmailPendingStore.Key, null);
+        }
     }
 
     // ---- Rules the journal rests on ----

@@ -283,7 +283,8 @@ namespace TalriRia.Services.LogShip
                     var t = ms > 0
                         ? DateTimeOffset.FromUnixTimeMilliseconds(ms).LocalDateTime
                         : DateTime.Now;
-                    SupportLogService.Instance.LogAt(name, d, t);
+                    // The tester journal takes the event from DesyncEvent alone, in its bypass section.
+                    SupportLogService.Instance.LogAt(name, d, t, journal: false);
                     // A throwing subscriber is ignored, so the remaining events are still logged.
                     try { DesyncEvent?.Invoke(ms, ev, d); } catch { }
                 }
