@@ -37,6 +37,7 @@ public partial class MainViewModel
             if (newValue?.Faq != null) _settings.SaveFaq(newValue.Faq);
             if (newValue?.SupportConfig != null) _settings.SaveSupportConfig(newValue.SupportConfig);
             if (!string.IsNullOrWhiteSpace(newValue?.SupportLinkAPI)) _settings.SaveSupportLink(newValue.SupportLinkAPI);
+            if (!string.IsNullOrWhiteSpace(newValue?.Main?.ConditionsLinkApi)) _settings.SaveConditionsLink(newValue.Main.ConditionsLinkApi);
         }
         catch (Exception ex)
         {

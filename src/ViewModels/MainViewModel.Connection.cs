@@ -65,8 +65,7 @@ public partial class MainViewModel
             // A service that does not answer is reported before a key is taken from the backend.
             if (await _vpn.GetStatusAsync() == null)
             {
-                await ShowServiceDownAsync();
-                return;
+                if (!await ShowServiceDownAsync()) return;
             }
             var api = _vpn.ApiClient ?? throw new ApiException("API client unavailable");
             string? key = changeServer
@@ -174,6 +173,7 @@ public partial class MainViewModel
     public async Task CleanupBeforeExit(bool silent)
     {
         Services.LogShip.LogShipService.Instance.MarkCleanExit();
+        Services.NetProbe.NetProbeService.Instance.Stop();
         if (!IsConnected) return;
         await _vpn.DisconnectAsync();
         await RefreshStatusAsync();

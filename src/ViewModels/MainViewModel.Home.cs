@@ -72,6 +72,8 @@ public partial class MainViewModel
         {
             FileLogger.Instance.LogError("MainViewModel", "/main failed", ex);
             MainDataLoadingState = MainDataLoadingState.Error;
+            var (cachedAlert, cachedAt) = _settings.GetInfoAlertCache();
+            if (AlertPolicy.IsCacheFresh(cachedAt, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds())) ApplyInfoAlert(AlertPolicy.DeserializeAlert(cachedAlert));
         }
     }
 
@@ -84,6 +86,7 @@ public partial class MainViewModel
     {
         IsModesTabVisible = main.Routing is { Enabled: true, ShowModeTab: true };
         ApplyInfoAlert(main.Info);
+        _settings.SetInfoAlertCache(main.Info == null ? null : AlertPolicy.SerializeAlert(main.Info));
         ApplyServerKey(main);
         ApplyLaunchPage(main.Main?.LaunchPage);
         ApplyRouting(main);
@@ -117,6 +120,7 @@ public partial class MainViewModel
 
     private void ApplyInfoAlert(InfoAlert? alert)
     {
+        _alerts.CleanupOldAlerts(alert?.Id);
         if (alert == null || !_alerts.ShouldShowAlert(alert)) return;
         ShownAlert = alert;
         InfoAlertTitle = alert.Title ?? "";

@@ -51,6 +51,9 @@ public partial class MainViewModel
             SitesServices.Add(item);
         }
         SyncRoutingData(main.Main?.GeoipVersion, main.Routing?.ListsVersion);
+        // A user who has never chosen a mode starts in /main's default one; a saved choice wins.
+        if (_settings.GetRoutingMode() == null && main.Routing?.DefaultMode is { } mode) SelectedRoutingMode = (RoutingMode)mode;
+        if (main.Main?.ServiceCheck is { } check) _settings.SetServiceCheckJson(ServiceCheckLever.Remember(check)!);
     }
 
     /// <summary>A service switched on moves the routing to the sites mode; any switch is saved and sent.</summary>
@@ -91,6 +94,7 @@ public partial class MainViewModel
     private Task SendRoutingAsync()
     {
         var services = _settings.GetSitesSelectedServices() ?? [];
+        if (SelectedRoutingMode == RoutingMode.Smart) _settings.SetEverUsedSmartRouting();
         return _vpn.SetRoutingModeAsync(ModeName(SelectedRoutingMode), services,
             _settings.GetSitesCustomDomains()?.Select(d => Idn.GetAscii(d)), services.ToDictionary(k => k, ServiceListCache.ReadCached),
             SelectedRoutingMode == RoutingMode.Smart ? new GeoDataService().GetCIDRs() : null);
@@ -215,12 +219,12 @@ public partial class MainViewModel
         return RunServiceCheck();
     }
 
-    /// <summary>Probes every service of /main's list (or the built-in one) at once and shows each result as it comes.</summary>
+    /// <summary>Probes every service of /main's list (or the kept one, or the built-in one) at once and shows each result as it comes.</summary>
     [RelayCommand]
     private async Task RunServiceCheck()
     {
         if (IsServiceCheckRunning) return;
-        var settings = ServiceCheckRule.Settings(MainData?.Main?.ServiceCheck);
+        var settings = MainData?.Main?.ServiceCheck is { } check ? ServiceCheckRule.Settings(check) : ServiceCheckLever.Settings(_settings.GetServiceCheckJson());
         var viaVpn = IsConnected;
         _checkSettings = settings;
         _checkDoneAt = null;

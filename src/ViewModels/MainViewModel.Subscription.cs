@@ -209,8 +209,6 @@ public partial class MainViewModel
                 PaymentMessage = string.Join("\n", new[] { result.ErrorTitle, result.ErrorMessage }.Where(s => !string.IsNullOrWhiteSpace(s)));
                 return;
             }
-            PaymentTracker.SaveSnapshot(TrackedSubState(), TrackedValidUntil(), plan.Id, null, new PaymentAttemptContext("subscription_page"));
-            PaymentTracker.Arm();
             await OpenPaymentAsync(result.PaymentUrl, result.OpenInDefaultBrowser);
         }
         finally
@@ -247,7 +245,13 @@ public partial class MainViewModel
         else if (OpenInBrowser(url)) HandlePaymentOpened();
     }
 
-    private void HandlePaymentOpened() => PaymentMessage = "Оплата открыта в браузере. После оплаты вернитесь в приложение.";
+    /// <summary>The payment page opened: the attempt is saved only now, so a page that could not open leaves none.</summary>
+    private void HandlePaymentOpened()
+    {
+        PaymentMessage = "Оплата открыта в браузере. После оплаты вернитесь в приложение.";
+        PaymentTracker.SaveSnapshot(TrackedSubState(), TrackedValidUntil(), SelectedPlan?.Id, null, new PaymentAttemptContext("subscription_page"));
+        PaymentTracker.Arm();
+    }
 
     private void ShowPaymentError(string message, Func<Task> retry) =>
         PaymentError = new PaymentErrorViewModel(message, retry, () => PaymentError = null);

@@ -10,17 +10,20 @@ public partial class MainViewModel
 {
     // ---- Service state ----
 
-    /// <summary>The service did not answer: the error dialog says what ServiceManager knows of it.</summary>
-    private async Task ShowServiceDownAsync()
+    /// <summary>The service did not answer: a stopped one is started, a missing one installed (true when that
+    /// worked); otherwise the error dialog says what ServiceManager knows of it.</summary>
+    private async Task<bool> ShowServiceDownAsync()
     {
         var state = await Task.Run(() => ServiceManager.CheckServiceStatus(_vpn.PipeName));
         FileLogger.Instance.LogWarning("MainViewModel", "VPN service down: " + state.Status);
+        if (!state.IsRunning && (state.Exists ? await ServiceManager.StartService() : await ServiceManager.InstallService()).success) return true;
         ShowError("Не удалось подключиться", state switch
         {
             { IsRunning: true } => "Служба VPN не отвечает. Попробуйте ещё раз через минуту.",
             { Exists: true } => "Служба VPN остановлена. Перезапустите компьютер или переустановите приложение.",
             _ => "Служба VPN не установлена. Переустановите приложение.",
         });
+        return false;
     }
 
     // ---- Health check: status text and problem dialog ----

@@ -10,6 +10,8 @@ public partial class MainViewModel
     [ObservableProperty] private bool _isDesktopWidgetEnabled = new Services.AppSettingsService().GetDesktopWidgetState().enabled;
     [ObservableProperty] private bool _isDesktopWidgetTopmost = new Services.AppSettingsService().GetDesktopWidgetState().topmost;
 
+    partial void OnDesktopWidgetVariantChanged(int value) => _settings.SetDesktopWidgetVariant(value);
+
     public (int? x, int? y) GetDesktopWidgetPosition()
     {
         var s = _settings.GetDesktopWidgetState();

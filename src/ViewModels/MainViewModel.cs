@@ -31,6 +31,7 @@ public partial class MainViewModel : ViewModelBase
         DeferredStartup.Enqueue("log_ship", () => Services.LogShip.LogShipService.Instance.Start(_vpn, () => IsConnected), 20);
         DeferredStartup.Enqueue("net_probe", () => Services.NetProbe.NetProbeService.Instance.Start(_vpn), 20);
         DeferredStartup.Enqueue("memory_watchdog", () => MemoryWatchdog.Start(() => new(!IsForeground, CurrentPage, PaymentUrl != null, IsConnected, IsConnecting)), 50);
+        DeferredStartup.Enqueue("legacy_profile_cache", () => _settings.ClearLegacyProfileCache(), 100);
         DeferredStartup.Enqueue("main_data", () => _ = LoadMainData(), 20);
         DeferredStartup.Enqueue("vpn_status", () => _ = RefreshStatusAsync(), 20);
     }

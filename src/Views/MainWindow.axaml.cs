@@ -44,16 +44,18 @@ public partial class MainWindow : Avalonia.Controls.Window
 
         // Each activation tells the view model the app resumed and refreshes chat freshness, then
         // awaits the payment-window hook. DataContext is re-read every time, so a replaced view
-        // model receives the calls.
+        // model receives the calls. An open e-mail sheet ticks only while the window is active.
         Activated += async (_, _) =>
         {
             (DataContext as MainViewModel)?.OnPageWindowAppResumed();
             (DataContext as MainViewModel)?.RefreshChatFreshnessIfSupportOpen();
+            (DataContext as MainViewModel)?.EmailSheet?.Start();
             if (DataContext is MainViewModel vm)
             {
                 await vm.OnPaymentWindowActivated();
             }
         };
+        Deactivated += (_, _) => (DataContext as MainViewModel)?.EmailSheet?.Stop();
 
         // Runs each time the host creates its content. Any content that is not an
         // OnboardingOverlay is ignored.

@@ -246,13 +246,14 @@ public sealed class Api(State state, Crypto crypto)
                     ["about_view"] = S(g["about_view"]), ["about_view_2"] = S(g["about_view_2"]) },
                 ["store_page"] = new JsonObject { ["enabled"] = B(g["store_page"]) },
             },
-            // global.routing may set enabled, show_mode_tab, allowed_modes (0 smart, 1 full, 2 sites) and allow_custom_domain.
+            // global.routing may set enabled, show_mode_tab, allowed_modes (0 smart, 1 full, 2 sites), allow_custom_domain and default_mode.
             ["routing"] = new JsonObject
             {
                 ["enabled"] = B(g["routing"]?["enabled"], true),
                 ["show_mode_tab"] = B(g["routing"]?["show_mode_tab"], true),
                 ["allowed_modes"] = g["routing"]?["allowed_modes"]?.DeepClone() ?? new JsonArray(0, 1, 2),
                 ["allow_custom_domain"] = B(g["routing"]?["allow_custom_domain"], true),
+                ["default_mode"] = g["routing"]?["default_mode"]?.DeepClone(),
                 ["kill_switch"] = false,
                 ["services"] = g["routing_services"]?.DeepClone(),
                 ["lists_version"] = S(g["lists_version"]),

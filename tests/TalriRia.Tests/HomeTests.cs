@@ -105,6 +105,26 @@ public class HomeTests
     }
 
     [AvaloniaFact]
+    public async Task Info_alert_shown_and_not_closed_still_shows_on_the_next_start_when_main_fails()
+    {
+        await State($$$"""{"info":{"id":"test-{{{Guid.NewGuid():N}}}","type":"success","title":"Новый сервер","message":"Добавлен сервер."}}""", Device);
+        try { await new MainViewModel(new VpnService()).LoadMainData(); }
+        finally { await State("""{"info":null}""", Device); }
+
+        var vm = new MainViewModel(new VpnService());
+        var window = Show(vm);
+        var url = Environment.GetEnvironmentVariable("TALRIRIA_API_URL");
+        Environment.SetEnvironmentVariable("TALRIRIA_API_URL", "http://127.0.0.1:9");
+        try { await vm.LoadMainDataCommand.ExecuteAsync(null); }
+        finally { Environment.SetEnvironmentVariable("TALRIRIA_API_URL", url); }
+
+        Assert.True(vm.IsMainError);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(1, Shown(window, "Добавлен сервер."));
+        vm.CloseInfoAlertDialogCommand.Execute(null);
+    }
+
+    [AvaloniaFact]
     public async Task Info_alert_button_opens_its_url_in_the_browser_and_closes_the_alert()
     {
         var bin = Directory.CreateTempSubdirectory().FullName;

@@ -61,6 +61,28 @@ public class RoutingTests
         Assert.Equal("full", new AppSettingsService().GetRoutingMode());
     }
 
+    [Fact]
+    public async Task A_user_who_never_chose_a_mode_starts_in_mains_default_and_Connect_hands_it_to_the_service()
+    {
+        new AppSettingsService().SaveSitesState(null!, [], []);
+        await State("""{"routing":{"default_mode":0}}""");
+        await State("""{"subscription":{"active":true}}""", Device);
+        await new VpnService().SetRoutingModeAsync("full");
+        try
+        {
+            var vm = await Loaded();
+            Assert.Equal(RoutingMode.Smart, vm.SelectedRoutingMode);
+            await vm.ToggleConnectionCommand.ExecuteAsync(null);
+            Assert.True(vm.IsConnected, vm.ErrorDialogMessage);
+            Assert.Equal("smart", (string?)(await ServiceRouting("smart"))["mode"]);
+        }
+        finally
+        {
+            await Service("disconnect");
+            await State("""{"routing":null}""");
+        }
+    }
+
     [AvaloniaFact]
     public async Task Mains_routing_options_hide_the_tab_and_the_own_site_entry_and_keep_out_a_mode()
     {

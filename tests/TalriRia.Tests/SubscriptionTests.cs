@@ -69,6 +69,7 @@ public class SubscriptionTests
     {
         await Unpaid();
         var vm = await PayFor("monthly");
+        vm.HandlePaymentContentReady(); // the payment page opened the browser
         vm.ClosePaymentPageCommand.Execute(null);
 
         // The page is closed but the payment may go on in the browser: the window's return reads /main.
@@ -79,6 +80,23 @@ public class SubscriptionTests
         Assert.Null(vm.PaymentUrl);
         Assert.False(vm.IsSubscriptionPageVisible);
         Assert.False((bool)(await State())["devices"]![Device]!["subscription"]!["active"]!);
+    }
+
+    [AvaloniaFact]
+    public async Task A_payment_page_that_could_not_open_leaves_no_pending_payment_after_a_restart()
+    {
+        await Unpaid();
+        var vm = await PayFor("monthly");
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Directory.CreateTempSubdirectory().FullName); // no xdg-open
+        try { new TalriRia.Views.MainWindow { DataContext = vm }.Show(); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.True(vm.IsPaymentErrorVisible);
+
+        var next = new MainViewModel(new VpnService());
+        await next.LoadMainData();
+        Assert.False(next.IsPaymentPending);
+        Assert.Null(next.PaymentMessage);
     }
 
     [AvaloniaFact]

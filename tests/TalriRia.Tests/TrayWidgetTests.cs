@@ -189,6 +189,26 @@ public class TrayWidgetTests
     }
 
     [AvaloniaFact]
+    public void Widget_variant_it_shows_is_kept_by_the_next_start()
+    {
+        new AppSettingsService().SetDesktopWidgetVariant(0);
+        var vm = new MainViewModel(new VpnService());
+        using var desktop = new Desktop(vm);
+        try
+        {
+            // 0 (none sent yet) shows the first variant the widget has, "8 — Портрет".
+            SwitchOnInSettings(vm);
+
+            Assert.Equal(8, new MainViewModel(new VpnService()).DesktopWidgetVariant);
+        }
+        finally
+        {
+            vm.SetDesktopWidgetEnabled(false, "test");
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+
+    [AvaloniaFact]
     public void Widget_card_sits_the_edge_margin_inside_the_bottom_right_of_the_work_area()
     {
         var vm = new MainViewModel(new VpnService());
