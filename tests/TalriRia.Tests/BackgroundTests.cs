@@ -1,5 +1,4 @@
 using System.IO.Pipes;
-using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Sentry;
@@ -63,8 +62,6 @@ public class BackgroundTests
             var vpn = new VpnService();
             var vm = new MainViewModel(vpn);
             LogShipService.Instance.Start(vpn, () => vm.IsConnected);
-            // A quit test earlier in the run may have marked the clean exit, which stops the log for good.
-            typeof(LogShipService).GetField("_stopped", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(LogShipService.Instance, false);
             await vm.LoadMainData(); // its bypass profile goes to the service at Connect
             await vm.ToggleConnectionCommand.ExecuteAsync(null);
             await vm.ToggleConnectionCommand.ExecuteAsync(null);

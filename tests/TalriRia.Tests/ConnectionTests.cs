@@ -163,6 +163,9 @@ public class ConnectionTests
         Quit()!.Command!.Execute(null);
         Assert.True(await asked);
         await vm.CleanupBeforeExit(false);
+        // The quit stops the log shipping and the net probe for good; the tests after this one share the process.
+        foreach (object s in new object[] { Services.LogShip.LogShipService.Instance, Services.NetProbe.NetProbeService.Instance })
+            s.GetType().GetField("_stopped", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(s, false);
 
         Assert.False(vm.IsExitDialogVisible);
         Assert.False(vm.IsConnected);
