@@ -113,10 +113,7 @@ public class HomeTests
 
         var vm = new MainViewModel(new VpnService());
         var window = Show(vm);
-        var url = Environment.GetEnvironmentVariable("TALRIRIA_API_URL");
-        Environment.SetEnvironmentVariable("TALRIRIA_API_URL", "http://127.0.0.1:9");
-        try { await vm.LoadMainDataCommand.ExecuteAsync(null); }
-        finally { Environment.SetEnvironmentVariable("TALRIRIA_API_URL", url); }
+        await LoadWithBackendDown(vm);
 
         Assert.True(vm.IsMainError);
         Dispatcher.UIThread.RunJobs();
@@ -304,15 +301,21 @@ public class HomeTests
         Assert.Equal(["low", "high", "normal"], shown);
     }
 
+    /// <summary>Loads /main with the backend's address pointing where nothing answers.</summary>
+    private static async Task LoadWithBackendDown(MainViewModel vm)
+    {
+        var url = Environment.GetEnvironmentVariable("TALRIRIA_API_URL");
+        Environment.SetEnvironmentVariable("TALRIRIA_API_URL", "http://127.0.0.1:9");
+        try { await vm.LoadMainDataCommand.ExecuteAsync(null); }
+        finally { Environment.SetEnvironmentVariable("TALRIRIA_API_URL", url); }
+    }
+
     [AvaloniaFact]
     public async Task Unreachable_backend_shows_the_error_copy_and_Retry_loads_Home_once_it_answers()
     {
         var vm = new MainViewModel(new VpnService());
         var window = Show(vm);
-        var url = Environment.GetEnvironmentVariable("TALRIRIA_API_URL");
-        Environment.SetEnvironmentVariable("TALRIRIA_API_URL", "http://127.0.0.1:9");
-        try { await vm.LoadMainDataCommand.ExecuteAsync(null); }
-        finally { Environment.SetEnvironmentVariable("TALRIRIA_API_URL", url); }
+        await LoadWithBackendDown(vm);
 
         Assert.Equal(1, Shown(window, MainErrorCopy.CardTitle));
         Assert.Equal(1, Shown(window, MainErrorCopy.CardMessage(NetworkInterface.GetIsNetworkAvailable(), false)));
