@@ -53,7 +53,8 @@ public class BackgroundTests
     [Fact]
     public async Task Bypass_events_of_a_disconnect_still_reach_the_support_log_and_the_journal_once()
     {
-        MainViewModel.StartTesterJournal();
+        MainViewModel.StartTesterJournal(); // it loads what earlier runs left in the journal's folder
+        var since = DateTime.Now;
         try
         {
             await State("""{"subscription":{"active":true}}""", Device);
@@ -68,9 +69,9 @@ public class BackgroundTests
             Assert.False(vm.IsConnected);
 
             var stops = await Until(() => Task.FromResult(TesterJournal.Instance.Filtered("desync")
-                .Count(e => e.Text == "engine_stop: disconnect")), n => n > 0);
+                .Count(e => e.Time >= since && e.Text == "engine_stop: disconnect")), n => n > 0);
             Assert.Equal(1, stops);
-            Assert.DoesNotContain(TesterJournal.Instance.Snapshot(), e => e.Text.StartsWith("desync_"));
+            Assert.DoesNotContain(TesterJournal.Instance.Snapshot(), e => e.Time >= since && e.Text.StartsWith("desync_"));
             SupportLogService.Instance.WaitIdle(2000);
             Assert.Contains(" desync_engine_stop disconnect\n", SupportLogService.Instance.ExportText());
         }
