@@ -54,12 +54,12 @@ public class BackgroundTests
     public async Task Bypass_events_of_a_disconnect_still_reach_the_support_log_and_the_journal_once()
     {
         MainViewModel.StartTesterJournal(); // it loads what earlier runs left in the journal's folder
-        var since = DateTime.Now;
         try
         {
             await State("""{"subscription":{"active":true}}""", Device);
             await Service("disconnect");
             await Service("desync_events"); // what earlier tests left in the service's journal
+            var since = DateTime.Now;
             var vpn = new VpnService();
             var vm = new MainViewModel(vpn);
             LogShipService.Instance.Start(vpn, () => vm.IsConnected);
