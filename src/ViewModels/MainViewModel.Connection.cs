@@ -35,8 +35,12 @@ public partial class MainViewModel
     /// <summary>The status pill opens the health check only while connected.</summary>
     public bool IsStatusCheckEntry => IsConnected;
 
-    /// <summary>The tunnel went up or down: the log drains the bypass events.</summary>
-    partial void OnIsConnectedChanged(bool value) => Services.LogShip.LogShipService.Instance.OnVpnChanged(value);
+    /// <summary>The tunnel went up or down: the support log notes it and drains the bypass events.</summary>
+    partial void OnIsConnectedChanged(bool value)
+    {
+        SupportLogService.Instance.Log(value ? SupportLogService.Event.VpnConnected : SupportLogService.Event.VpnDisconnected);
+        Services.LogShip.LogShipService.Instance.OnVpnChanged(value);
+    }
 
     public bool IsMainBtnEnabled => !IsConnecting && !IsDisconnecting && !IsChangingServer;
     public bool CanChangeServer => IsConnected && IsMainBtnEnabled;
@@ -52,8 +56,16 @@ public partial class MainViewModel
     {
         if (!IsMainBtnEnabled) return;
         if (!IsConnected && IsBuyState) await OpenSubscriptionPage();
-        else if (IsConnected) await DisconnectAsync();
-        else await ConnectAsync(changeServer: false);
+        else if (IsConnected)
+        {
+            SupportLogService.Instance.Log(SupportLogService.Event.VpnOff);
+            await DisconnectAsync();
+        }
+        else
+        {
+            SupportLogService.Instance.Log(SupportLogService.Event.VpnOn);
+            await ConnectAsync(changeServer: false);
+        }
     }
 
     [RelayCommand(CanExecute = nameof(CanChangeServer))]
@@ -63,6 +75,7 @@ public partial class MainViewModel
     private async Task ConnectAsync(bool changeServer)
     {
         if (changeServer) IsChangingServer = true; else IsConnecting = true;
+        var ok = false;
         try
         {
             // A service that does not answer is reported before a key is taken from the backend.
@@ -75,6 +88,7 @@ public partial class MainViewModel
                 ? (await api.ChangeServerAsync()).KeyData
                 : (await api.GetKeyAsync()).KeyData;
             if (string.IsNullOrEmpty(key)) throw new ApiException("Сервер не выдал ключ");
+            SupportLogService.Instance.Log(SupportLogService.Event.KeyReceived, changeServer ? "/change_server" : "/getkey");
             // A restarted service has lost the routing and the profile: both go before the tunnel comes up.
             await SendRoutingAsync();
             _desyncDelivered = null;
@@ -89,6 +103,7 @@ public partial class MainViewModel
             await RefreshStatusAsync();
             _settings.SetHasConnectedOnce();
             RememberRunningKey(key);
+            ok = true;
         }
         catch (ApiException ex)
         {
@@ -103,6 +118,9 @@ public partial class MainViewModel
         {
             IsConnecting = false;
             IsChangingServer = false;
+            // Each failure path has shown its error dialog by now.
+            if (!ok) ErrorReporter.Diag("vpn_connect_failed", $"{ErrorDialogTitle}: {ErrorDialogMessage}");
+            if (changeServer) SupportLogService.Instance.Log(SupportLogService.Event.ServerChange, ok ? "ok " + ServerName : "fail " + ErrorDialogMessage);
         }
     }
 
@@ -112,7 +130,11 @@ public partial class MainViewModel
         try
         {
             var reply = await _vpn.DisconnectAsync();
-            if (!reply.Success) ShowError("Не удалось отключиться", reply.Message ?? "");
+            if (!reply.Success)
+            {
+                ShowError("Не удалось отключиться", reply.Message ?? "");
+                ErrorReporter.Diag("vpn_disconnect_failed", reply.Message);
+            }
             Health = VpnHealth.None;
             await RefreshStatusAsync();
         }

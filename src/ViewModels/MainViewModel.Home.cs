@@ -73,6 +73,7 @@ public partial class MainViewModel
         catch (Exception ex)
         {
             FileLogger.Instance.LogError("MainViewModel", "/main failed", ex);
+            ErrorReporter.Diag("main_data_failed", $"{ex.GetType().Name}: {ex.Message}");
             MainDataLoadingState = MainDataLoadingState.Error;
             var (cachedAlert, cachedAt) = _settings.GetInfoAlertCache();
             if (AlertPolicy.IsCacheFresh(cachedAt, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds())) ApplyInfoAlert(AlertPolicy.DeserializeAlert(cachedAlert));

@@ -53,7 +53,7 @@ public partial class MainViewModel
         SyncRoutingData(main.Main?.GeoipVersion, main.Routing?.ListsVersion);
         // A user who has never chosen a mode starts in /main's default one; a saved choice wins.
         if (_settings.GetRoutingMode() == null && main.Routing?.DefaultMode is { } mode) SelectedRoutingMode = (RoutingMode)mode;
-        if (main.Main?.ServiceCheck is { } check) _settings.SetServiceCheckJson(ServiceCheckLever.Remember(check)!);
+        _settings.SetServiceCheckJson(ServiceCheckLever.Remember(main.Main?.ServiceCheck)!);
     }
 
     /// <summary>A service switched on moves the routing to the sites mode; any switch is saved and sent.</summary>
@@ -190,10 +190,10 @@ public partial class MainViewModel
     public string ServiceCheckRecheckCaption => ServiceCheckRule.RetryText(_checkSettings.Texts, IsServiceCheckRunning, CooldownLeft);
     public bool IsServiceCheckRecheckEnabled => !IsServiceCheckRunning && CooldownLeft == 0;
 
-    /// <summary>The status pill opens the service check when /main turns it on (instead of the health check).</summary>
+    /// <summary>The status pill opens the service check while the kept lever (the last /main's) is on, instead of the health check.</summary>
     private bool TryOpenServiceCheckFromStatus()
     {
-        if (!ServiceCheckRule.OpensCheck(MainData?.Main?.ServiceCheck?.Enabled == true, IsConnected,
+        if (!ServiceCheckRule.OpensCheck(ServiceCheckLever.Enabled(_settings.GetServiceCheckJson()), IsConnected,
                 MainData?.Main?.SmartStatus?.Enabled == true, Health == VpnHealth.Problem))
             return false;
         _ = ToggleServiceCheck();

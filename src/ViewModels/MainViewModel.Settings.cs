@@ -49,6 +49,7 @@ public partial class MainViewModel
     {
         if (!CanPick(mode)) return;
         SelectedRoutingMode = mode;
+        SupportLogService.Instance.Log(SupportLogService.Event.ModeChange, ModeName(mode));
         _settings.SaveSitesState(ModeName(mode), _settings.GetSitesSelectedServices(), _settings.GetSitesCustomDomains());
         await SendRoutingAsync();
     }

@@ -250,6 +250,7 @@ public partial class MainViewModel
     {
         PaymentMessage = "Оплата открыта в браузере. После оплаты вернитесь в приложение.";
         PaymentTracker.SaveSnapshot(TrackedSubState(), TrackedValidUntil(), SelectedPlan?.Id, null, new PaymentAttemptContext("subscription_page"));
+        SupportLogService.Instance.Log(SupportLogService.Event.PaymentPageOpen, SelectedPlan?.Id);
         PaymentTracker.Arm();
     }
 
@@ -303,6 +304,7 @@ public partial class MainViewModel
         switch (PaymentTracker.ReportIfArmed(TrackedSubState(), TrackedValidUntil()))
         {
             case PaymentResultOutcome.Success:
+                SupportLogService.Instance.Log(SupportLogService.Event.SubscriptionPurchased);
                 PaymentMessage = null;
                 IsSubscriptionPageVisible = false;
                 break;

@@ -72,6 +72,8 @@ public partial class MainViewModel
         _problemStatus = status;
         Health = VpnHealth.Problem;
         FileLogger.Instance.LogWarning("MainViewModel", "health check: " + problem);
+        SupportLogService.Instance.Log(SupportLogService.Event.VpnDiagnosis, problem.ToString());
+        ErrorReporter.Diag("vpn_health_failed", problem.ToString());
         if (show) ShowError(title, message, primary, secondary ?? "Закрыть", step);
     }
 

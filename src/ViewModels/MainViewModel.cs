@@ -163,5 +163,6 @@ public partial class MainViewModel : ViewModelBase
         ErrorDialogSecondaryText = secondary;
         _errorDialogStep = step;
         IsErrorDialogVisible = true;
+        ErrorReporter.Diag("modal_error", $"{title}: {message}");
     }
 }

@@ -130,6 +130,29 @@ public class BackgroundTests
         Assert.Equal(("main", "test"), ((string?)tags["endpoint"], (string?)tags["trigger"]));
     }
 
+    [Fact]
+    public async Task A_connect_that_fails_with_the_service_down_is_reported_with_the_problem_context()
+    {
+        Environment.SetEnvironmentVariable("TALRIRIA_SENTRY_DSN", $"http://testkey@{new Uri(Api).Authority}/16");
+        try
+        {
+            using (TalriRia.Program.InitSentry())
+            {
+                var vm = new MainViewModel(new VpnService("TalriRia_absent_" + Guid.NewGuid().ToString("N")));
+                await vm.ToggleConnectionCommand.ExecuteAsync(null);
+                await SentrySdk.FlushAsync(TimeSpan.FromSeconds(10));
+            }
+        }
+        finally { Environment.SetEnvironmentVariable("TALRIRIA_SENTRY_DSN", null); }
+
+        var tags = await Until(async () => (await StandIn("/_test/sentry"))["events"]!.AsArray()
+            .Where(e => (int?)e!["project"] == 16)
+            .SelectMany(e => e!["items"]!.AsArray()).Select(i => i!["payload"]?["tags"])
+            .Where(t => (string?)t?["category"] == "vpn_connect_failed").ToList(), l => l.Count > 0);
+        Assert.Equal("1", (string?)Assert.Single(tags)!["problem_diag_version"]);
+        Assert.NotNull(tags[0]!["drweb_present"]);
+    }
+
     [Theory]
     [InlineData("mail jo.smith+x@mail.example.ru", "mail <mail>")]
     [InlineData("Authorization: Bearer abc.def", "Authorization=<hid>")]

@@ -87,6 +87,45 @@ public class ConnectionTests
         Assert.False((await Service("state")).GetProperty("connected").GetBoolean());
     }
 
+    /// <summary>The support log keeps at most 15 lines of one event a minute and the suite connects more often:
+    /// these events start a fresh minute.</summary>
+    private static void FreshRateWindows(IEnumerable<string> events)
+    {
+        SupportLogService.Instance.WaitIdle(2000);
+        var rates = (System.Collections.IDictionary)typeof(SupportLogService)
+            .GetField("_rates", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(SupportLogService.Instance)!;
+        foreach (var ev in events)
+            if (rates[ev] is { } rate) rate.GetType().GetField("WindowStart")!.SetValue(rate, 0L);
+    }
+
+    [Fact]
+    public async Task Connect_change_server_and_disconnect_leave_their_events_in_the_support_log_and_the_journal()
+    {
+        MainViewModel.StartTesterJournal();
+        try
+        {
+            var vm = await Ready();
+            string[] events = ["vpn_on", "key_received", "vpn_connected", "server_change", "vpn_off", "vpn_disconnected"];
+            FreshRateWindows(events);
+            var marker = Guid.NewGuid().ToString("N");
+            SupportLogService.Instance.Log("test_marker", marker);
+            var since = DateTime.Now;
+
+            await vm.ToggleConnectionCommand.ExecuteAsync(null);
+            await vm.ChangeServerCommand.ExecuteAsync(null);
+            await vm.ToggleConnectionCommand.ExecuteAsync(null);
+
+            SupportLogService.Instance.WaitIdle(2000);
+            var text = SupportLogService.Instance.ExportText();
+            var lines = text[text.LastIndexOf(marker)..].Split('\n').Skip(1).Select(l => l.Split(' ')).Where(p => p.Length > 2 && events.Contains(p[2])).ToList();
+            Assert.Equal(["vpn_on", "key_received", "vpn_connected", "key_received", "server_change", "vpn_off", "vpn_disconnected"],
+                lines.Select(p => p[2]));
+            Assert.Equal("ok", lines[4][3]);
+            Assert.Contains(TesterJournal.Instance.Filtered("vpn"), e => e.Time >= since && e.Text == "человек включил VPN");
+        }
+        finally { TesterJournal.Configure(false, ""); }
+    }
+
     [Fact]
     public async Task Connect_without_the_service_ends_in_the_error_dialog()
     {
@@ -103,6 +142,9 @@ public class ConnectionTests
     public async Task Health_check_reports_protected_then_the_problem_the_probe_finds()
     {
         var vm = await Connected();
+        await State("""{"service_check":{"enabled":false}}""");
+        try { await vm.LoadMainData(); } // the pill runs the health check while the kept service-check lever is off
+        finally { await State("""{"service_check":{"enabled":true}}"""); }
         await vm.ShowHealthDiagnosisCommand.ExecuteAsync(null);
         Assert.Equal(VpnHealth.Protected, vm.Health);
         Assert.False(vm.IsErrorDialogVisible);

@@ -1,6 +1,7 @@
 using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -183,6 +184,37 @@ public class RoutingTests
         Assert.Equal("Проверено без VPN", vm.ServiceCheckContextLine);
         Assert.Equal(ServiceCheckTexts.Defaults["hint_no_vpn"], vm.ServiceCheckHintText);
         Assert.False(vm.IsServiceCheckRecheckEnabled);
+    }
+
+    [Fact]
+    public async Task With_the_vpn_up_from_an_earlier_run_and_main_failing_the_status_pill_checks_the_kept_list()
+    {
+        await State("""{"subscription":{"active":true}}""", Device);
+        await Service("disconnect");
+        await (await Loaded()).ToggleConnectionCommand.ExecuteAsync(null); // keeps /main's service check
+        var url = Environment.GetEnvironmentVariable("TALRIRIA_API_URL");
+        Environment.SetEnvironmentVariable("TALRIRIA_API_URL", "http://127.0.0.1:9");
+        MainViewModel vm;
+        try
+        {
+            vm = new MainViewModel(new VpnService());
+            await vm.LoadMainData();
+            // The start's vpn_status step.
+            await (Task)typeof(MainViewModel).GetMethod("RefreshStatusAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(vm, null)!;
+            Assert.True(vm.IsMainError);
+            Assert.True(vm.IsConnected);
+
+            await vm.ShowHealthDiagnosisCommand.ExecuteAsync(null);
+            Assert.True(vm.IsSheetServiceCheck);
+            Assert.Equal(["youtube", "telegram", "discord", "gosuslugi"], vm.ServiceCheckSections.SelectMany(s => s.Rows).Select(r => r.Item.Id));
+            Assert.Equal(VpnHealth.None, vm.Health);
+            for (var i = 0; i < 100 && vm.IsServiceCheckRunning; i++) await Task.Delay(100);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TALRIRIA_API_URL", url);
+            await Service("disconnect");
+        }
     }
 
     [AvaloniaFact]
