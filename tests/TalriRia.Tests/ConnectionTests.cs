@@ -101,14 +101,14 @@ public class ConnectionTests
     [Fact]
     public async Task Connect_change_server_and_disconnect_leave_their_events_in_the_support_log_and_the_journal()
     {
+        var vm = await Ready();
+        string[] events = ["vpn_on", "key_received", "vpn_connected", "server_change", "vpn_off", "vpn_disconnected"];
+        FreshRateWindows(events);
+        var marker = Guid.NewGuid().ToString("N");
+        SupportLogService.Instance.Log("test_marker", marker);
         MainViewModel.StartTesterJournal();
         try
         {
-            var vm = await Ready();
-            string[] events = ["vpn_on", "key_received", "vpn_connected", "server_change", "vpn_off", "vpn_disconnected"];
-            FreshRateWindows(events);
-            var marker = Guid.NewGuid().ToString("N");
-            SupportLogService.Instance.Log("test_marker", marker);
             var since = DateTime.Now;
 
             await vm.ToggleConnectionCommand.ExecuteAsync(null);
