@@ -194,10 +194,9 @@ public class RoutingTests
         await (await Loaded()).ToggleConnectionCommand.ExecuteAsync(null); // keeps /main's service check
         var url = Environment.GetEnvironmentVariable("TALRIRIA_API_URL");
         Environment.SetEnvironmentVariable("TALRIRIA_API_URL", "http://127.0.0.1:9");
-        MainViewModel vm;
         try
         {
-            vm = new MainViewModel(new VpnService());
+            var vm = new MainViewModel(new VpnService());
             await vm.LoadMainData();
             // The start's vpn_status step.
             await (Task)typeof(MainViewModel).GetMethod("RefreshStatusAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(vm, null)!;
