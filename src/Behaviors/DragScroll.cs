@@ -106,6 +106,18 @@ namespace TalriRia.Behaviors
         static void OnMoved(object? sender, PointerEventArgs e)
         {
             if (_sv == null || sender != _sv) return;
+            if (!e.GetCurrentPoint(_sv).Properties.IsLeftButtonPressed)
+            {
+                if (_dragging)
+                {
+                    _sv.Cursor = _prevCursor;
+                    _prevCursor = null;
+                    if (e.Pointer.Captured == _sv) e.Pointer.Capture(null);
+                }
+                _sv = null;
+                _dragging = false;
+                return;
+            }
 
             var p = e.GetPosition(_sv);
             var total = p - _startPos;
