@@ -19,6 +19,7 @@ namespace TalriRia.Controls
         private Label _titleLabel;
         private string _currentUrl;
         private Action _onCloseCallback;
+        private bool _closedRaised;
 
         public event EventHandler? Closed;
         public event EventHandler? PaymentCompleted;
@@ -188,14 +189,21 @@ namespace TalriRia.Controls
         private void CloseWindow()
         {
             _onCloseCallback?.Invoke();
-            Closed?.Invoke(this, EventArgs.Empty);
+            RaiseClosed();
             Close();
             Dispose();
         }
 
+        private void RaiseClosed()
+        {
+            if (_closedRaised) return;
+            _closedRaised = true;
+            Closed?.Invoke(this, EventArgs.Empty);
+        }
+
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            Closed?.Invoke(this, EventArgs.Empty);
+            RaiseClosed();
             base.OnFormClosing(e);
         }
 
