@@ -1478,14 +1478,16 @@ public class AppSettingsService
                 // same folder. Readers then see either the old file or the complete new one.
                 File.WriteAllText(tempPath, json);
 
-                // Delete old file if exists
+                // Replace old file in one step if it exists
                 if (File.Exists(_settingsFilePath))
                 {
-                    File.Delete(_settingsFilePath);
+                    File.Replace(tempPath, _settingsFilePath, null);
                 }
-
-                // Rename temp file to settings file
-                File.Move(tempPath, _settingsFilePath, true);
+                else
+                {
+                    // Rename temp file to settings file
+                    File.Move(tempPath, _settingsFilePath, true);
+                }
                 
                 // Update cache
                 _cachedSettings = settings;
