@@ -1392,9 +1392,12 @@ namespace TalriRia.Services
                     // Replace the original file with the temporary one atomically
                     if (File.Exists(_settingsFilePath))
                     {
-                        File.Delete(_settingsFilePath);
+                        File.Replace(tempFilePath, _settingsFilePath, null);
                     }
-                    File.Move(tempFilePath, _settingsFilePath, true); // Force overwrite
+                    else
+                    {
+                        File.Move(tempFilePath, _settingsFilePath, true); // Force overwrite
+                    }
                     
                     // Update cached settings only после успешной записи
                     _cachedSettings = settings;
