@@ -1806,10 +1806,13 @@ public class AppSettingsService : Email.IEmailKeyValueStore, ILaunchPageMemory
                 // Step 2: Replace original file with the temporary one
                 if (File.Exists(_settingsFilePath))
                 {
-                    File.Delete(_settingsFilePath);
+                    File.Replace(tempFilePath, _settingsFilePath, null);
                 }
-                // The cache is pointed at the saved object only after the move succeeds.
-                File.Move(tempFilePath, _settingsFilePath, overwrite: true);
+                else
+                {
+                    // The cache is pointed at the saved object only after the move succeeds.
+                    File.Move(tempFilePath, _settingsFilePath, overwrite: true);
+                }
                 
                 // Update cache with new settings
                 _cachedSettings = settings;
@@ -1817,7 +1820,7 @@ public class AppSettingsService : Email.IEmailKeyValueStore, ILaunchPageMemory
             }
             catch (Exception atomicWriteEx)
             {
-                // A failure in the temp write, the delete or the move switches to overwriting
+                // A failure in the temp write, the replace or the move switches to overwriting
                 // settings.json directly.
                 _logger.LogWarning(nameof(AppSettingsService), $"Atomic write failed, attempting direct write as fallback");
                 
