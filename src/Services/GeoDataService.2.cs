@@ -158,9 +158,10 @@ namespace TalriRia.Services
                 _logger.LogInfo("GeoDataService", "Falling back to embedded resource");
                 _cachedCidrs = null;
                 string cidrs = GetCIDRs();
-                appSettings.SetGeoipCachedVersion(backendVersion);
-                _logger.LogInfo("GeoDataService", $"GeoIP version synced to {backendVersion}, CIDRs: {cidrs.Length} bytes");
-                return !string.IsNullOrEmpty(cidrs);
+                if (_apiClient == null)
+                    appSettings.SetGeoipCachedVersion(backendVersion);
+                _logger.LogInfo("GeoDataService", $"GeoIP fallback for version {backendVersion}, CIDRs: {cidrs.Length} bytes");
+                return _apiClient == null && !string.IsNullOrEmpty(cidrs);
             }
             finally
             {
