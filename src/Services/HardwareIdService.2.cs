@@ -412,12 +412,13 @@ namespace TalriRia.Services
                 var oldSystemPath = Path.Combine(mivovexRoot, "System");
                 var newSystemPath = Path.Combine(programData, "TalriRia", "System");
 
-                if (!Directory.Exists(oldSystemPath)) return;
+                if (Directory.Exists(oldSystemPath))
+                {
+                    _logger.LogInfo("HardwareIdService", "Found old MivoVex data folder, migrating...");
 
-                _logger.LogInfo("HardwareIdService", "Found old MivoVex data folder, migrating...");
-
-                if (!Directory.Exists(newSystemPath))
-                    Directory.CreateDirectory(newSystemPath);
+                    if (!Directory.Exists(newSystemPath))
+                        Directory.CreateDirectory(newSystemPath);
+                }
 
                 // Migrate profile backup files
                 foreach (var fileName in new[] { ".hwprofile", ".devprofile" })
