@@ -71,7 +71,7 @@ public static class HomeOffer
     public static double? ParseRub(string? raw)
     {
         if (string.IsNullOrWhiteSpace(raw)) return null;
-        var trimmed = raw!.Replace("\u00A0", "").Replace(" ", "").Replace(",", ".");
+        var trimmed = raw!.Replace("\u00A0", "").Replace(" ", "").Replace("₽", "").Replace(",", ".");
         if (!double.TryParse(trimmed, System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out var v)) return null;
         return v > 0d ? v : null;
