@@ -139,11 +139,13 @@ namespace TalriRia.Services.LogShip
                 _acked = Math.Min(seq, _nextSeq - 1);
                 _store.Put("acked", _acked); _dropped = 0; _store.Put("dropped", 0);
                 // FS-5: хвост по seq.
-                try { Rewrite(ReadAll().Where(e => e.Seq > _acked).ToList()); } catch { }
+                try { Rewrite(ReadAll(true).Where(e => e.Seq > _acked).ToList()); } catch { }
             }
         }
 
-        List<LogEntry> ReadAll()
+        List<LogEntry> ReadAll() => ReadAll(false);
+
+        List<LogEntry> ReadAll(bool strict)
         {
             var list = new List<LogEntry>();
             try
@@ -156,7 +158,7 @@ namespace TalriRia.Services.LogShip
                     if (LogEntry.FromLine(line) is { } e) list.Add(e);
                 }
             }
-            catch { }
+            catch { if (strict) throw; }
             return list;
         }
 
@@ -176,7 +178,7 @@ namespace TalriRia.Services.LogShip
 
         void Shrink()
         {
-            var pend = ReadAll().Where(e => e.Seq > _acked).ToList();
+            var pend = ReadAll(true).Where(e => e.Seq > _acked).ToList();
             // Trimming to three quarters of the cap leaves headroom for later appends. With a
             // 1000-byte cap, at most 750 bytes of the newest pending entries are kept.
             var budget = _maxBytes * 3 / 4;
