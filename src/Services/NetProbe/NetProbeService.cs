@@ -66,6 +66,10 @@ public sealed class NetProbeService
             NetProbeConfig? cfg = NetProbeConfig.Parse(block);
             lock (_lock)
             {
+                if (_stopped)
+                {
+                    return;
+                }
                 _cfg = cfg;
                 if (cfg == null)
                 {
