@@ -64,7 +64,8 @@ public sealed class RenewalNudgeConfig
             is { Count: > 0 } list ? list : null;
         if (ab == null) return "default";
         var total = ab.Sum(kv => kv.Value);
-        var point = StableBucket(vendorId ?? "") % total;
+        var bucket = StableBucket(vendorId ?? "");
+        var point = total <= 10_000 ? bucket % total : (int)((long)bucket * total / 10_000);
         foreach (var kv in ab)
         {
             if (point < kv.Value) return kv.Key;
