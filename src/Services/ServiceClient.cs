@@ -86,7 +86,7 @@ public class ServiceManager
                 WindowStyle = ProcessWindowStyle.Hidden
             };
 
-            var process = Process.Start(startInfo);
+            using var process = Process.Start(startInfo);
             if (process == null)
             {
                 var failStart = "Не удалось запустить процесс установки сервиса";
@@ -282,7 +282,7 @@ public class ServiceManager
             };
 
             FileLogger.Instance.LogInfo("ServiceManager", $"Elevated repair: {psCommand}");
-            var p = Process.Start(psStartInfo);
+            using var p = Process.Start(psStartInfo);
             if (p == null)
                 return (false, "Не удалось запустить sc.exe.");
 
@@ -371,7 +371,7 @@ public class ServiceManager
                         return (false, $"Служба не остановилась (статус: {service.Status})", false);
                     }
                 }
-                catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 5)
+                catch (Exception ex) when ((ex as System.ComponentModel.Win32Exception ?? ex.InnerException as System.ComponentModel.Win32Exception)?.NativeErrorCode == 5)
                 {
                     // Access Denied (5) - у пользователя нет прав SERVICE_STOP
                     FileLogger.Instance.LogWarning("ServiceManager", "ACCESS DENIED (error code 5) - user doesn't have SERVICE_STOP permission");
