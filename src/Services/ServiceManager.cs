@@ -126,7 +126,7 @@ public class ServiceManager
 
             // With runas, cancelling the elevation prompt throws Win32Exception 1223, caught
             // below. A null result means no process was started.
-            var process = Process.Start(psi);
+            using var process = Process.Start(psi);
             if (process == null)
             {
                 var processErrorMsg = "Не удалось запустить процесс установки сервиса";
@@ -333,7 +333,7 @@ public class ServiceManager
                 WindowStyle = ProcessWindowStyle.Hidden
             };
             FileLogger.Instance.LogInfo("ServiceManager", $"Elevated repair: {script}");
-            var proc = Process.Start(psi);
+            using var proc = Process.Start(psi);
             if (proc == null)
                 return (false, "Не удалось запустить sc.exe.");
             // The result of the 30 s wait is ignored. The status check decides even if sc.exe is
@@ -428,7 +428,7 @@ public class ServiceManager
                         return (false, $"Служба не остановилась (статус: {service.Status})", false);
                     }
                 }
-                catch (System.ComponentModel.Win32Exception winEx) when (winEx.NativeErrorCode == 5)
+                catch (InvalidOperationException winEx) when ((winEx.InnerException as System.ComponentModel.Win32Exception)?.NativeErrorCode == 5)
                 {
                     FileLogger.Instance.LogWarning("ServiceManager", "ACCESS DENIED (error code 5) - user doesn't have SERVICE_STOP permission");
                     // Return special error code for access denied
@@ -457,7 +457,7 @@ public class ServiceManager
             // lambda.
             return (false, "Недостаточно прав для остановки службы", true);
         }
-        catch (System.TimeoutException ex)
+        catch (System.ServiceProcess.TimeoutException ex)
         {
             var timeoutMsg = $"Timeout stopping service: {ex.Message}";
             FileLogger.Instance.LogError("ServiceManager", timeoutMsg, ex);
