@@ -121,9 +121,12 @@ namespace TalriRia.Services
         {
             // A disabled journal ignores a change of folder, so it is only rebuilt when the switch
             // flips or, while enabled, when the folder changes. The new instance replaces
-            // Instance, and callers holding the old one keep writing to it.
+            // Instance, and callers holding the old one keep writing to its memory ring only,
+            // because its file queue is closed once its queued lines are written.
             if (Instance.Enabled == enabled && (!enabled || Instance.Dir == dir)) return Instance;
+            var old = Instance;
             Instance = new TesterJournal(enabled, dir);
+            old._queue?.CompleteAdding();
             if (enabled) Instance.LoadHistory();
             return Instance;
         }
@@ -297,7 +300,7 @@ namespace TalriRia.Services
                 lock (_idle) { _pending++; _idle.Reset(); }
                 _queue.Add(line);
             }
-            catch { }
+            catch { lock (_idle) { if (--_pending <= 0) { _pending = 0; _idle.Set(); } } }
         }
 
         private void Consume()
