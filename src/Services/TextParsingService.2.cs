@@ -14,7 +14,7 @@ public class TextParsingService
     // Regex patterns for detecting different types of content
     // Email: standard RFC-like pattern, case-insensitive
     private static readonly Regex EmailRegex = new(
-        @"\b[A-Za-z0-9._%+-]+@[A-Za-z0-9.-]+\.[A-Z|a-z]{2,}\b",
+        @"\b[A-Za-z0-9._%+-]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,}\b",
         RegexOptions.IgnoreCase | RegexOptions.Compiled,
         TimeSpan.FromMilliseconds(100)); // Prevent ReDoS
 
@@ -261,9 +261,9 @@ public class TextParsingService
     /// </summary>
     public bool IsValidEmail(string email)
     {
-        // There are no anchors, so this is true when an address appears anywhere in the string.
+        // The pattern is anchored, so this is true only when the whole string is one address.
         // Null input throws inside IsMatch and is caught as false.
-        try { return EmailRegex.IsMatch(email); }
+        try { return Regex.IsMatch(email, $@"\A(?:{EmailRegex})\z", EmailRegex.Options, EmailRegex.MatchTimeout); }
         catch { return false; }
     }
 
