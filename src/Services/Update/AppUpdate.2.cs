@@ -46,7 +46,7 @@ public sealed class AppUpdate
         // is dropped without a warning.
         var type = u.UpdateType?.Trim().ToLowerInvariant() ?? "";
         bool blocking = string.Equals(u.UpdateMode, "blocking", StringComparison.OrdinalIgnoreCase)
-                        || string.Equals(u.UpdateType, "alert", StringComparison.OrdinalIgnoreCase);
+                        || type == "alert";
         // Pinned does not make the update hard. It only removes the close option.
         bool pinned = string.Equals(u.UpdateMode, "pinned", StringComparison.OrdinalIgnoreCase);
 
