@@ -41,7 +41,7 @@ public sealed class AppUpdate
         }
 
         var hard = string.Equals(u.UpdateMode, "blocking", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(u.UpdateType, "alert", StringComparison.OrdinalIgnoreCase);
+                || ut == "alert";
         var pinned = string.Equals(u.UpdateMode, "pinned", StringComparison.OrdinalIgnoreCase);
         var msiUrl = u.MsiUrl?.Trim() ?? "";
         var link = u.UpdateLink?.Trim() ?? "";
