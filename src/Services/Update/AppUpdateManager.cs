@@ -86,11 +86,13 @@ public static class AppUpdateManager
                     next = manual;
                 }
                 else
-                    lock (_lock) _acceptedManual = null; // решение ушло от ручного — предложение отжило
+                    lock (_lock) { if (ReferenceEquals(_acceptedManual, manual)) _acceptedManual = null; } // решение ушло от ручного — предложение отжило
             }
             // Called on every completed check, so subscribers are notified even when the decision
             // is unchanged or null.
             Set(next);
+            AppUpdate? accepted; lock (_lock) accepted = _acceptedManual;
+            if (accepted != null && !ReferenceEquals(accepted, manual)) Set(accepted); // принятое вручную во время проверки остаётся показанным
             if (prevManualOffer != null) // фоновая проверка нашла показываемое предложение
             {
                 ErrorReporter.Diag("update_available", "level=" + prevManualOffer.Level, null, false, null);
