@@ -183,11 +183,12 @@ public sealed class MsiUpdaterService
         // 2a) Integrity: size + SHA256 из version.json ДО запуска msiexec.
         try
         {
-            if (expectedSize is > 0 && new FileInfo(localPath).Length != expectedSize.Value)
+            var actualSize = new FileInfo(localPath).Length;
+            if (expectedSize is > 0 && actualSize != expectedSize.Value)
             {
                 TryDelete(localPath);
                 return Fail(UpdateError.IntegrityFailed,
-                    $"size mismatch: expected {expectedSize.Value}, got {new FileInfo(localPath).Length}");
+                    $"size mismatch: expected {expectedSize.Value}, got {actualSize}");
             }
             if (!string.IsNullOrWhiteSpace(expectedSha256))
             {
@@ -437,6 +438,7 @@ public sealed class MsiUpdaterService
             System.Runtime.InteropServices.Marshal.StructureToPtr(trustData, pTrustData, false);
             int result = WinVerifyTrust(IntPtr.Zero, ref _actionGenericVerifyV2, pTrustData);
             // Close the trust state data.
+            trustData = System.Runtime.InteropServices.Marshal.PtrToStructure<WINTRUST_DATA>(pTrustData);
             trustData.dwStateAction = WTD_STATEACTION_CLOSE;
             System.Runtime.InteropServices.Marshal.StructureToPtr(trustData, pTrustData, false);
             WinVerifyTrust(IntPtr.Zero, ref _actionGenericVerifyV2, pTrustData);
