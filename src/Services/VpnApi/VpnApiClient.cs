@@ -197,7 +197,7 @@ public partial class VpnApiClient
             var nonce = _crypto.GenerateNonce();
             var authToken = _crypto.ComputeAuth(bodyJson, timestamp, nonce, _config.SecretKey);
 
-            var request = new HttpRequestMessage(HttpMethod.Post, url)
+            using var request = new HttpRequestMessage(HttpMethod.Post, url)
             {
                 Content = new StringContent(bodyJson, Encoding.UTF8, "application/json")
             };
@@ -215,7 +215,7 @@ public partial class VpnApiClient
                 catch { }
             }
 
-            var httpResponse = await _httpClient.SendAsync(request, ct);
+            using var httpResponse = await _httpClient.SendAsync(request, ct);
             var responseBody = await httpResponse.Content.ReadAsStringAsync(ct);
             if (!httpResponse.IsSuccessStatusCode)
             {
@@ -578,7 +578,7 @@ public partial class VpnApiClient
             var nonce = _crypto.GenerateNonce();
             var authToken = _crypto.ComputeAuth(bodyJson, timestamp, nonce, _config.SecretKey);
 
-            var request = new HttpRequestMessage(HttpMethod.Post, url)
+            using var request = new HttpRequestMessage(HttpMethod.Post, url)
             {
                 Content = new StringContent(bodyJson, Encoding.UTF8, "application/json")
             };
@@ -601,7 +601,7 @@ public partial class VpnApiClient
                 }
             }
 
-            var httpResponse = await _httpClient.SendAsync(request, ct);
+            using var httpResponse = await _httpClient.SendAsync(request, ct);
             var responseBody = await httpResponse.Content.ReadAsStringAsync(ct);
 
             if (!httpResponse.IsSuccessStatusCode)
@@ -655,7 +655,7 @@ public partial class VpnApiClient
             var nonce = _crypto.GenerateNonce();
             var authToken = _crypto.ComputeAuth(bodyJson, timestamp, nonce, _config.PAPISecretKey);
 
-            var request = new HttpRequestMessage(HttpMethod.Post, papiUrl)
+            using var request = new HttpRequestMessage(HttpMethod.Post, papiUrl)
             {
                 Content = new StringContent(bodyJson, Encoding.UTF8, "application/json")
             };
@@ -669,7 +669,7 @@ public partial class VpnApiClient
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             cts.CancelAfter(TimeSpan.FromSeconds(15));
 
-            var httpResponse = await _httpClient.SendAsync(request, cts.Token);
+            using var httpResponse = await _httpClient.SendAsync(request, cts.Token);
             var responseBytes = await httpResponse.Content.ReadAsByteArrayAsync(cts.Token);
             var responseBody = Encoding.UTF8.GetString(responseBytes);
             _logger.LogInfo("VpnApiClient", $"PAPI response received (status: {httpResponse.StatusCode})");
@@ -724,7 +724,7 @@ public partial class VpnApiClient
                 var authToken = _crypto.ComputeAuth(bodyJson, timestamp, nonce, _config.SecretKey);
 
                 var url = await DynamicDomainManager.Instance.GetGeoipEndpointAsync();
-                var request = new HttpRequestMessage(HttpMethod.Post, url)
+                using var request = new HttpRequestMessage(HttpMethod.Post, url)
                 {
                     Content = new StringContent(bodyJson, Encoding.UTF8, "application/json")
                 };
@@ -743,7 +743,7 @@ public partial class VpnApiClient
                     catch { }
                 }
 
-                var httpResponse = await _httpClient.SendAsync(request, ct);
+                using var httpResponse = await _httpClient.SendAsync(request, ct);
                 if (!httpResponse.IsSuccessStatusCode)
                 {
                     _logger.LogWarning("VpnApiClient", $"/geoip HTTP {(int)httpResponse.StatusCode} on attempt {attempt}");
@@ -811,7 +811,7 @@ public partial class VpnApiClient
             }
             feedbackHost = url;
 
-            var request = new HttpRequestMessage(HttpMethod.Post, url)
+            using var request = new HttpRequestMessage(HttpMethod.Post, url)
             {
                 Content = new StringContent(bodyJson, Encoding.UTF8, "application/json")
             };
@@ -839,7 +839,7 @@ public partial class VpnApiClient
 
             _logger.LogSafe("VpnApiClient", $"Sending POST request to {endpoint}");
 
-            var response = await _httpClient.SendAsync(request, ct);
+            using var response = await _httpClient.SendAsync(request, ct);
             _config.DomainManager.OnApiSuccess(feedbackHost ?? url);
             var responseBytes = await response.Content.ReadAsByteArrayAsync(ct);
             var responseBody = Encoding.UTF8.GetString(responseBytes);
