@@ -127,7 +127,7 @@ public partial class MainWindow : Window
         var peerRawBox = new TextBox
         {
             AcceptsReturn = true,
-            MinHeight = NavTabEaseMs,
+            MinHeight = 60,
             FontFamily = new FontFamily("Consolas"),
             FontSize = 12,
             Watermark = "port_pool=443-668\nhop_enabled=on"
