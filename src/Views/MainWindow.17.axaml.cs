@@ -268,7 +268,7 @@ public partial class MainWindow : Window
                 int correctH = (int)(workArea.Height / scaling);
 
                 if (Width < correctW - 50 || Height < correctH - 50 ||
-                    Position.X > correctX + 50 || Position.Y > correctY + 50)
+                    Position.X > workArea.X + 50 || Position.Y > workArea.Y + 50)
                 {
                     FileLogger.Instance.LogWarning("MainWindow", 
                         $"FixMaximizedBounds: correcting! Window={Width}x{Height} at {Position}, WorkArea={correctW}x{correctH} at ({correctX},{correctY})");
