@@ -295,6 +295,7 @@ public partial class MainWindow : Window
             sb.AppendLine($"  Height: {Height}");
             sb.AppendLine($"  MinWidth: {MinWidth}");
             sb.AppendLine($"  MinHeight: {MinHeight}");
+            LogScreen(sb.ToString());
         }
         catch (Exception)
         {
