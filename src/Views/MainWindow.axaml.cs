@@ -603,9 +603,9 @@ public partial class MainWindow : Avalonia.Controls.Window
         catch { return; }
 
         // The width is taken as the one whose height fills 90% of the work area. The next line
-        // does the same with waH scaled by SheetDismissVelocity.
+        // does the same with 80% of it.
         double hCap = WidthForHeight(waH * 0.9);          // height capped to 90% of the work area
-        double dismissCap = WidthForHeight(waH * SheetDismissVelocity);
+        double dismissCap = WidthForHeight(waH * 0.8);
         // The floor width is the smallest of DefaultWindowWidth, hCap and dismissCap, but never
         // below FloorWindowWidth. On a short screen the floor therefore shrinks, down to
         // FloorWindowWidth.
