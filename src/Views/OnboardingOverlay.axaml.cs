@@ -202,8 +202,8 @@ public partial class OnboardingOverlay : UserControl
     private void LoadImages()
     {
         bool dark = ActualThemeVariant == ThemeVariant.Dark;
-        _imgOff = Load(dark ? "jalraria_off_dark.png" : "jalraria_off_light.png");
-        _imgOn  = Load(dark ? "jalraria_on_dark.png"  : "jalraria_on.png");
+        _imgOff?.Dispose(); _imgOff = Load(dark ? "jalraria_off_dark.png" : "jalraria_off_light.png");
+        _imgOn?.Dispose();  _imgOn  = Load(dark ? "jalraria_on_dark.png"  : "jalraria_on.png");
         _avatar ??= Load("logo_chat.png");
         HeroImgOff.Source = _imgOff;
         HeroImgOn.Source = _imgOn;
@@ -214,7 +214,7 @@ public partial class OnboardingOverlay : UserControl
 
     private static Bitmap? Load(string name)
     {
-        try { return new Bitmap(AssetLoader.Open(new Uri("avares://TalriRia/Assets/" + name))); }
+        try { using var s = AssetLoader.Open(new Uri("avares://TalriRia/Assets/" + name)); return new Bitmap(s); }
         catch { return null; }
     }
 
