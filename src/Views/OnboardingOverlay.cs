@@ -49,7 +49,7 @@ public partial class OnboardingOverlay : UserControl
         _settledAtMs = Now;
         _nudgeSent = false;
         // At ≥30% through a gesture commit the direction.
-        int dir = dx < 0 ? (int)Math.Ceiling(_dragStartPos) : (int)Math.Floor(_dragStartPos);
+        int dir = dx < 0 ? (int)Math.Round(_dragStartPos) + 1 : (int)Math.Round(_dragStartPos) - 1;
         if (Math.Abs(_pos - _dragStartPos) > 0.3 && dir != _target)
         {
             _target = Math.Clamp(dir, 0, 2);
