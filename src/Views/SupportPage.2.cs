@@ -59,7 +59,7 @@ public partial class SupportPage : UserControl
         {
             ColumnDefinitions = new ColumnDefinitions
             {
-                new ColumnDefinition(new GridLength(StickToBottomSlack, GridUnitType.Pixel)),
+                new ColumnDefinition(new GridLength(24.0, GridUnitType.Pixel)),
                 new ColumnDefinition(new GridLength(12.0, GridUnitType.Pixel)),
                 new ColumnDefinition(new GridLength(1.0, GridUnitType.Star)),
                 new ColumnDefinition(new GridLength(0.0, GridUnitType.Auto))
