@@ -83,6 +83,7 @@ public partial class SupportPage : UserControl
         {
             if (DataContext is MainViewModel vm && vm.IsSupportChat && _chatScrollViewer != null)
             {
+                _stuckToBottom = true;
                 ScrollChatToEndReliably();
             }
         }
@@ -104,15 +105,15 @@ public partial class SupportPage : UserControl
     {
         if (_chatScrollViewer == null) return;
 
-        // A newer send must own the view: re-latch and own it ourselves.
-        _stuckToBottom = true;
+        // Only follow the bottom while the latch holds.
+        if (!_stuckToBottom) return;
 
         // New messages may arrive while we scroll, so settle over several
         // frames instead of a single attempt.
         for (var attempt = 0; attempt < 6; attempt++)
         {
             await Task.Delay(attempt == 0 ? 50 : 90);
-            if (_chatScrollViewer == null) return;
+            if (_chatScrollViewer == null || !_stuckToBottom) return;
             if (_isAnimatingScroll) _isAnimatingScroll = false;
 
             var last = GetLastMessageContainer();
