@@ -245,13 +245,16 @@ namespace TalriRia.Services.Security
                 // Write to temp file first
                 File.WriteAllText(tempPath, json, Encoding.UTF8);
 
-                // Remove the existing file, then move the temp file into place
+                // Replace the existing file in one step, or move the temp file into place
                 if (File.Exists(_storagePath))
                 {
                     File.SetAttributes(_storagePath, FileAttributes.Normal);
-                    File.Delete(_storagePath);
+                    File.Replace(tempPath, _storagePath, null);
                 }
-                File.Move(tempPath, _storagePath, overwrite: false);
+                else
+                {
+                    File.Move(tempPath, _storagePath, overwrite: false);
+                }
 
                 // Hide the file and make it read-only
                 var fileInfo = new FileInfo(_storagePath);
