@@ -180,11 +180,12 @@ public class GeoDataService
             // net_cache.dat is reloaded here ahead of the embedded list.
             _cachedCidrs = null; // Reset cache to force embedded load
             var result = GetCIDRs();
-            // Recording the version on the fallback path too means the same backend version will
-            // not trigger another fetch; the result is true whenever any data loaded.
-            appSettings.SetGeoipCachedVersion(backendVersion);
-            _logger.LogInfo("GeoDataService", $"GeoIP version synced to {backendVersion}, CIDRs: {result.Length} bytes");
-            return !string.IsNullOrEmpty(result);
+            // With a backend to ask, the version is not recorded on the fallback path, so the same
+            // version is fetched again next time; the result is then false.
+            if (_apiClient == null)
+                appSettings.SetGeoipCachedVersion(backendVersion);
+            _logger.LogInfo("GeoDataService", $"GeoIP fallback for version {backendVersion}, CIDRs: {result.Length} bytes");
+            return _apiClient == null && !string.IsNullOrEmpty(result);
         }
         finally
         {

@@ -284,7 +284,9 @@ public class RoutingTests
         {
             await State("""{"geoip":{"count":10}}""");
             var geo = new GeoDataService(api);
-            Assert.True(await geo.SyncIfVersionChangedAsync("test-" + Guid.NewGuid().ToString("N"), settings));
+            var version = "test-" + Guid.NewGuid().ToString("N");
+            Assert.False(await geo.SyncIfVersionChangedAsync(version, settings));
+            Assert.NotEqual(version, settings.GetGeoipCachedVersion());
             Assert.Equal(kept, geo.GetCIDRs());
         }
         finally
