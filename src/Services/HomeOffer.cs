@@ -97,9 +97,10 @@ public static class HomeOffer
     public static double? ParseRub(string? raw)
     {
         if (string.IsNullOrWhiteSpace(raw)) return null;
-        // Non-breaking and ordinary spaces are stripped and a comma becomes a dot, so "1 990"
-        // parses as 1990 and "990,50" as 990.5; zero, negative or unparsable values give null.
-        var s = raw.Replace("\u00A0", "").Replace(" ", "").Replace(",", ".");
+        // Non-breaking and ordinary spaces and the ruble sign are stripped and a comma becomes a
+        // dot, so "1 990 ₽" parses as 1990 and "990,50" as 990.5; zero, negative or unparsable
+        // values give null.
+        var s = raw.Replace("\u00A0", "").Replace(" ", "").Replace("₽", "").Replace(",", ".");
         return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) && v > 0
             ? v : null;
     }
