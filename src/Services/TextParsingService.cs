@@ -32,7 +32,7 @@ public partial class TextParsingService
     /// All generated patterns share a 100 ms match timeout (500 ms for bold). A timeout surfaces as
     /// RegexMatchTimeoutException when the matches are enumerated.
     /// </summary>
-    [GeneratedRegex(@"\b[A-Za-z0-9._%+-]+@[A-Za-z0-9.-]+\.[A-Z|a-z]{2,}\b", RegexOptions.IgnoreCase, 100, "en-US")]
+    [GeneratedRegex(@"\b[A-Za-z0-9._%+-]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,}\b", RegexOptions.IgnoreCase, 100, "en-US")]
     private static partial Regex EmailRegexGen();
 
     [GeneratedRegex(@"https?://[^\s<>""]+(?<![.,;:!?\)])", RegexOptions.IgnoreCase, 100, "en-US")]
@@ -288,8 +288,9 @@ public partial class TextParsingService
     {
         try
         {
-            // IsMatch throws on null input or on timeout, and the catch turns both into false.
-            return EmailRegex.IsMatch(email);
+            // IsMatch throws on null input or on timeout, and the catch turns both into false. The
+            // pattern is anchored, so only a string that is one whole address passes.
+            return Regex.IsMatch(email, $@"\A(?:{EmailRegex})\z", EmailRegex.Options, EmailRegex.MatchTimeout);
         }
         catch
         {
