@@ -394,7 +394,7 @@ public class ServiceManager
             FileLogger.Instance.LogInfo("ServiceManager", "========================================");
             return (false, "Недостаточно прав для остановки службы", true);
         }
-        catch (System.TimeoutException timeoutEx)
+        catch (System.ServiceProcess.TimeoutException timeoutEx)
         {
             string errorMsg = "Timeout stopping service: " + timeoutEx.Message;
             FileLogger.Instance.LogError("ServiceManager", errorMsg, timeoutEx);
