@@ -36,7 +36,7 @@ public class WidgetSceneConverter : IMultiValueConverter
     {
         if (Cache.TryGetValue(name, out var cached)) return cached;
         Bitmap? bitmap = null;
-        try { bitmap = new Bitmap(AssetLoader.Open(new Uri("avares://TalriRia/Assets/" + name))); }
+        try { using var s = AssetLoader.Open(new Uri("avares://TalriRia/Assets/" + name)); bitmap = new Bitmap(s); }
         catch (Exception) { }
         Cache[name] = bitmap;
         return bitmap;
