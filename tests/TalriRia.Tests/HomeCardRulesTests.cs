@@ -31,4 +31,11 @@ public class HomeCardRulesTests
     [InlineData(false, false, false)]
     public void SecondButtonHidesWhileLoading(bool secondVisible, bool loading, bool expected) =>
         Assert.Equal(expected, HomeCardRules.ButtonVisible(secondVisible, loading));
+
+    [Fact]
+    public void OfferPriceReadsPlanPricesWrittenWithTheRubleSign()
+    {
+        var price = HomeOffer.ComputePrice([("Месяц", "monthly", "199 ₽"), ("Год", "yearly", "1 990 ₽")]);
+        Assert.Equal((166, 1990, (int?)199), (price!.PerMonthRub, price.TotalRub, price.MonthlyPlanRub));
+    }
 }
