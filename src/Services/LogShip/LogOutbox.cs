@@ -42,7 +42,7 @@ namespace TalriRia.Services.LogShip
             lock (_lock) return ReadAll().Count(e => e.Seq > _acked);
         }
 
-        // FS-4: mark-последний сам восстанавливает сиротские Append (но не сдвигает назад — окно исчерпано).
+        // Mark-последний сам восстанавливает сиротские Append (но не сдвигает назад — окно исчерпано).
         int Reconcile()
         {
             lock (_lock)
@@ -138,7 +138,7 @@ namespace TalriRia.Services.LogShip
                 if (seq <= _acked) return;
                 _acked = Math.Min(seq, _nextSeq - 1);
                 _store.Put("acked", _acked); _dropped = 0; _store.Put("dropped", 0);
-                // FS-5: хвост по seq.
+                // Хвост по seq.
                 try { Rewrite(ReadAll(true).Where(e => e.Seq > _acked).ToList()); } catch { }
             }
         }

@@ -8,12 +8,12 @@ namespace TalriRia.Services.LogShip
 
         static readonly Regex SecretKv = new(@"(?i)\b(token|key|secret|password|passwd|pass|authorization|bearer|cookie|session|auth)\b\s*[=:]\s*(?:(?:bearer|basic)\s+)?\S+", RegexOptions.CultureInvariant);
         static readonly Regex Email = new(@"[A-Za-z0-9._%+-]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,}", RegexOptions.CultureInvariant);
-        // MED-2: «телефон» — 8/+7 + 10 цифр.
+        // «Телефон» — 8/+7 + 10 цифр.
         static readonly Regex Phone = new(@"(?<![\w.+])(\+7|8)\d{10}(?!\d)", RegexOptions.CultureInvariant);
         static readonly Regex LongId = new(@"(?<![\w.])\d{15,20}(?![\w.])", RegexOptions.CultureInvariant);
         static readonly Regex LongTok = new(@"(?<![A-Za-z0-9/+.-])[A-Za-z0-9+/_-]{32,}={0,2}(?![A-Za-z0-9/+.-])", RegexOptions.CultureInvariant);
         static readonly Regex Query = new(@"\?[^\s]+", RegexOptions.CultureInvariant);
-        // MED-2: пути пользователя экранируются ДО Query.Replace (чтобы не съедать пути в query): C:\Users\<user>.
+        // Пути пользователя экранируются ДО Query.Replace (чтобы не съедать пути в query): C:\Users\<user>.
         static readonly Regex UserPath = new(@"(?i)([A-Z]:\\Users\\)(?:[^\\\r\n\x22'<>|:]+(?=\\)|[^\\\s\x22']+)", RegexOptions.CultureInvariant);
 
         public static string Clean(string? s, IReadOnlyList<(string Name, string Repl)>? names = null)
