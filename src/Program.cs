@@ -537,31 +537,31 @@ sealed class Program
         if (!string.IsNullOrEmpty(System.Reflection.Assembly.GetEntryAssembly()?.Location))
             return;
 
-        string[] zavisimosti = { "libSkiaSharp.dll", "libHarfBuzzSharp.dll", "av_libglesv2.dll" };
-        var losingi = new List<string>();
-        foreach (string dll in zavisimosti)
+        string[] nativeLibraries = { "libSkiaSharp.dll", "libHarfBuzzSharp.dll", "av_libglesv2.dll" };
+        var missingFiles = new List<string>();
+        foreach (string dll in nativeLibraries)
         {
             if (!File.Exists(Path.Combine(AppContext.BaseDirectory, dll)))
-                losingi.Add(dll);
+                missingFiles.Add(dll);
         }
         // Есть папка bin рядом, но нет бинарника движка.
         try
         {
             var pubPath = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "bin", "talriria.exe"));
             if (Directory.Exists(Path.GetDirectoryName(pubPath)) && !File.Exists(pubPath))
-                losingi.Add("bin\\talriria.exe");
+                missingFiles.Add("bin\\talriria.exe");
         }
         catch { }
-        if (losingi.Count == 0)
+        if (missingFiles.Count == 0)
             return;
-        string missing = string.Join(",", losingi);
+        string missing = string.Join(",", missingFiles);
         FileLogger.Instance.LogError("Program", $"Loose native libraries missing: {missing}");
         // Сначала событие, потом диалог.
         WaitVendorIdForEvent();
         string av = "";
         try { av = SecurityEnvironment.AvNames ?? ""; } catch { }
         string launchDir = ClassifyLaunchDir(out bool inInstallDir, out string installedExe);
-        bool dllMissing = losingi.Exists(m => m.EndsWith(".dll", StringComparison.OrdinalIgnoreCase));
+        bool dllMissing = missingFiles.Exists(m => m.EndsWith(".dll", StringComparison.OrdinalIgnoreCase));
         string action = "repair";
         if (dllMissing && !inInstallDir)
         {
