@@ -41,7 +41,7 @@ public partial class DesktopWidgetWindow : Window
 
             // Width 236 fixes the card's content width, and narrower children (the 208-wide
             // picture, the 200-wide headline, the 150-wide server name) sit inside it. CardInset
-            // sets the side and bottom margins here and several font and icon sizes below.
+            // sets the side and bottom margins.
             var root = new StackPanel
             {
                 Width = 236,
@@ -175,7 +175,7 @@ public partial class DesktopWidgetWindow : Window
             // 200 units.
             var headlineText = new TextBlock
             {
-                FontSize = CardInset,
+                FontSize = 14,
                 FontWeight = FontWeight.SemiBold,
                 LineHeight = 19,
                 TextWrapping = TextWrapping.Wrap,
@@ -256,7 +256,7 @@ public partial class DesktopWidgetWindow : Window
 
             var trafficPill = new Border
             {
-                CornerRadius = new CornerRadius(CardInset),
+                CornerRadius = new CornerRadius(14),
                 Padding = new Thickness(10, 4, 10, 4)
             };
             trafficPill.Bind(Border.BackgroundProperty, new DynamicResourceExtension("BytesPillBg"));
@@ -348,16 +348,16 @@ public partial class DesktopWidgetWindow : Window
             // IsBusy does not shift the server name.
             var serverIconPanel = new Panel
             {
-                Width = CardInset,
-                Height = CardInset,
+                Width = 14,
+                Height = 14,
                 VerticalAlignment = VerticalAlignment.Center
             };
             serverRow.Children.Add(serverIconPanel);
 
             var changeServerIcon = new PathIcon
             {
-                Width = CardInset,
-                Height = CardInset
+                Width = 14,
+                Height = 14
             };
             // If the geometry resource is missing or is not a Geometry, the icon keeps no Data and
             // draws nothing, while the rest of the chip still builds.
@@ -369,8 +369,8 @@ public partial class DesktopWidgetWindow : Window
 
             var spinner = new MacSpinner
             {
-                Width = CardInset,
-                Height = CardInset
+                Width = 14,
+                Height = 14
             };
             // Spinning and visibility follow the same flag, so the spinner only animates while it
             // is shown.
@@ -405,8 +405,8 @@ public partial class DesktopWidgetWindow : Window
 
             var checkIcon = new PathIcon
             {
-                Width = CardInset,
-                Height = CardInset,
+                Width = 14,
+                Height = 14,
                 Foreground = accent
             };
             // The lookup happens once at build time, so a later change to this resource does not

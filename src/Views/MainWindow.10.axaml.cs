@@ -68,7 +68,7 @@ public partial class MainWindow : Window
             Child = canvasGrid
         };
 
-        // Content width is 306 − 28 − 28 = 250; the top padding reuses SheetSnapDistance.
+        // Content width is 306 − 28 − 28 = 250.
         var card = new Border
         {
             BoxShadow = BoxShadows.Parse("0 12 24 0 #40000000"),
@@ -76,7 +76,7 @@ public partial class MainWindow : Window
             Width = 306,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
-            Padding = new Thickness(28, SheetSnapDistance, 28, 24)
+            Padding = new Thickness(28, 30, 28, 24)
         };
         card.Classes.Add("dlgCard");
         // Adds the "shown" class while IsSmartModeDialogVisible is true and removes it when

@@ -466,8 +466,8 @@ public partial class SupportPage : UserControl
         arrow.Bind(Shape.StrokeProperty, new DynamicResourceExtension("Destructive"));
         var canvas = new Canvas
         {
-            Width = StickToBottomSlack,
-            Height = StickToBottomSlack,
+            Width = 24,
+            Height = 24,
         };
         canvas.Children.Add(arrow);
         icon.Child = new Viewbox

@@ -22,7 +22,7 @@ namespace TalriRia.Views;
 
 public partial class TrayMenuWindow
 {
-    /// <summary>Room around the cards for their shadows; also the switch track's height.</summary>
+    /// <summary>Room around the cards for their shadows.</summary>
     private const double ShadowMargin = 26;
 
     private static readonly string[] VariantLabels = { "Полное меню", "Компактное меню" };

@@ -597,14 +597,12 @@ public partial class TrayMenuWindow : Window
             }
         });
 
-        // ShadowMargin also serves as the height of these buttons and of the switch track, so
-        // changing that constant resizes them as well.
         window.Styles.Add(new Style(x => x.OfType<Button>().Class("dbgArrow"))
         {
             Setters =
             {
                 new Setter(Layoutable.WidthProperty, 30d),
-                new Setter(Layoutable.HeightProperty, ShadowMargin),
+                new Setter(Layoutable.HeightProperty, 26d),
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(0)),
                 new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(7)),
                 new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent),
@@ -643,7 +641,7 @@ public partial class TrayMenuWindow : Window
         var track = new Panel
         {
             Width = 46,
-            Height = ShadowMargin
+            Height = 26
         };
         toggle.Content = track;
 
