@@ -1,7 +1,7 @@
 /*
  * Builds one info row's visual tree in code and holds the settings record for a picture animation.
  * The row stacks a thin divider above a three-column grid: an icon tile, a gap column sized by
- * PictureSlop, and wrapping text. Every changing value is bound by name to the row's data context,
+ * IconTextGap, and wrapping text. Every changing value is bound by name to the row's data context,
  * so any object exposing ShowDivider, Icon and Text can drive it.
  */
 using System;
@@ -21,7 +21,7 @@ namespace TalriRia.Views;
 public partial class HomePage : UserControl
 {
     /// <summary>Width of the gap column between an info row's icon tile and its text.</summary>
-    private const double PictureSlop = 10;
+    private const double IconTextGap = 10;
 
     /// <summary>
     /// Set and Curve have defaults, so they are never null on a new instance; Done has no default
@@ -60,7 +60,7 @@ public partial class HomePage : UserControl
             ColumnDefinitions = new ColumnDefinitions
             {
                 new ColumnDefinition(28, GridUnitType.Pixel),
-                new ColumnDefinition(PictureSlop, GridUnitType.Pixel),
+                new ColumnDefinition(IconTextGap, GridUnitType.Pixel),
                 new ColumnDefinition(1, GridUnitType.Star)
             },
             Margin = new Thickness(0, 8, 0, 8)

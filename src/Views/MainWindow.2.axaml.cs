@@ -81,7 +81,7 @@ public partial class MainWindow : Window
         if (!_sheetDragging)
         {
             // Вертикальный жест, вверх — только у expandable-шитов.
-            if (Math.Abs(dy) < 6 || Math.Abs(dx) > Math.Abs(dy) || (dy < 0 && !_sheetExpandable)) return;
+            if (Math.Abs(dy) < SheetDragStartThreshold || Math.Abs(dx) > Math.Abs(dy) || (dy < 0 && !_sheetExpandable)) return;
             _sheetDragging = true;
             // Transitions on the card and host are cleared so the translate and height follow the
             // finger with no lag. EndSheetDrag restores the card's saved Transitions.
@@ -171,7 +171,7 @@ public partial class MainWindow : Window
             // flicked faster than SheetSnapVelocity. A collapsed sheet expands when dragged up
             // more than 30 units or flicked up faster than 0.4 per tick.
             expand = expanded ? !(dy > SheetSnapDistance) && !(velocity > SheetSnapVelocity)
-                              : dy < -30 || velocity < -0.4;
+                              : dy < -SheetSnapDistance || velocity < -SheetSnapVelocity;
         }
 
         // Плавный возврат/раскрытие: высота анимируется на родителе карточки;
