@@ -3,7 +3,7 @@
  * rectangle in screen pixels), placement next to that rectangle, the fade-in, the click handlers
  * that turn into TrayMenuAction values for App.OnTrayMenuAction, and closing on Escape, on a click
  * outside the cards or when the window loses focus. The visual tree comes from Populate
- * (TrayMenuWindow.axaml.cs) and the icon geometries from TrayMenuWindow.2.axaml.cs; there is no
+ * (TrayMenuWindow.axaml.cs) and the icon geometries from TrayMenuWindow.Icons.cs; there is no
  * markup. The DataContext is a TrayMenuModel over the MainViewModel, disposed on close.
  */
 using System;
@@ -197,7 +197,7 @@ public partial class TrayMenuWindow
     }
 
     // Icon geometries for the deferred resources Populate registers; all come from the shared set
-    // in TrayMenuWindow.2.axaml.cs. The full card uses the outline/headset/profile/exit-outline
+    // in TrayMenuWindow.Icons.cs. The full card uses the outline/headset/profile/exit-outline
     // icons, the compact card the line/chat/user/exit-line ones.
     private static Geometry BuildTrayHomeLine() => HomeIcon;
     private static Geometry BuildTrayHomeOutline() => HomeRoundedIcon;

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace TalriRia.Views;
-
-public partial class MainWindow : Window
-{
-}
