@@ -1810,9 +1810,9 @@ public class AppSettingsService : Email.IEmailKeyValueStore, ILaunchPageMemory
                 }
                 else
                 {
-                    // The cache is pointed at the saved object only after the move succeeds.
                     File.Move(tempFilePath, _settingsFilePath, overwrite: true);
                 }
+                // The cache is pointed at the saved object only after the file is in place.
                 
                 // Update cache with new settings
                 _cachedSettings = settings;

@@ -143,9 +143,7 @@ namespace TalriRia.Services.LogShip
             }
         }
 
-        List<LogEntry> ReadAll() => ReadAll(false);
-
-        List<LogEntry> ReadAll(bool strict)
+        List<LogEntry> ReadAll(bool strict = false)
         {
             var list = new List<LogEntry>();
             try
