@@ -48,6 +48,9 @@ public class BackgroundTests
         Assert.Equal(Device, (string?)batch["vendor"]);
         Assert.Equal(["vpn", "app"], batch["entries"]!.AsArray().Select(e => (string)e!["cat"]!));
         Assert.Equal(@"on <host> by <mail> from C:\Users\<user>\app token=<hid>", (string?)batch["entries"]![0]!["msg"]);
+        // A base URL override is where the signed post goes, not the current domain.
+        var elsewhere = await new VpnService().ApiClient!.PostSignedAsync("client_logs", new Dictionary<string, object>(), default, Api + "/elsewhere/");
+        Assert.Equal(404, elsewhere!.Status);
     }
 
     [Fact]

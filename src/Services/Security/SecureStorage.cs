@@ -221,7 +221,7 @@ namespace TalriRia.Services.Security
                 var json = File.ReadAllText(_storagePath, Encoding.UTF8);
                 return JsonSerializer.Deserialize<StorageData>(json);
             }
-            catch (Exception ex)
+            catch (JsonException ex)
             {
                 _logger.LogError("SecureStorage", "Failed to load storage file", ex);
                 return null;

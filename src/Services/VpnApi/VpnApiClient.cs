@@ -55,7 +55,8 @@ public partial class VpnApiClient
     /// <summary>
     /// Signed POST for a client log/diagnostics path. The JSON carries the client's own vendor_id and
     /// version_info plus the caller's fields. When <paramref name="baseUrlOverride"/> is set, the
-    /// outcome does not feed the domain manager's success/failure counters.
+    /// request goes to it instead of the current domain, and the outcome does not feed the domain
+    /// manager's success/failure counters.
     /// </summary>
     public async Task<LogHttpReply> PostSignedAsync(string path, IReadOnlyDictionary<string, object> fields,
         CancellationToken ct, string? baseUrlOverride = null)
@@ -64,7 +65,9 @@ public partial class VpnApiClient
         var name = path.TrimStart('/');
         try
         {
-            url = await DynamicDomainManager.Instance.GetEndpointUrlAsync(name);
+            url = string.IsNullOrEmpty(baseUrlOverride)
+                ? await DynamicDomainManager.Instance.GetEndpointUrlAsync(name)
+                : baseUrlOverride + name;
 
             var vendorId = _hwIdService.GetVendorId();
             if (string.IsNullOrEmpty(vendorId)) return null;
